@@ -1,0 +1,3 @@
+namespace Solreren.Protocol;
+
+public sealed record NewsItem(string Heard, string Text, string Via, int Severity);

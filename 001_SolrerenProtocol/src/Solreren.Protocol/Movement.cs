@@ -1,0 +1,2 @@
+namespace Solreren.Protocol;
+public sealed record Move(float X, float Z, float Facing, bool Moving) : Msg;

@@ -1,0 +1,2 @@
+namespace Solreren.Protocol;
+public sealed record Say(string Text) : Msg;

@@ -1,0 +1,3 @@
+using System.Text.Json.Serialization;
+namespace Solreren.Protocol;
+public sealed record SheetAsk() : Msg;
