@@ -1,8 +1,5 @@
 namespace Solreren.Protocol;
 
-/// <summary>One line of a trade table — a good, its price right now, and your stock (if you carry any).</summary>
-public sealed record TradeLine(string Good, string Price, string? Have = null);
-
 /// <summary>
 /// The trade panel's data for a market building: the title, the note for this exchange, every
 /// good with its price, the player's purse and load in numbers, the outcome of the last deal, and —

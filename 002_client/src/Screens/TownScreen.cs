@@ -153,8 +153,6 @@ public sealed partial class TownScreen : IScreen
 
     // --------------------------------------------------------------------- Rail
 
-    private enum Icon { Places, Map, World, Me, Town, Keys, Menu }
-
     private void DrawRail(Rectangle r)
     {
         DrawRectangleRec(r, new Color(18, 16, 22, 255));

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Numerics;
 using Solreren.Client;
-using Solreren.Client.Hud;
 using Solreren.Protocol;
 using Raylib_cs;
 using static Raylib_cs.Raylib;

@@ -8,8 +8,6 @@ using Raylib_cs;
 /// <summary>The town, entered in person: walking a street past its standing, resting at the inn, paying on repairs, and the way out to the continent. The server speaks for every rule; this shows what it says, and the continent (sail/ride) belongs to it.</summary>
 public sealed partial class TownScreen : IScreen
 {
-    private enum Pane { None, Inn, Repairs, Quickfit, Hunter, Library }
-
     /// <summary>The road to one place: each way there with its time, price and mode, and a second press to set out; "you live where you arrive", since an inn at the road's end is where the stay begins.</summary>
     private void DrawRoute(Rectangle r, RouteInfo? rt)
     {
