@@ -244,7 +244,7 @@ public sealed partial class TownScreen : IScreen
                                                         : $"{_town!.Scene.Name} — click a place to go there (M or Esc to close)",
             W / 2f, 40, 20, Theme.Gold);
 
-        var i = TownMap.Draw(_town!, r, _here!.Buildings, new Vector2(_x, _z), OthersOnMap, true, clickable: true);
+        var i = TownMap.Draw(_town!, r, _here!.Buildings, new Vector2(_x, _z), OthersOnMap, true, hoverable: true);
         if (i >= 0)
         {
             var p = _town!.PlaceOf(i);
@@ -274,7 +274,7 @@ public sealed partial class TownScreen : IScreen
         var side = MathF.Min(w, r.Height * 0.42f);
         var mr = new Rectangle(x + (w - side) / 2, r.Y + 42, side, side);
         var hover = TownMap.Draw(_town!, mr, _here!.Buildings, new Vector2(_x, _z), OthersOnMap,
-                                 labels: side >= 280, clickable: live);
+                                 labels: side >= 280, hoverable: live);
         if (live && CheckCollisionPointRec(In.Mouse, mr))
         {
             Ui.MouseTaken = true;

@@ -161,7 +161,7 @@ public sealed class App
     /// <summary>Writes an error report, and when signed in also sends it to the server.</summary>
     private void Fault(Exception ex, string where)
     {
-        string file = Diag.Write("error", ex, where: where);
+        string file = Diag.Write("error", ex, null, where);
         if (file is null) return;
         var c = Net;
         if (c is { Open: true } && User is not null) Diag.SendFile(file, Send);

@@ -22,7 +22,7 @@ public sealed class LoginScreen : IScreen
         if (app.Args.TryGetValue("invite", out var i)) _invite.Value = i;
         if (app.Args.TryGetValue("code", out var c)) _code.Value = c;
         (_user.Value.Length == 0 ? _user : _pass).Focused = true;
-        if (!app.Auto && DateTime.UtcNow - Updater.LastCheck > TimeSpan.FromMinutes(2)) Updater.Check(overlay: true);
+        if (!app.Auto && DateTime.UtcNow - Updater.LastCheck > TimeSpan.FromMinutes(2)) Updater.Check(now: true);
     }
 
     private string Server => _app.Settings.Server;
@@ -31,7 +31,7 @@ public sealed class LoginScreen : IScreen
     {
         // A player who sits on the sign-in screen for an hour should not play a client from the day they started.
         if (!_app.Auto && !Updater.Busy && !Updater.Holding && DateTime.UtcNow - Updater.LastCheck > TimeSpan.FromMinutes(10))
-            Updater.Check(overlay: true);
+            Updater.Check(now: true);
 
         int w = GetScreenWidth(), h = GetScreenHeight();
         float cx = w / 2f;

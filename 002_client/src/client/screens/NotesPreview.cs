@@ -43,7 +43,7 @@ public sealed class NotesPreview : IScreen
             if (title != null) notes.Add(new ReleaseNote(id--, title.Contains(" — ") ? title[(title.IndexOf(" — ") + 3)..] : title,
                 title.Contains(" — ") ? title[..title.IndexOf(" — ")] : "", body.ToString().Trim('\n')));
         }
-        else app.Say("No release notes at " + path + ".", alert: true);
+        else app.Say("No release notes at " + path + ".", bad: true);
         _win.Show(new ReleaseNotesMsg(notes.Take(5).ToArray(), true));
     }
 

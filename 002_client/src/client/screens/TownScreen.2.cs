@@ -99,7 +99,7 @@ public sealed partial class TownScreen : IScreen
     }
 
     /// <summary>A colour-coded plain reading of the world's event for a building panel: only the state the world is actually in, so the world being settled reads as exactly that.</summary>
-    private static (string Text, Color Colour)? EventPill(string e) => e switch
+    private static (string Label, Color Col)? EventPill(string e) => e switch
     {
         "brink" => ("AT THE BRINK", new Color(235, 120, 80, 255)),
         "convergence" => ("CONVERGENCE", new Color(110, 190, 210, 255)),

@@ -220,7 +220,7 @@ public sealed partial class TownScreen : IScreen
                 Ui.Text($"L{m.Level}", box.X + w - 42, ly, 13, Theme.Dim);
                 ly += 20;
             }
-            if (Ui.Button(new RRect(box.X + 10, ly + 2, 100, 22), "Leave party", ink: 13))
+            if (Ui.Button(new RRect(box.X + 10, ly + 2, 100, 22), "Leave party", size: 13))
                 _app.Send(new PartyLeave());
             if (Rl.CheckCollisionPointRec(In.Mouse, box))
                 Tip(party.Leader == _me.Id
@@ -236,9 +236,9 @@ public sealed partial class TownScreen : IScreen
             Rl.DrawRectangleLinesEx(box, 2, new RColor(96, 196, 255, 255));
             Ui.TextCentered($"{party.InviteFrom} asks you to join their party.", box.X + w / 2, box.Y + 16, StorySize, Theme.Ink);
             Ui.TextCentered("When they take a dungeon, you go down with them.", box.X + w / 2, box.Y + 40, 13, Theme.Dim);
-            if (Ui.Button(new RRect(box.X + w / 2 - 150, box.Y + 64, 140, 32), "Join  · Y", ink: 15))
+            if (Ui.Button(new RRect(box.X + w / 2 - 150, box.Y + 64, 140, 32), "Join  · Y", size: 15))
                 _app.Send(new PartyAnswer(true));
-            if (Ui.Button(new RRect(box.X + w / 2 + 10, box.Y + 64, 140, 32), "No thanks  · N", ink: 15))
+            if (Ui.Button(new RRect(box.X + w / 2 + 10, box.Y + 64, 140, 32), "No thanks  · N", size: 15))
                 _app.Send(new PartyAnswer(false));
         }
     }
@@ -315,12 +315,12 @@ public sealed partial class TownScreen : IScreen
             for (int i = 0; i < fees.Length && i < 3; i++)
             {
                 string label = i == 0 ? "No fee" : i == 1 ? $"Half the healers' price: {Coins(fees[i])}" : $"The healers' price: {Coins(fees[i])}";
-                if (Ui.Button(new RRect(box.X + 30, fy, w - 60, 32), $"{label}  · {i + 1}", btn: fees[i] <= _me.Copper, ink: 15))
+                if (Ui.Button(new RRect(box.X + 30, fy, w - 60, 32), $"{label}  · {i + 1}", enabled: fees[i] <= _me.Copper, size: 15))
                 { OfferFee(fees[i]); return; }
                 fy += 38;
             }
             Ui.TextCentered("A fee is paid from your purse to whoever heals you, when they do.", box.X + w / 2, fy + 2, 13, Theme.Faint);
-            if (Ui.Button(new RRect(box.X + w - 120, box.Y + h - 38, 100, 28), "Cancel  · Esc", ink: 13))
+            if (Ui.Button(new RRect(box.X + w - 120, box.Y + h - 38, 100, 28), "Cancel  · Esc", size: 13))
                 _feeOffer = null;
         }
     }

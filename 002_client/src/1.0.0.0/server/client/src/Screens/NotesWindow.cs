@@ -85,7 +85,7 @@ public sealed class NotesWindow
             {
                 y += L.Before;
                 float bullet = L.Bullet ? 18 : 0;
-                float ht = L.Text.Length == 0 ? L.Size : Ui.Wrapped(L.Text, 0, 0, wrapW - L.Indent - bullet, L.Size, L.Colour, drawing: false);
+                float ht = L.Text.Length == 0 ? L.Size : Ui.Wrapped(L.Text, 0, 0, wrapW - L.Indent - bullet, L.Size, L.Colour, draw: false);
                 rows.Add((L, y, ht));
                 y += ht + 2;
             }
@@ -131,7 +131,7 @@ public sealed class NotesWindow
             if (yy + hh < area.Y || yy > area.Y + area.Height || L.Text.Length == 0) continue;
             float bullet = L.Bullet ? 18 : 0;
             if (L.Bullet) Ui.Text("•", area.X + L.Indent, yy, L.Size, Theme.Gold);
-            Ui.Wrapped(L.Text, area.X + L.Indent + bullet, yy, wrapW - L.Indent - bullet, L.Size, L.Colour, drawing: true);
+            Ui.Wrapped(L.Text, area.X + L.Indent + bullet, yy, wrapW - L.Indent - bullet, L.Size, L.Colour, draw: true);
         }
         Raylib.EndScissorMode();
 
