@@ -538,7 +538,7 @@ public sealed class TownView
 
     private static Color Gain(Color c, float g) => g switch
     {
-        0 => new(255, 255, 255, c.A),       // the image as it was taken
+        0 => new(255, 255, 255, (int)c.A),  // the image as it was taken
         1 => c,                             // the same colour, of course
         _ => new((byte)Math.Min(255f, c.R * g), (byte)Math.Min(255f, c.G * g), (byte)Math.Min(255f, c.B * g), c.A),
     };
@@ -563,7 +563,7 @@ public sealed class TownView
                 float width = height * aspect;
                 float fit = MathF.Min(b.W, b.D) * 0.45f;
                 if (width > fit) { width = fit; height = width / aspect; }
-                Shapes.Picture(b.X, b.Z, b.W, b.D, b.Rot, width, height, tex);
+                Shapes.Picture(b.X, b.Z, b.W, b.D, b.Rot, width, height, tex, false);
                 return;
             }
         // untextured: a dark slab set into the front

@@ -82,7 +82,7 @@ public sealed class FigureGallery : IScreen
     // Role, people, what's in the hands, and whether it casts: what the look is picked from.
     internal static DelveFighter Role(string role, string race = "Human", string? hands = null, bool caster = false)
         => new(0, role, "person", "party", 1, 0, 0, 1, 1, 0, 0, 0, 0, true, true, false, false, 0, null, "Humanoid",
-            HandsName: hands, Caster: caster, Role: role, Race: race);
+            Reach: 1, Hands: hands, Caster: caster, Role: role, Race: race);
 
     internal static DelveFighter Foe(string family, string kin, bool caster = false, int reach = 1, bool boss = false)
         => new(0, kin, "monster", "foe", 1, 0, 0, 1, 1, 0, 0, 0, 0, true, true, boss, false, 0, null, family,
@@ -133,8 +133,8 @@ public sealed class FigureGallery : IScreen
         {
             var at = new Vector3(x0 + i * gap, 0, 0);
             DrawCylinder(at - new Vector3(0, 0.05f, 0), 0.5f, 0.5f, 0.05f, 16, new(70, 76, 88, 255));
-            if (page[i].Item2 is { } look) Figures.Draw(look, _poses[i], at, 0, new(255, 255, 255, 255));
-            else DrawCube(at + new Vector3(0, 0.3f, 0), 0.5f, 0.6f, 0.5f, new(120, 120, 130, 255));
+            if (page[i].Item2 is not { } look || !Figures.Draw(look, _poses[i], at, 0, new(255, 255, 255, 255)))
+                DrawCube(at + new Vector3(0, 0.3f, 0), 0.5f, 0.6f, 0.5f, new(120, 120, 130, 255));
         }
         EndMode3D();
         for (var i = 0; i < page.Count; i++)

@@ -124,9 +124,9 @@ public static class GroundPreview
             1, false, null, null, null, false, false, null, "Mage", "Elf", 1, true, null, null, null);
         var foes = new[]
         {
-            new DelveFighter(3, "Wolf", "monster", "foe", 8, w - 9, mid - 2, 20, 20, 0, 0, 0, 0, true, true, false, false, 0, null, "Beast", Kin: "Wolf"),
-            new DelveFighter(4, "Wolf", "monster", "foe", 8, w - 8, mid + 1, 20, 20, 0, 0, 0, 0, true, true, false, false, 0, null, "Beast", Kin: "Wolf"),
-            new DelveFighter(5, "Bandit", "monster", "foe", 9, w - 12, mid + 3, 24, 24, 0, 0, 0, 0, true, true, false, true, 0, null, "Humanoid", Kin: "Bandit"),
+            new DelveFighter(3, "Wolf", "monster", "foe", 8, w - 9, mid - 2, 20, 20, 0, 0, 0, 0, true, true, false, false, 0, null, "Beast", 1, Kin: "Wolf"),
+            new DelveFighter(4, "Wolf", "monster", "foe", 8, w - 8, mid + 1, 20, 20, 0, 0, 0, 0, true, true, false, false, 0, null, "Beast", 1, Kin: "Wolf"),
+            new DelveFighter(5, "Bandit", "monster", "foe", 9, w - 12, mid + 3, 24, 24, 0, 0, 0, 0, true, true, false, true, 0, null, "Humanoid", 1, Kin: "Bandit"),
         };
 
         var night = hour is >= 21 or < 5;

@@ -102,11 +102,11 @@ public sealed class TownPicture : IDisposable
         var uy = (float)Rl.GetRenderHeight() / Rl.GetScreenHeight();
         Raylib_cs.Rlgl.Viewport((int)(r.X * ux), Rl.GetRenderHeight() - (int)((r.Y + r.Height) * uy),
             (int)(r.Width * ux), (int)(r.Height * uy));
-        Raylib_cs.Rlgl.MatrixMode(Raylib_cs.Rlgl.RL_PROJECTION);
+        Raylib_cs.Rlgl.MatrixMode(Raylib_cs.MatrixMode.Projection);
         Raylib_cs.Rlgl.LoadIdentity();
         var ph = height / 2d; var pw = ph * r.Width / r.Height;
         Raylib_cs.Rlgl.Ortho(-pw, pw, -ph, ph, Raylib_cs.Rlgl.GetCullDistanceNear(), Raylib_cs.Rlgl.GetCullDistanceFar());
-        Raylib_cs.Rlgl.MatrixMode(Raylib_cs.Rlgl.RL_MODELVIEW);
+        Raylib_cs.Rlgl.MatrixMode(Raylib_cs.MatrixMode.ModelView);
         Raylib_cs.Rlgl.DisableBackfaceCulling();
         view.DrawGround();
         view.DrawTrees();

@@ -15,6 +15,26 @@ public sealed class Rig
     public readonly Dictionary<string, int> Bone = new(StringComparer.Ordinal);
     public bool[] InHand = Array.Empty<bool>();
 
+    /// <summary>Loads a glTF rig: the model, its clips and bones by name, and which meshes are held in a hand.</summary>
+    public static unsafe Rig Load(string name, string file)
+    {
+        var rig = new Rig { Model = Raylib.LoadModel(file), Name = name };
+        rig.Anims = Raylib.LoadModelAnimations(file, ref rig.AnimCount);
+        for (int i = 0; i < rig.AnimCount; i++) rig.Anim[Name32(rig.Anims[i].Name)] = i;
+        for (int i = 0; i < rig.Model.BoneCount; i++) rig.Bone[Name32(rig.Model.Bones[i].Name)] = i;
+        rig.InHand = HandMeshes(file, rig.Model.MeshCount);
+        // raylib 5.5 poses every mesh of a skinned model, bones or none (a prop hung on a
+        // hand has none): give those weightless bones, and posing leaves them alone.
+        for (int i = 0; i < rig.Model.MeshCount; i++)
+        {
+            ref var mesh = ref rig.Model.Meshes[i];
+            if (mesh.BoneWeights != null) continue;
+            mesh.BoneIds = (byte*)Raylib.MemAlloc((uint)mesh.VertexCount * 4);
+            mesh.BoneWeights = (float*)Raylib.MemAlloc((uint)mesh.VertexCount * 4 * sizeof(float));
+        }
+        return rig;
+    }
+
     public int Find(string anim, string set = "")
     {
         var name = anim;
@@ -112,7 +132,7 @@ public sealed class Rig
 public sealed record Look(string Rig, string Main, string Off, float Scale, Color Tint, string Style, string Idle = "Idle")
 {
     public string Set { get; init; } = "";
-    public (float x, float y, float z)? Shift { get; init; }
+    public (float h, float s, float l)? Shift { get; init; }
 
     public string Motion { get; init; } = "jelly";
 

@@ -88,7 +88,7 @@ public static partial class Figures
         if (ai < 0) ai = 0;
         var anim = rig.Anims[ai];
 
-        int last = Math.Max(0, anim.KeyFrameCount - 2);
+        int last = Math.Max(0, anim.FrameCount - 2);
         float frame = (float)((now - p.Start) * 60 * Speed);
         if (!p.Loop && frame >= last)
         {
@@ -101,15 +101,15 @@ public static partial class Figures
                 frame = 0;
             }
         }
-        else if (p.Loop) frame %= Math.Max(1, anim.KeyFrameCount - 1);
+        else if (p.Loop) frame %= Math.Max(1, anim.FrameCount - 1);
         p.Frame = frame;
 
         double blend = (now - p.Since) / Blend;
         var prev = p.Prev != null ? rig.Find(p.Prev, look.Set) : -1;
         if (blend < 1 && prev >= 0)
-            UpdateModelAnimationEx(rig.Model, rig.Anims[prev], p.PrevFrame, anim, frame, (float)Math.Clamp(blend, 0, 1));
+            Mix(rig.Model, rig.Anims[prev], (int)p.PrevFrame, anim, (int)frame, (float)Math.Clamp(blend, 0, 1));
         else
-            UpdateModelAnimation(rig.Model, anim, frame);
+            UpdateModelAnimation(rig.Model, anim, (int)frame);
 
         // Scale and orientation go into the model matrix, not onto the mesh.
         float fit = look.Scale * Standing / Native;
@@ -123,17 +123,17 @@ public static partial class Figures
             DrawTinted(model.Meshes[i], model.Materials[model.MeshMaterial[i]],
                 MatrixMultiply(model.Transform, world), t);
         }
-        Hold(rig, look.Main, "handslot.r", world, t);
-        Hold(rig, look.Off, "handslot.l", world, t);
+        Hold(rig, anim.FramePoses[(int)frame], look.Main, "handslot.r", world, t);
+        Hold(rig, anim.FramePoses[(int)frame], look.Off, "handslot.l", world, t);
         return true;
     }
 
     // A prop in a hand, drawn at the current pose of the rig's grip bone for that hand.
-    static unsafe void Hold(Rig rig, string? prop, string bone, Matrix4x4 world, Color c)
+    static unsafe void Hold(Rig rig, Transform* poses, string? prop, string bone, Matrix4x4 world, Color c)
     {
         if (prop == null || !rig.Bone.TryGetValue(bone, out var hand) ||
             Prop(prop) is not { } put) return;
-        var pose = rig.Model.CurrentPose[hand];
+        var pose = poses[hand];
         var at = MatrixMultiply(MatrixMultiply(
             MatrixScale(pose.Scale.X, pose.Scale.Y, pose.Scale.Z),
             QuaternionToMatrix(pose.Rotation)), MatrixTranslate(
@@ -142,6 +142,33 @@ public static partial class Figures
         for (int i = 0; i < put.MeshCount; i++)
             DrawTinted(put.Meshes[i], put.Materials[put.MeshMaterial[i]],
                 MatrixMultiply(put.Transform, m), c);
+    }
+
+    // raylib 5.5 has no blend between two clips: mix the two frames' bone poses, pose the
+    // model with the mix in place of the new frame, then put the frame back.
+    static unsafe void Mix(Model model, ModelAnimation from, int fromFrame, ModelAnimation to, int toFrame, float k)
+    {
+        var mixed = stackalloc Transform[to.BoneCount];
+        for (int b = 0; b < to.BoneCount; b++)
+        {
+            Transform p = from.FramePoses[fromFrame][b], q = to.FramePoses[toFrame][b];
+            mixed[b] = new Transform { Translation = Vector3.Lerp(p.Translation, q.Translation, k),
+                Rotation = Quaternion.Slerp(p.Rotation, q.Rotation, k), Scale = Vector3.Lerp(p.Scale, q.Scale, k) };
+        }
+        var own = to.FramePoses[toFrame];
+        to.FramePoses[toFrame] = mixed;
+        UpdateModelAnimation(model, to, toFrame);
+        to.FramePoses[toFrame] = own;
+    }
+
+    // One mesh drawn as DrawModel draws it: the material's colour times the tint, then put back.
+    static unsafe void DrawTinted(Mesh mesh, Material material, Matrix4x4 transform, Color tint)
+    {
+        ref var map = ref material.Maps[(int)MaterialMapIndex.Albedo];
+        var was = map.Color;
+        map.Color = Mul(was, tint);
+        DrawMesh(mesh, material, transform);
+        map.Color = was;
     }
 
     public static Color Mul(Color a, Color b) => new(
