@@ -125,6 +125,7 @@ public sealed partial class TownScreen : IScreen
         if (_closeTalkAt > 0 && Rl.GetTime() > _closeTalkAt) { _closeTalkAt = -1; if (_pane == Pane.Talk) _pane = Pane.None; }
         HandleKeys();
         _choices.Tick(!_sys.Open && !_menu && !_mapOpen && !_world.Open);
+        if (_worldIn != null) { _world.Take(_worldIn); _worldIn = null; }   // a map that came meanwhile
         if (!_mapOpen && _moveCast != null) _moveCast = null;   // the map closed: the pending cast goes with it
         float dt = MathF.Min(0.05f, Rl.GetFrameTime());
         const float SlideSpeed = 7f;                                          // how fast a panel comes down
