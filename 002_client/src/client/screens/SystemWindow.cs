@@ -891,7 +891,7 @@ public sealed class SystemWindow
             ty += Ui.Wrapped(lines[k], r.X + 10, ty, w - 20, 15, k == 0 ? Cyan : Text);
     }
 
-    private static string Fit(string text, float width, float size)
+    internal static string Fit(string text, float width, float size)
     {
         if (Ui.Measure(text, size).X <= width) return text;
         while (text.Length > 1 && Ui.Measure(text + "…", size).X > width)

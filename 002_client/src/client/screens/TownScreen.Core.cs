@@ -251,12 +251,6 @@ public sealed partial class TownScreen : IScreen
         return (cells, font * k);
     }
 
-    // Cut to the width with an ellipsis (as SystemWindow does).
-    static string Fit(string text, float width, float size)
-    {
-        if (Ui.Measure(text, size).X <= width) return text;
-        while (text.Length > 1 && Ui.Measure(text + "…", size).X > width)
-            text = text[..^1];
-        return text.TrimEnd() + "…";
-    }
+    // Cut to the width with an ellipsis, as the System window cuts it.
+    static string Fit(string text, float width, float size) => SystemWindow.Fit(text, width, size);
 }
