@@ -55,7 +55,7 @@ public static class Diag
     /// <summary>Where pending reports wait to be sent, under LocalAppData on the
     /// player's machine.</summary>
     public static string Folder => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Solreren", "reports");
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "Solreren", "reports");
 
     /// <summary>Recent log lines, oldest first. Anything can Note; the game does, on the
     /// things worth having in a report - a disconnect, a reconnect.</summary>

@@ -167,7 +167,7 @@ public sealed class ClientSettings
     public const string PublicServer = "game-host.example:443";
 
     private static string PathOf() => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Solreren", "client.json");
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "Solreren", "client.json");
 
     public static ClientSettings Load()
     {

@@ -170,6 +170,8 @@ public sealed partial class TownScreen : IScreen
                 break;
             case LearnMsg l: _learn = l.Teachers; _paneErr = null; Show(Pane.Learn); break;
             case Resting r: _resting = r.On; _restSecs = r.SecondsToWhole; break;
+            // App says it on the status line, which the town does not show: the report's number goes in the log.
+            case ReportTaken r when r.Ref.StartsWith("player-", StringComparison.Ordinal): Log(r.Text, r.Kept ? SystemColour : Theme.Bad); break;
             case TravelMsg t: _travel = t.Travel; _paneErr = null; Show(Pane.Travel); break;
             case RouteMsg r: _route = r.Route; _paneErr = null; Show(Pane.Travel); break;
         }
