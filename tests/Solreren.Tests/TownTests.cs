@@ -13,12 +13,6 @@ public class TownTests
     static object? Field(object o, string name) =>
         o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(o);
 
-    /// Feeds the screen, through App, everything that has come so far.
-    static void Pump(App app, Connection c)
-    {
-        while (c.Inbox.TryDequeue(out var m)) app.Route(m);
-    }
-
     [Fact]
     public async Task APlaceMovesYouAndPresenceListsTheOthersButYou()
     {
@@ -28,13 +22,12 @@ public class TownTests
         app.Route(scene);
         var town = Assert.IsType<TownScreen>(app.Screen);
 
-        var (theirs, _) = await StandIn.InTown();
+        var (theirs, their) = await StandIn.InTown();
         using var __ = theirs;
-        await Task.Delay(300);
-        Pump(app, mine);
-        var others = (IDictionary)Field(town, "_others")!;
-        Assert.Single(others);
-        Assert.DoesNotContain(scene.You.Id, others.Keys.Cast<long>());
+        app.Route(await mine.Next<Presence>(p => p.Players.Any(o => o.Id == their.You.Id)));
+        var others = ((IDictionary)Field(town, "_others")!).Keys.Cast<long>();
+        Assert.Contains(their.You.Id, others);
+        Assert.DoesNotContain(scene.You.Id, others);
 
         var temple = scene.Scene.Buildings.First(b => b.Kind == "temple");
         mine.Send(new Go(temple.Id));
