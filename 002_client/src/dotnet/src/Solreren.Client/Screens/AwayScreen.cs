@@ -15,14 +15,13 @@ public sealed class AwayScreen : IScreen
     private readonly App _app;
     private AwayInfo? _away;
     private float _scroll;
-    private readonly double _start;
+    private double? _start;   // taken at the first frame: building the screen makes no Raylib call
     private string? _shot;
     private readonly WorldMapWindow _world;
 
     public AwayScreen(App app)
     {
         _app = app; _world = new WorldMapWindow(app);
-        _start = Raylib.GetTime();
         if (app.Args.Remove("awayscript", out var script))
         {
             double t = 0.5;
@@ -171,7 +170,7 @@ public sealed class AwayScreen : IScreen
     /// map, the door, and answers to the question on the road.</summary>
     private void RunScript()
     {
-        double now = Raylib.GetTime() - _start;
+        double now = Raylib.GetTime() - (_start ??= Raylib.GetTime());
         while (_script.Count > 0 && _script[0].At <= now)
         {
             var (_, line) = _script[0]; _script.RemoveAt(0);
