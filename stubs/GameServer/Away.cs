@@ -74,7 +74,7 @@ public sealed partial class Game
         if (WaysTo(h, o.To).FirstOrDefault(w => w.Mode == o.Mode) is not { Can: true } way)
         { No(s, WaysTo(h, o.To).FirstOrDefault(w => w.Mode == o.Mode)?.Why ?? "There is no such way from here."); return; }
         var to = World.Town(o.To)!.Scene;
-        var t = Depart(h, new Trip { Kind = "journey", Quest = "The road to " + to.Name, Text = $"{way.Label}, {Road(h.Town, o.To)!.Way}.",
+        var t = Depart(h, new Trip { Kind = "journey", Quest = "The road to " + to.Name, Text = $"{way.Label}. Beware: {Road(h.Town, o.To)!.Warn}.",
             Phase = "On the road", Where = "the road to " + to.Name, Days = way.Days, Town = to.Id }, way.Price);
         t.Story.Add($"You set out from {World.Town(h.Town)!.Scene.Name}: {way.Label.ToLowerInvariant()}, {(way.Price > 0 ? Coins(way.Price) + " paid" : "for nothing but shoe leather")}.");
         _trips.Add(t);
@@ -186,7 +186,7 @@ public sealed partial class Game
         s.Send(new AwayMsg(new AwayInfo(h.Id, h.Name, t.Quest, t.Text, t.Phase, t.Days == 0 ? 0 : Math.Min(1f, t.Ticks / (float)(t.Days * DaySeconds)),
             Math.Max(0, t.Days - days), DateAt(t.Start + days * 1440L),
             [.. t.Who.Where(x => x != h).Select(x => $"{x.Name}, level {x.Level} {World.Class(x.Class).Name}"), .. t.Hired.Select(c => $"{c.Name}, level {c.Level} {c.Class}")],
-            t.Story.ToArray(), false, $"A day away passes in {DaySeconds} seconds here.", t.Kind, t.Offer)));
+            t.Story.ToArray(), false, t.Kind == "door" ? "Nothing moves on until you go in." : $"A day away passes in {DaySeconds} seconds here.", t.Kind, t.Offer)));
     }
 
     /// Every watcher of the company sees the trip as it stands now, and the characters list says where they are.
@@ -235,7 +235,7 @@ public sealed partial class Game
         var h = t.Who[0];
         t.Peril = World.Perils[(int)((t.Start / 1440 + h.Id) % World.Perils.Length)];
         t.Offer = new PendingChoiceInfo((int)NextId(), "road", 0, h.Level, t.Peril.Title, t.Peril.Text, t.Peril.Options.Select((o, i) =>
-            new ChoiceOption(i, o.Name, "", "", o.Description + (o.Cost > 0 ? $" It costs {Coins(o.Cost)}." : "") + (o.Days > 0 ? $" It takes {o.Days} more days." : ""),
+            new ChoiceOption(i, o.Name, "", "", o.Description + (o.Cost > 0 ? $" It costs {Coins(o.Cost)}." : "") + (o.Days > 0 ? $" It takes {o.Days} more day{(o.Days == 1 ? "" : "s")}." : ""),
                 h.Copper < o.Cost ? $"Too little money: you have {Coins(h.Copper)}." : null, o.Stat.Length > 0 ? o.Stat : null)).ToArray());
     }
 

@@ -158,7 +158,9 @@ public sealed partial class Game
     string? Walk(Delve d, Fighter me, int x, int y)
     {
         var from = Reach(d, me.X, me.Y, me);
-        if (!from.ContainsKey((x, y))) return Open(d, x, y, me) ? "There is no way there from where you stand." : "You cannot stand there.";
+        if (!from.ContainsKey((x, y)))
+            return d.F.FirstOrDefault(f => f != me && f.Hp > 0 && !f.Gone && f.X == x && f.Y == y) is { } there ? $"{there.Name} stands there."
+                : Open(d, x, y, me) ? "There is no way there from where you stand." : "You cannot stand there.";
         var path = PathTo(from, (x, y));
         if (path.Count > d.Moves) return $"That is {path.Count} steps away, and you have {d.Moves} moves left this turn.";
         d.Moves -= path.Count;
@@ -232,7 +234,7 @@ public sealed partial class Game
         Event(d, new("hit", by.Id, on.Id, amount, [], crit, $"{by.Name}: {how} on {on.Name}, {amount} damage{(crit ? ", a critical hit" : "")}."));
         if (on.Hp > 0) return;
         bool spar = d.Trip.Kind == "spar";
-        Event(d, new("down", on.Id, -1, 0, [], false, on.Foe ? $"{on.Name} {(spar ? "yields" : "dies")}." : $"{on.Name} falls."));
+        Event(d, new("down", on.Id, -1, 0, [], false, $"{on.Name} {(on.Foe ? spar ? "yields" : "dies" : spar ? "is down" : "falls")}."));
         if (on.Hero is not { } h) return;
         if (spar) { (on.Hp, on.Gone) = (1, true); Finish(d, on, "Beaten", $"{d.F[0].Name} helps you up: beaten, not lost. {h.SparLeft} bouts left today."); return; }
         var heir = Lose(h, d.Def.Name);
