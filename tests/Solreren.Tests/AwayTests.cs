@@ -92,4 +92,75 @@ public class AwayTests
         delve.Leave();
         Assert.IsType<TownScreen>(app.Screen);
     }
+
+    /// Walks up to the nearest foe and stands there, turn after turn, until the fight is over for you.
+    static async Task<DelveMsg> WaitItOut(Connection net, DelveMsg now)
+    {
+        for (int i = 0; i < 300 && now.Delve.Result is null; i++)
+        {
+            var d = now.Delve;
+            if (d.YourTurn && d.Fighters.First(f => f.Id == d.You) is var me && d.Fighters.Where(f => f.Side == "foe" && f.Alive)
+                    .MinBy(f => Math.Max(Math.Abs(f.X - me.X), Math.Abs(f.Y - me.Y))) is { } foe && Math.Max(Math.Abs(foe.X - me.X), Math.Abs(foe.Y - me.Y)) > 1)
+            {
+                // The floor tile nearest the foe that is within your moves, by the steps the map allows.
+                var steps = new Dictionary<(int, int), int> { [(me.X, me.Y)] = 0 };
+                var queue = new Queue<(int X, int Y)>([(me.X, me.Y)]);
+                while (queue.TryDequeue(out var at))
+                    foreach (var (x, y) in from dx in new[] { -1, 0, 1 } from dy in new[] { -1, 0, 1 } select (at.X + dx, at.Y + dy))
+                        if (steps[at] < d.Moves && y >= 0 && y < d.H && x >= 0 && x < d.Map[y].Length && "# TRHMoP~".IndexOf(d.Map[y][x]) < 0
+                            && !steps.ContainsKey((x, y)) && !d.Fighters.Any(f => f.Alive && f.X == x && f.Y == y))
+                        { steps[(x, y)] = steps[at] + 1; queue.Enqueue((x, y)); }
+                var to = steps.Keys.MinBy(k => Math.Max(Math.Abs(foe.X - k.Item1), Math.Abs(foe.Y - k.Item2)));
+                if (to != (me.X, me.Y)) { net.Send(new DelveMove(to.Item1, to.Item2)); now = await net.Next<DelveMsg>(); continue; }
+            }
+            if (d.YourTurn) net.Send(new DelveDo("end"));
+            now = await net.Next<DelveMsg>();
+        }
+        return now;
+    }
+
+    [Fact]
+    public async Task AFallInTheDungeonLosesTheCharacterAndAnHeirIsTakenUp()
+    {
+        var (app, net, scene, guild) = await At("guild");
+        using var _ = net;
+        net.Send(new BoardAsk(guild.Id));
+        var quest = (await net.Next<BoardMsg>()).Board.Quests.First(q => q.Playable && q.CanTake);
+        net.Send(new DelveTake(guild.Id, quest.Id));
+        await net.Next<AwayMsg>(a => a.Away.Kind == "door");
+        net.Send(new DelveEnter());
+        var last = await WaitItOut(net, await net.Next<DelveMsg>());
+        Assert.Equal("Fallen", last.Delve.Result);
+
+        var list = await net.Next<Characters>();
+        var lost = Assert.Single(list.List);
+        Assert.False(lost.Alive);
+        Assert.Contains(quest.Where, lost.Note, StringComparison.OrdinalIgnoreCase);
+        net.Send(new Play(lost.Id));                                 // the lost do not play
+        Assert.NotNull(await net.Next<Error>());
+        net.Send(new TakeUp(list.Heirs![0].Id));
+        list = await net.Next<Characters>();
+        Assert.Contains(list.List, c => c.Alive);
+        net.Send(new ForgetCharacter(lost.Id));
+        Assert.DoesNotContain((await net.Next<Characters>()).List, c => c.Id == lost.Id);
+    }
+
+    [Fact]
+    public async Task ASparIsLostToTheTrainerButNotTheCharacterAndCountsDown()
+    {
+        var (app, net, scene, guild) = await At("guild");
+        using var _ = net;
+        net.Send(new BoardAsk(guild.Id));
+        int left = (await net.Next<BoardMsg>()).Board.SparLeft;
+        net.Send(new SparAsk(guild.Id));
+        var bout = await net.Next<DelveMsg>();
+        Assert.Equal("spar", bout.Delve.Kind);
+        Assert.Equal("Beaten", (await WaitItOut(net, bout)).Delve.Result);
+        app.Route(await net.Next<EnterScene>());
+        Assert.IsType<TownScreen>(app.Screen);
+        net.Send(new Go(guild.Id));
+        await net.Next<Place>();
+        net.Send(new BoardAsk(guild.Id));
+        Assert.Equal(left - 1, (await net.Next<BoardMsg>()).Board.SparLeft);
+    }
 }

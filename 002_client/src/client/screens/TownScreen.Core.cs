@@ -106,7 +106,7 @@ public sealed partial class TownScreen : IScreen
         _choices = new ChoiceCard(app);
         _world = new WorldMapWindow(app);
         Stand(es.X, es.Z, es.At);
-        if (app.Args.TryGetValue("script", out var script)) ParseScript(script);
+        if (app.Args.Remove("script", out var script)) ParseScript(script);   // once, as the away screen reads its own
         Log($"You are in {es.Scene.Name}.", WorldColour);
     }
 
