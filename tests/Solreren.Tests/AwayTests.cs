@@ -64,17 +64,24 @@ public class AwayTests
         Assert.True(back.You.Copper > scene.You.Copper);
     }
 
-    [Fact]
-    public async Task ADelveLeftByTheWayOutHoldsTheTownUntilYouLeaveItsScreen()
+    /// Takes the board's playable dungeon, the door shown by App, and goes in: the first snapshot.
+    static async Task<(App App, Connection Net, QuestOffer Quest, DelveMsg First)> IntoTheDungeon()
     {
-        var (app, net, scene, guild) = await At("guild");
-        using var _ = net;
+        var (app, net, _, guild) = await At("guild");
         net.Send(new BoardAsk(guild.Id));
         var quest = (await net.Next<BoardMsg>()).Board.Quests.First(q => q.Playable && q.CanTake);
         net.Send(new DelveTake(guild.Id, quest.Id));
         app.Route(await net.Next<AwayMsg>(a => a.Away.Kind == "door"));
+        Assert.IsType<AwayScreen>(app.Screen);
         net.Send(new DelveEnter());
-        var first = await net.Next<DelveMsg>();
+        return (app, net, quest, await net.Next<DelveMsg>());
+    }
+
+    [Fact]
+    public async Task ADelveLeftByTheWayOutHoldsTheTownUntilYouLeaveItsScreen()
+    {
+        var (app, net, quest, first) = await IntoTheDungeon();
+        using var _ = net;
         app.Route(first);
         var delve = Assert.IsType<DelveScreen>(app.Screen);
 
@@ -122,14 +129,9 @@ public class AwayTests
     [Fact]
     public async Task AFallInTheDungeonLosesTheCharacterAndAnHeirIsTakenUp()
     {
-        var (app, net, scene, guild) = await At("guild");
+        var (app, net, quest, first) = await IntoTheDungeon();
         using var _ = net;
-        net.Send(new BoardAsk(guild.Id));
-        var quest = (await net.Next<BoardMsg>()).Board.Quests.First(q => q.Playable && q.CanTake);
-        net.Send(new DelveTake(guild.Id, quest.Id));
-        await net.Next<AwayMsg>(a => a.Away.Kind == "door");
-        net.Send(new DelveEnter());
-        var last = await WaitItOut(net, await net.Next<DelveMsg>());
+        var last = await WaitItOut(net, first);
         Assert.Equal("Fallen", last.Delve.Result);
 
         var list = await net.Next<Characters>();
