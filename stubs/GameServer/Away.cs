@@ -45,14 +45,16 @@ public sealed partial class Game
 
     partial void Away(Session s, Msg m, ref bool done)
     {
-        if (m is Quit) { s.Away = null; return; }   // the core sends the list, where the note says where it is
+        if (m is Quit) { Quitting(s); return; }   // the core sends the list, where the note says where it is
         done = true;
         switch (m)
         {
             case Play p when s.Account!.Heroes.Find(x => x.Id == p.CharacterId) is { Trip: not null } h:
                 Leave(s);
                 s.Away = h;
-                Show(s, h);
+                // Back in a fight that waited for its players: the turns go on.
+                if (h.Trip.Delve is { } d && !Playing(d.Now)) { Next(d); Moved(d); }
+                else Show(s, h);
                 break;
             case WorldMapAsk w when s.Away is { } h: s.Send(new WorldMapMsg(MapOf(h, w.Deep))); break;
             case MakeChoice c when s.Away?.Trip is { Offer: { } o } t && o.Id == c.ChoiceId: Resolve(s, t, c.OptionId); break;
@@ -131,10 +133,10 @@ public sealed partial class Game
             {
                 var w = World.Work.FirstOrDefault(x => x.Id == wt.WorkId && x.Town == h.Town);
                 if (w is null || h.Level < w.Lo || h.Level > w.Hi) { No(s, w is null ? "There is no such work here." : $"That work is for levels {w.Lo}–{w.Hi}."); return; }
-                t = Depart(h, new Trip { Quest = w.Title, Text = w.Text, Phase = "A day's work", Where = "the day's work, with " + w.With, Days = 1, Town = h.Town, Reward = w.Pay,
-                    Odds = Math.Clamp(70 + 10 * (h.Level - w.Lo), 5, 95), Won = "A good day's work: you are paid {0}.", Lost = "A poor day's work, and a few bruises: {0}." });
-                t.Story.Add($"You go out to work with {w.With}.");
-                break;
+                // Done now, on the battle map.
+                t = Depart(h, new Trip { Kind = "work", Quest = w.Title, Text = w.Text, Town = h.Town, Reward = w.Pay, Dungeon = w.Fight });
+                Begin(t);
+                return;
             }
             default:
             {
@@ -175,6 +177,18 @@ public sealed partial class Game
             xs.Away = x;
         }
         return t;
+    }
+
+    /// A connection that quits or drops: a fight passes over the character it played, and the rest of that
+    /// character's party see the party as it now stands.
+    void Quitting(Session s)
+    {
+        var h = s.Away ?? s.Hero;
+        s.Away = null;
+        Leave(s);
+        if (h?.Trip?.Delve is { } d && d.Now.Hero == h) { Next(d); Moved(d); }
+        foreach (var x in h?.Party?.Members ?? [])
+            foreach (var xs in Sessions.Where(o => o != s && (o.Hero == x || o.Away == x))) xs.Send(PartyFor(x));
     }
 
     /// Where a character away stands, as its screen shows it: the road or the job, or the dungeon it is in.

@@ -24,9 +24,10 @@ public sealed partial class World
     public MapDef WorldMap { get; set; } = new(new(), 0, [], []);
 }
 
-/// A good at a stall: Buy is what you pay, Sell what they pay you (0: they do not buy it); a usable one heals, restores or cures.
+/// A good at a stall: Buy is what you pay, Sell what they pay you (0: they do not buy it); a usable one heals, restores or cures,
+/// and one to Throw (in a fight) does Hurt.
 public sealed record GoodDef(string Good, string Unit, int Buy, int Sell, int Stock, float Weight, string? Use = null, string? What = null,
-    int Hp = 0, int Mp = 0, bool Cures = false);
+    int Hp = 0, int Mp = 0, bool Cures = false, int Hurt = 0);
 
 /// A deed at a kind of building, or toward a person ("person"); Does says what it does.
 public sealed record DeedDef(string Id, string At, string Label, string Text, string Does, long Price = 0, string? Input = null, DeedChoiceDef[]? Choices = null);
@@ -35,7 +36,8 @@ public sealed record DeedChoiceDef(string Arg, string Label, string? Text = null
 /// Work posted at a town's guild hall.
 public sealed record QuestDef(int Id, int Town, string Kind, string Title, string Text, string Rank, int Level, long Reward, string Where,
     int Days, int DaysLeft, bool Playable = false);
-public sealed record WorkDef(int Id, int Town, string Kind, string Title, string Text, int Lo, int Hi, long Pay, string With);
+/// A day's work, fought on the battle map of its Fight.
+public sealed record WorkDef(int Id, int Town, string Kind, string Title, string Text, int Lo, int Hi, long Pay, string With, DungeonDef? Fight = null);
 /// A terror, its haunt a number of days from the town it is near.
 public sealed record TerrorDef(int Id, string Name, string Kind, int Level, string Rank, string Where, int Near, int Days, string Deeds,
     long Bounty, bool AtSea = false);

@@ -157,7 +157,7 @@ public sealed partial class Game
             case UseItem u:
                 // A name no good has (the script's "Potions and remedies") takes the first thing that can be used.
                 var item = h.Goods.Find(x => x.Good == u.Good || x.What == u.Good) ?? (GoodOf(u.Good) is null ? h.Goods.Find(x => x.Use != null) : null);
-                if (item?.Use is null || GoodOf(item.Good) is not { } gd) { No(s, "You carry nothing like that to use."); break; }
+                if (item?.Use is null or "Throw" || GoodOf(item.Good) is not { } gd) { No(s, "You carry nothing like that to use."); break; }
                 Carry(h, gd, -1);
                 (h.Hp, h.Mp) = (Math.Min(h.HpMax, h.Hp + gd.Hp), Math.Min(h.MpMax, h.Mp + gd.Mp));
                 if (gd.Cures) h.Wound = null;

@@ -48,26 +48,65 @@ public class AwayTests
         Assert.IsType<TownScreen>(app.Screen);
     }
 
-    [Fact]
-    public async Task ADaysWorkIsAwayThenBackInTownPaid()
+    /// Takes the board's first work for a newcomer: its fight's first snapshot.
+    static async Task<(App App, Connection Net, EnterScene Scene, DelveMsg First)> ToWork()
     {
         var (app, net, scene, guild) = await At("guild");
-        using var _ = net;
         net.Send(new BoardAsk(guild.Id));
         var work = (await net.Next<BoardMsg>()).Board.Work!.First(w => w.Can);
         net.Send(new WorkTake(guild.Id, work.Id));
-        app.Route(await net.Next<AwayMsg>(a => a.Away.Kind == "quest"));
-        Assert.IsType<AwayScreen>(app.Screen);
+        return (app, net, scene, await net.Next<DelveMsg>());
+    }
+
+    [Fact]
+    public async Task ADaysWorkIsFoughtOnTheBattleMapThenPaidInTown()
+    {
+        var (app, net, scene, fight) = await ToWork();
+        using var _ = net;
+        app.Route(fight);
+        var screen = Assert.IsType<DelveScreen>(app.Screen);
+        var last = await WaitItOut(net, fight, strike: true);
+        Assert.Equal(("work", "Done"), (last.Delve.Kind, last.Delve.Result));
+        app.Route(last);
         var back = await net.Next<EnterScene>();
-        app.Route(back);
+        app.Route(back);                                            // held while the end is read
+        screen.Leave();
         Assert.IsType<TownScreen>(app.Screen);
         Assert.True(back.You.Copper > scene.You.Copper);
     }
 
-    /// Takes the board's playable dungeon, the door shown by App, and goes in: the first snapshot.
-    static async Task<(App App, Connection Net, QuestOffer Quest, DelveMsg First)> IntoTheDungeon()
+    /// Sends one of the dungeon's requests, and takes what answers it: the snapshot, or the refusal.
+    static async Task<Msg> Try(Connection net, Msg m)
     {
-        var (app, net, _, guild) = await At("guild");
+        net.Send(m);
+        return await net.Next<Msg>(x => x is DelveMsg or Error);
+    }
+
+    [Fact]
+    public async Task OnOpenGroundYouRunForItUnpaid()
+    {
+        var (_, net, scene, fight) = await ToWork();
+        using var __ = net;
+        Assert.True(fight.Delve.Edges && !fight.Delve.NoRetreat);
+        Assert.Equal("Fled", Assert.IsType<DelveMsg>(await Try(net, new DelveDo("run"))).Delve.Result);
+        Assert.Equal(scene.You.Copper, (await net.Next<EnterScene>()).You.Copper);
+    }
+
+    /// Takes the board's playable dungeon, the door shown by App, and goes in: the first snapshot.
+    /// A good named is bought at the first stall on the way.
+    static async Task<(App App, Connection Net, QuestOffer Quest, DelveMsg First)> IntoTheDungeon(string? buying = null)
+    {
+        var (app, net, scene, guild) = await At("guild");
+        if (buying != null)
+        {
+            var stall = scene.Scene.Buildings.First(b => b.Kind == "stall");
+            net.Send(new Go(stall.Id));
+            await net.Next<Place>();
+            net.Send(new Trade(stall.Id, buying, 1));
+            await net.Next<SheetMsg>();
+            net.Send(new Go(guild.Id));
+            await net.Next<Place>();
+        }
         net.Send(new BoardAsk(guild.Id));
         var quest = (await net.Next<BoardMsg>()).Board.Quests.First(q => q.Playable && q.CanTake);
         net.Send(new DelveTake(guild.Id, quest.Id));
@@ -100,14 +139,17 @@ public class AwayTests
         Assert.IsType<TownScreen>(app.Screen);
     }
 
-    /// Walks up to the nearest foe and stands there, turn after turn, until the fight is over for you.
-    static async Task<DelveMsg> WaitItOut(Connection net, DelveMsg now)
+    /// Walks up to the nearest foe and stands there (striking it, if told to), turn after turn, until the fight is over for you.
+    static async Task<DelveMsg> WaitItOut(Connection net, DelveMsg now, bool strike = false)
     {
         for (int i = 0; i < 300 && now.Delve.Result is null; i++)
         {
             var d = now.Delve;
-            if (d.YourTurn && d.Fighters.First(f => f.Id == d.You) is var me && d.Fighters.Where(f => f.Side == "foe" && f.Alive)
-                    .MinBy(f => Math.Max(Math.Abs(f.X - me.X), Math.Abs(f.Y - me.Y))) is { } foe && Math.Max(Math.Abs(foe.X - me.X), Math.Abs(foe.Y - me.Y)) > 1)
+            var me = d.Fighters.First(f => f.Id == d.You);
+            var foe = d.Fighters.Where(f => f.Side == "foe" && f.Alive).MinBy(f => Math.Max(Math.Abs(f.X - me.X), Math.Abs(f.Y - me.Y)));
+            if (d.YourTurn && strike && d.ActionLeft && foe != null && Math.Max(Math.Abs(foe.X - me.X), Math.Abs(foe.Y - me.Y)) <= 1)
+            { net.Send(new DelveDo("act", 0, foe.X, foe.Y)); now = await net.Next<DelveMsg>(); continue; }
+            if (d.YourTurn && foe != null && Math.Max(Math.Abs(foe.X - me.X), Math.Abs(foe.Y - me.Y)) > 1)
             {
                 // The floor tile nearest the foe that is within your moves, by the steps the map allows.
                 var steps = new Dictionary<(int, int), int> { [(me.X, me.Y)] = 0 };
@@ -164,5 +206,71 @@ public class AwayTests
         await net.Next<Place>();
         net.Send(new BoardAsk(guild.Id));
         Assert.Equal(left - 1, (await net.Next<BoardMsg>()).Board.SparLeft);
+    }
+
+    [Fact]
+    public async Task ADashSpendsTheActionTheStairLeadsDownTheBeatenAreBoundAndALockIsForced()
+    {
+        var (_, net, _, first) = await IntoTheDungeon("Flask of Fire");
+        using var __ = net;
+        var d = first.Delve;
+        Assert.Equal((1, 2), (d.Depth, d.Floors));
+        Assert.IsType<Error>(await Try(net, new DelveDo("run")));                  // no open ground in a cellar
+        Assert.IsType<Error>(await Try(net, new DelveDo("down")));                 // not on the stair
+        d = Assert.IsType<DelveMsg>(await Try(net, new DelveDo("dash"))).Delve;
+        Assert.Equal((10, false), (d.Moves, d.ActionLeft));
+        Assert.IsType<Error>(await Try(net, new DelveDo("defend")));               // the action is spent
+        await Try(net, new DelveMove(d.DownX, d.DownY));
+        d = Assert.IsType<DelveMsg>(await Try(net, new DelveDo("down"))).Delve;
+        Assert.Equal((2, -1), (d.Depth, d.DownX));
+
+        var thief = d.Fighters.Single(f => f.Name == "Cutpurse");
+        await Try(net, new DelveDo("end"));
+        await Try(net, new DelveMove(thief.X - 5, thief.Y));
+        var flask = d.Draughts!.Single(x => x.Throw);
+        d = Assert.IsType<DelveMsg>(await Try(net, new DelveDo("draught", flask.Key, thief.X, thief.Y))).Delve;
+        Assert.Equal("beaten", d.Fighters.Single(f => f.Id == thief.Id).State);
+        Assert.IsType<Error>(await Try(net, new DelveDo("bind", thief.Id)));       // not beside them yet
+        await Try(net, new DelveMove(thief.X - 3, thief.Y));
+        await Try(net, new DelveDo("end"));
+        await Try(net, new DelveMove(thief.X - 1, thief.Y));
+        d = Assert.IsType<DelveMsg>(await Try(net, new DelveDo("bind", thief.Id))).Delve;
+        Assert.Equal("bound", d.Fighters.Single(f => f.Id == thief.Id).State);
+
+        var chest = d.Loot!.Single();
+        Assert.IsType<Error>(await Try(net, new DelveDo("loot", chest.Id)));       // too far, and locked
+        await Try(net, new DelveMove(chest.X, chest.Y - 1));
+        Assert.IsType<Error>(await Try(net, new DelveDo("loot", chest.Id)));       // locked
+        Assert.IsType<Error>(await Try(net, new DelveDo("force", chest.Id)));      // the bind took the action
+        await Try(net, new DelveDo("end"));
+        d = Assert.IsType<DelveMsg>(await Try(net, new DelveDo("force", chest.Id))).Delve;
+        Assert.Empty(d.Loot!);
+        Assert.False(d.ActionLeft);
+    }
+
+    [Fact]
+    public async Task AMemberWhoQuitsMidDelveIsPassedOverAndThePartySentAsItStands()
+    {
+        var (_, a, _, guild) = await At("guild");
+        var (b, there) = await StandIn.InTown();
+        using var __ = a;
+        using var ___ = b;
+        a.Send(new PartyInvite(there.You.Name));
+        await b.Next<PartyMsg>(m => m.InviteFrom != null);
+        b.Send(new PartyAnswer(true));
+        await a.Next<PartyMsg>(m => m.Members.Length == 2);
+        a.Send(new BoardAsk(guild.Id));
+        var quest = (await a.Next<BoardMsg>()).Board.Quests.First(q => q.Playable && q.CanTake);
+        a.Send(new DelveTake(guild.Id, quest.Id));
+        await a.Next<AwayMsg>(m => m.Away.Kind == "door");
+        a.Send(new DelveEnter());
+        Assert.True((await a.Next<DelveMsg>()).Delve.YourTurn);                    // the leader first
+        a.Send(new DelveDo("end"));
+        await b.Next<DelveMsg>(m => m.Delve.YourTurn);
+        b.Send(new Quit());                                                          // on their own turn
+        Assert.Equal(2, (await a.Next<DelveMsg>(m => m.Delve.YourTurn)).Delve.Round);
+        Assert.False((await a.Next<PartyMsg>()).Members.Single(m => m.Id == there.You.Id).Here);
+        a.Send(new DelveDo("end"));                                                  // and passed over after
+        Assert.Equal(3, (await a.Next<DelveMsg>(m => m.Delve.YourTurn)).Delve.Round);
     }
 }

@@ -20,6 +20,10 @@ public sealed class DelveScreen : IScreen
     private Msg? _held;
     private bool _asked;
     private int _pick = -1;                 // the action being aimed, by its key
+    private int _throw = -1;                // the draught being thrown, by its key
+    private int _page;                      // which nine of the actions the keys 1-9 and the buttons are
+    private bool _draughts;                 // the draughts shown in place of the actions
+    private float _yaw, _zoom = 1;          // the view turned about you, and drawn nearer or farther
     private float _scroll;                  // the log, scrolled up from its newest line
     private readonly List<(int At, string Text)> _notes = new();    // own lines, placed after so many of the server's
     private readonly Dictionary<int, Vector2> _pos = new();         // where each fighter is drawn, eased toward its tile
@@ -36,7 +40,7 @@ public sealed class DelveScreen : IScreen
     public void Show(DelveInfo d)
     {
         _d = d;
-        if (!d.YourTurn) _pick = -1;
+        if (!d.YourTurn) _pick = _throw = -1;
     }
 
     public void Hold(Msg m) => _held = m;
@@ -63,8 +67,19 @@ public sealed class DelveScreen : IScreen
     private void Act(int key, int x, int y) { _pick = -1; _app.Send(new DelveDo("act", key, x, y)); }
     private void EndTurn() => _app.Send(new DelveDo("end"));
     private void Potion() => _app.Send(new DelveDo("potion"));
+    private void Draught(int key, int x = -1, int y = -1) { _throw = -1; _app.Send(new DelveDo("draught", key, x, y)); }
     private void Loot(int id) => _app.Send(new DelveDo("loot", id));
     private void Out() => _app.Send(new DelveDo("leave"));
+    private void GiveUp() => _app.Send(new DelveDo("giveup"));
+    private void Dash() => _app.Send(new DelveDo("dash"));
+    private void Defend() => _app.Send(new DelveDo("defend"));
+    private void Rest(bool camp) => _app.Send(new DelveDo(camp ? "camp" : "rest"));
+    private void Down() => _app.Send(new DelveDo("down"));
+    private void Follow() => _app.Send(new DelveDo("follow"));
+    private void Run() => _app.Send(new DelveDo("run"));
+    private void Bind(int id) => _app.Send(new DelveDo("bind", id));
+    private void Free(int id) => _app.Send(new DelveDo("free", id));
+    private void Force(int id) => _app.Send(new DelveDo("force", id));
 
     public void Frame()
     {
@@ -80,12 +95,18 @@ public sealed class DelveScreen : IScreen
         float dt = MathF.Min(GetFrameTime(), 0.1f);
         foreach (var f in d.Fighters) Ease(f, dt);
 
-        // The camera stands behind and above you, shifted so you are in the middle of the part the side leaves.
+        // The camera stands behind and above you, shifted so you are in the middle of the part the side leaves;
+        // Q / E turn it around you, and the wheel over the map draws it nearer or farther.
+        if (In.Pressed(KeyboardKey.Q)) _yaw -= MathF.PI / 4;
+        if (In.Pressed(KeyboardKey.E)) _yaw += MathF.PI / 4;
+        if (In.Mouse.X < w - Side) _zoom = Math.Clamp(_zoom * MathF.Pow(1.15f, -GetMouseWheelMove()), 0.5f, 2f);
         var focus = you != null ? _pos[you.Id] : new Vector2(d.W / 2f, d.H / 2f);
-        const float up = 14f, back = 9.5f;
+        float up = 14f * _zoom, back = 9.5f * _zoom;
         float shift = Side * MathF.Sqrt(up * up + back * back) * MathF.Tan(MathF.PI / 8) / h;
-        var target = new Vector3(focus.X + shift, 0, focus.Y);
-        var cam = new Camera3D(target + new Vector3(0, up, back), target, Vector3.UnitY, 45, CameraProjection.Perspective);
+        var right = new Vector3(MathF.Cos(_yaw), 0, -MathF.Sin(_yaw));
+        var behind = new Vector3(MathF.Sin(_yaw), 0, MathF.Cos(_yaw));
+        var target = new Vector3(focus.X, 0, focus.Y) + right * shift;
+        var cam = new Camera3D(target + Vector3.UnitY * up + behind * back, target, Vector3.UnitY, 45, CameraProjection.Perspective);
 
         // What is under the mouse: a fighter's body first, else the tile on the ground.
         DelveFighter? over = null;
@@ -117,7 +138,7 @@ public sealed class DelveScreen : IScreen
         foreach (var l in d.Loot ?? [])
             if (Lighting.SeenNow(d, l.X, l.Y)) LootAt(l);
         if (tile is (int hx, int hy) && d.Result == null)
-            Shapes.Flat(hx, hy, hx + 1, hy + 1, 0.02f, _pick >= 0 ? new Color(240, 90, 60, 110) : new Color(255, 230, 150, 80));
+            Shapes.Flat(hx, hy, hx + 1, hy + 1, 0.02f, _pick >= 0 || _throw >= 0 ? new Color(240, 90, 60, 110) : new Color(255, 230, 150, 80));
         foreach (var f in d.Fighters)
         {
             if (!Seen(d, f)) continue;
@@ -144,16 +165,29 @@ public sealed class DelveScreen : IScreen
 
         if (d.Result == null)
         {
-            string hint = _pick >= 0 ? $"Choose where: {d.Actions.FirstOrDefault(a => a.Key == _pick)?.Name}  (Esc: none)"
-                : d.YourTurn ? "Click: go there · 1-9: an action · E: end the turn · Q: a potion" : "";
+            string hint = _throw >= 0 ? $"Choose where to throw: {d.Draughts?.FirstOrDefault(x => x.Key == _throw)?.Name}  (Esc: none)"
+                : _pick >= 0 ? $"Choose where: {d.Actions.FirstOrDefault(a => a.Key == _pick)?.Name}  (Esc: none)"
+                : d.YourTurn ? "Click: go, attack, open · 1-9, Tab: an action · Space: end the turn · H: drink · P: draughts · Q / E: turn · wheel: zoom" : "";
             Ui.Text(hint, 16, h - 30, 15, Theme.Ink);
+            if (In.Pressed(KeyboardKey.Tab) && d.Actions.Length > 9) _page = (_page + 1) % ((d.Actions.Length + 8) / 9);
+            if (In.Pressed(KeyboardKey.P)) _draughts = !_draughts;
+            if (In.Pressed(KeyboardKey.Escape) || IsMouseButtonPressed(MouseButton.Right)) _pick = _throw = -1;
+            if (In.Pressed(KeyboardKey.T)) Follow();
+            if (In.Pressed(KeyboardKey.L)) { if (d.Kind == "spar") GiveUp(); else Out(); }
             if (d.YourTurn)
             {
-                if (In.Pressed(KeyboardKey.E)) EndTurn();
-                if (In.Pressed(KeyboardKey.Q) && d.Potions > 0) Potion();
-                if (In.Pressed(KeyboardKey.Escape) || IsMouseButtonPressed(MouseButton.Right)) _pick = -1;
-                for (int i = 0; i < Math.Min(9, d.Actions.Length); i++)
-                    if (In.Pressed(KeyboardKey.One + i) && d.Actions[i].Can) Pick(d.Actions[i], you);
+                if (In.Pressed(KeyboardKey.Space)) EndTurn();
+                if (In.Pressed(KeyboardKey.H)) Potion();
+                if (In.Pressed(KeyboardKey.D)) Dash();
+                if (In.Pressed(KeyboardKey.G)) Defend();
+                if (In.Pressed(KeyboardKey.R)) Rest(false);
+                if (In.Pressed(KeyboardKey.C)) Rest(true);
+                if (In.Pressed(KeyboardKey.V)) Down();
+                if (In.Pressed(KeyboardKey.X)) Run();
+                if (In.Pressed(KeyboardKey.B)) Bind(Beside(d, you, "beaten")?.Id ?? -1);
+                if (In.Pressed(KeyboardKey.F)) Force(tile is (int fx, int fy) && d.Loot?.FirstOrDefault(l => l.X == fx && l.Y == fy) is { } chest ? chest.Id : -1);
+                for (int i = 0; i < 9; i++)
+                    if (In.Pressed(KeyboardKey.One + i) && d.Actions.ElementAtOrDefault(_page * 9 + i) is { Can: true } a) Pick(a, you);
                 if (In.Click && !Ui.MouseTaken && tile is (int cx, int cy)) Click(d, you, cx, cy);
             }
             return;
@@ -201,12 +235,23 @@ public sealed class DelveScreen : IScreen
 
     private void Click(DelveInfo d, DelveFighter? you, int x, int y)
     {
+        if (_throw >= 0) { Draught(_throw, x, y); return; }
         if (_pick >= 0) { Act(_pick, x, y); return; }
         if (you == null) return;
-        bool by = Math.Max(Math.Abs(x - you.X), Math.Abs(y - you.Y)) <= 1;
-        if (by && d.Loot?.FirstOrDefault(l => l.X == x && l.Y == y) is { } loot) Loot(loot.Id);
-        else if (d.Moves > 0 && (x, y) != (you.X, you.Y) && "# TRHMoP~".IndexOf(At(d, x, y)) < 0) Move(x, y);
+        int far = Math.Max(Math.Abs(x - you.X), Math.Abs(y - you.Y));
+        var there = d.Fighters.Where(f => f.X == x && f.Y == y && f.Id != you.Id).OrderBy(f => !f.Alive).FirstOrDefault();
+        // A foe in reach is struck with the first action that can fall on a foe; when none can now, the server says why.
+        if (there is { Side: "foe", Alive: true } && far <= Math.Max(1, you.Reach) && d.Actions.Where(a => a.OnFoe).OrderBy(a => !a.Can).FirstOrDefault() is { } hit)
+            Act(hit.Key, x, y);
+        else if (far <= 1 && there?.State == "beaten") Bind(there.Id);
+        else if (far <= 1 && there?.State == "captive") Free(there.Id);
+        else if (far <= 1 && d.Loot?.FirstOrDefault(l => l.X == x && l.Y == y) is { } loot) Loot(loot.Id);
+        else if (d.Moves > 0 && far > 0 && "# TRHMoP~".IndexOf(At(d, x, y)) < 0) Move(x, y);
     }
+
+    // One beside you in a state: a beaten foe to bind.
+    private static DelveFighter? Beside(DelveInfo d, DelveFighter? you, string state) => you == null ? null
+        : d.Fighters.FirstOrDefault(f => f.State == state && f.Id != you.Id && Math.Max(Math.Abs(f.X - you.X), Math.Abs(f.Y - you.Y)) <= 1);
 
     // ----- the map -----
 
@@ -415,7 +460,7 @@ public sealed class DelveScreen : IScreen
         y += Ui.Wrapped(d.Dungeon, x, y, cw, 21, Theme.Gold);
         Ui.Text($"{d.Rank} · level {d.Level}" + (d.Floors > 1 ? $" · floor {d.Depth} of {d.Floors}" : ""), x, y, 15, Theme.Dim); y += 22;
         var turn = d.Fighters.FirstOrDefault(f => f.Id == d.TurnOf);
-        Ui.Text($"Round {d.Round} · " + (d.YourTurn ? "your turn" : turn != null ? $"{turn.Name}'s turn" : "no one's turn"), x, y, 16, d.YourTurn ? Theme.Good : Theme.Ink);
+        Ui.Text($"Round {d.Round} · " + (d.Result != null ? "over" : d.YourTurn ? "your turn" : turn != null ? $"{turn.Name}'s turn" : "no one's turn"), x, y, 16, d.YourTurn ? Theme.Good : Theme.Ink);
         y += 28;
         if (you != null)
         {
@@ -424,26 +469,62 @@ public sealed class DelveScreen : IScreen
             Ui.Bar(x, y, cw, 19, (float)you.Sp / Math.Max(1, you.SpMax), new Color(70, 136, 70, 255), $"Stamina {you.Sp}/{you.SpMax}"); y += 28;
         }
         Ui.Text($"Moves {d.Moves} · action {(d.ActionLeft ? "left" : "spent")} · bonus {(d.BonusLeft ? "left" : "spent")}", x, y, 14, Theme.Ink); y += 20;
-        Ui.Text($"Potions: {d.Potions}", x, y, 14, Theme.Ink); y += 26;
+        var lead = d.Following ? d.Fighters.FirstOrDefault(f => f.Id == d.Leader) : null;
+        Ui.Text($"Potions: {d.Potions}" + (lead != null ? $" · following {lead.Name}" : ""), x, y, 14, Theme.Ink); y += 26;
 
-        for (int i = 0; i < d.Actions.Length; i++)
+        if (_draughts)
         {
-            var a = d.Actions[i];
-            var b = new Rectangle(x, y, 150, 28);
-            if (Ui.Button(b, (i < 9 ? $"{i + 1}  " : "") + a.Name, a.Can && d.YourTurn, 14)) Pick(a, you);
-            if (a.Key == _pick) DrawRectangleLinesEx(b, 2, Theme.Gold);
-            var cost = (a.Mana > 0 ? $"{a.Mana} mana · " : "") + (a.Stamina > 0 ? $"{a.Stamina} stamina · " : "") + $"range {a.Range}" + (a.Bonus ? " · bonus" : "");
-            Ui.Text(cost, x + 158, y + 1, 13, Theme.Dim);
-            if (!a.Can) Ui.Text(a.Why, x + 158, y + 15, 12, Theme.Bad);
-            y += 32;
+            // Your draughts: one is drunk by a click; one to throw is aimed at a tile first.
+            Ui.Text((d.Draughts?.Length ?? 0) == 0 ? "You carry no draughts." : "Your draughts  (P: your actions)", x, y, 15, Theme.Gold); y += 24;
+            foreach (var dr in d.Draughts ?? [])
+            {
+                var b = new Rectangle(x, y, 150, 28);
+                if (Ui.Button(b, $"{dr.Name} ×{dr.Count}", d.YourTurn && d.BonusLeft && d.Result == null, 14))
+                    if (dr.Throw) _throw = dr.Key; else Draught(dr.Key);
+                if (dr.Key == _throw) DrawRectangleLinesEx(b, 2, Theme.Gold);
+                y += MathF.Max(32, Ui.Wrapped(dr.What ?? "", x + 158, y + 1, cw - 158, 12, Theme.Dim) + 6);
+            }
+        }
+        else
+        {
+            if (_page * 9 >= d.Actions.Length) _page = 0;
+            var page = d.Actions.Skip(_page * 9).Take(9).ToArray();
+            for (int i = 0; i < page.Length; i++)
+            {
+                var a = page[i];
+                var b = new Rectangle(x, y, 150, 28);
+                if (Ui.Button(b, $"{i + 1}  " + a.Name, a.Can && d.YourTurn, 14)) Pick(a, you);
+                if (a.Key == _pick) DrawRectangleLinesEx(b, 2, Theme.Gold);
+                var cost = (a.Mana > 0 ? $"{a.Mana} mana · " : "") + (a.Stamina > 0 ? $"{a.Stamina} stamina · " : "") + $"range {a.Range}" + (a.Bonus ? " · bonus" : "");
+                Ui.Text(cost, x + 158, y + 1, 13, Theme.Dim);
+                if (!a.Can) Ui.Text(SystemWindow.Fit(a.Why, cw - 158, 12), x + 158, y + 15, 12, Theme.Bad);
+                y += 32;
+            }
+            if (d.Actions.Length > 9) { Ui.Text($"Tab: the next nine ({_page + 1} of {(d.Actions.Length + 8) / 9})", x, y, 13, Theme.Dim); y += 20; }
         }
         y += 4;
-        float bw = (cw - 16) / 3;
-        if (Ui.Button(new Rectangle(x, y, bw, 30), "End turn (E)", d.YourTurn && d.Result == null, 14)) EndTurn();
-        if (Ui.Button(new Rectangle(x + bw + 8, y, bw, 30), "Potion (Q)", d.YourTurn && d.Potions > 0 && d.Result == null, 14)) Potion();
+
+        // Each deed of the battle map's keys, lit when the snapshot allows it.
+        bool mine = d.YourTurn && d.Result == null, spar = d.Kind == "spar";
+        bool onStair = you != null && you.X == d.DownX && you.Y == d.DownY && d.Depth < d.Floors;
         bool onWayOut = you != null && (At(d, you.X, you.Y) == '<' || (you.X == d.ExitX && you.Y == d.ExitY));
-        if (onWayOut && d.Result == null && Ui.Button(new Rectangle(x + 2 * (bw + 8), y, bw, 30), "Leave", true, 14)) Out();
-        y += 42;
+        var beaten = Beside(d, you, "beaten");
+        var chest = you == null ? null : d.Loot?.FirstOrDefault(l => l.Locked && Math.Max(Math.Abs(l.X - you.X), Math.Abs(l.Y - you.Y)) <= 1);
+        var deeds = new (string Label, bool Lit, Action Do)[]
+        {
+            ("End turn (Space)", mine, EndTurn), ("Drink (H)", mine && d.BonusLeft && d.Potions > 0, Potion),
+            ("Draughts (P)", mine && d.BonusLeft && (d.Draughts?.Length ?? 0) > 0, () => _draughts = !_draughts),
+            ("Dash (D)", mine && d.ActionLeft, Dash), ("Defend (G)", mine && d.ActionLeft, Defend), ("Run (X)", mine && d.Edges && !d.NoRetreat, Run),
+            ("Rest (R)", mine && d.ShortRest, () => Rest(false)), ("Camp (C)", mine && d.LongRest, () => Rest(true)), ("Down (V)", mine && onStair, Down),
+            (d.Following ? "Unfollow (T)" : "Follow (T)", d.Result == null && d.Leader >= 0 && d.Leader != d.You, Follow),
+            ("Bind (B)", mine && d.ActionLeft && beaten != null, () => Bind(beaten!.Id)),
+            ("Force (F)", mine && d.ActionLeft && chest != null, () => Force(chest!.Id)),
+            (spar ? "Give up (L)" : "Leave (L)", d.Result == null && (spar || onWayOut), spar ? GiveUp : Out),
+        };
+        float bw = (cw - 16) / 3;
+        for (int i = 0; i < deeds.Length; i++)
+            if (Ui.Button(new Rectangle(x + i % 3 * (bw + 8), y + i / 3 * 32, bw, 28), deeds[i].Label, deeds[i].Lit, 13)) deeds[i].Do();
+        y += (deeds.Length + 2) / 3 * 32 + 10;
         Log(d, new Rectangle(x, y, cw, h - y - 12));
     }
 
