@@ -73,7 +73,7 @@ public sealed partial class Game
         d.Order = d.F.Select(f => f.Id).ToArray();
         Lay(d, def);
         (d.Moves, d.Action, d.Bonus) = (Steps, true, true);
-        d.Log.Add(t.Kind == "spar" ? $"{d.F[0].Name} waits for you in the yard, a practice blade in hand. At no health you are beaten, not lost."
+        d.Log.Add(t.Kind == "spar" ? $"{d.F.First(f => f.Foe).Name} waits for you in the yard, a practice blade in hand. At no health you are beaten, not lost."
             : t.Kind == "work" ? $"{t.Quest}. {t.Text}"
             : $"{string.Join(" and ", t.Who.Select(h => h.First))} {(t.Who.Count > 1 ? "go" : "goes")} down into {def.Name}.");
         Wake(d);
@@ -105,7 +105,7 @@ public sealed partial class Game
         {
             DelveDo { Kind: "leave" } => Out(d, me),
             DelveDo { Kind: "giveup" } => d.Trip.Kind != "spar" ? "There is no bout to give up here." : me.Result != null ? "You are out already."
-                : Off(d, me, "gives up the bout", "Beaten", $"You give up the bout to {d.F[0].Name}: beaten, not lost. {me.Hero!.SparLeft} bouts left today."),
+                : Off(d, me, "gives up the bout", "Beaten", $"You give up the bout to {d.F.First(f => f.Foe).Name}: beaten, not lost. {me.Hero!.SparLeft} bouts left today."),
             DelveDo { Kind: "follow" } => Follow(d, me),
             _ when d.Now != me || me.Result != null => $"Not your turn: it is {d.Now.Name}'s.",
             DelveMove mv => Walk(d, me, mv.X, mv.Y),
@@ -300,7 +300,7 @@ public sealed partial class Game
         if (thrown) { Hit(d, me, on, it.Good.Hurt, false, "a thrown " + it.Item.Good.ToLowerInvariant()); return null; }
         (int hp, int mp) = (me.Hp, me.Mp);
         (me.Hp, me.Mp) = (Math.Min(me.HpMax, me.Hp + it.Good.Hp), Math.Min(me.MpMax, me.Mp + it.Good.Mp));
-        Event(d, new("potion", me.Id, me.Id, me.Hp - hp, [], false, $"{me.Name} drinks a {it.Item.Good.ToLowerInvariant()}: {me.Hp - hp} health, {me.Mp - mp} mana."));
+        Event(d, new("potion", me.Id, me.Id, me.Hp - hp, [], false, $"{me.Name} drinks a {it.Item.Good.ToLowerInvariant()}: {(it.Good.Hp > 0 ? $"{me.Hp - hp} health" : $"{me.Mp - mp} mana")}."));
         return null;
     }
 
@@ -381,7 +381,7 @@ public sealed partial class Game
         bool spar = d.Trip.Kind == "spar";
         Event(d, new("down", on.Id, -1, 0, [], false, $"{on.Name} {(on.Foe ? spar ? "yields" : on.Yields ? "yields, beaten: bind them (B)" : "dies" : spar ? "is down" : "falls")}."));
         if (on.Hero is not { } h) return;
-        if (spar) { (on.Hp, on.Gone) = (1, true); Finish(d, on, "Beaten", $"{d.F[0].Name} helps you up: beaten, not lost. {h.SparLeft} bouts left today."); return; }
+        if (spar) { (on.Hp, on.Gone) = (1, true); Finish(d, on, "Beaten", $"{d.F.First(f => f.Foe).Name} helps you up: beaten, not lost. {h.SparLeft} bouts left today."); return; }
         var heir = Lose(h, d.Def.Name);
         Finish(d, on, "Fallen", $"{h.Name} fell in {d.Def.Name}, and is lost. {heir.Name}, {h.First}'s child, grown now, waits among your heirs.");
     }
@@ -449,7 +449,7 @@ public sealed partial class Game
                 f.Hero.Xp += 25L * d.Def.Level;
                 Finish(d, f, d.Trip.Kind switch { "spar" => "Won", "work" => "Done", _ => "Cleared" }, d.Trip.Kind switch
                 {
-                    "spar" => $"You put {d.F[0].Name} on the ground: {25 * d.Def.Level} experience. {f.Hero.SparLeft} bouts left today.",
+                    "spar" => $"You put {d.F.First(f => f.Foe).Name} on the ground: {25 * d.Def.Level} experience. {f.Hero.SparLeft} bouts left today.",
                     "work" => $"A good day's work: you are paid {Coins(share)}, and have {25 * d.Def.Level} experience; back to {World.Town(d.Trip.Town)!.Scene.Name}.",
                     _ => $"Every foe in {d.Def.Name} is down. The guild pays you {Coins(share)}, and you have {25 * d.Def.Level} experience; back to {World.Town(d.Trip.Town)!.Scene.Name}.",
                 });
