@@ -40,7 +40,7 @@ public sealed class App
                 string v = i + 1 < args.Length && !args[i + 1].StartsWith("--") ? args[++i] : "true";
                 Args[k] = v;
             }
-        Settings.Server = Args.TryGetValue("server", out var s) ? s : "realm.example:443";
+        Settings.Server = Args.TryGetValue("server", out var s) ? s : ClientSettings.PublicServer;
         if (Args.TryGetValue("user", out var u)) Settings.User = u;
     }
 

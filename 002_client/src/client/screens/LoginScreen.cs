@@ -79,7 +79,7 @@ public sealed class LoginScreen : IScreen
 
         Ui.TextCentered("New here? Ask the world's keeper for an invite code, then pick a login name and a password (8+) and press Register.",
             cx, panel.Y + panel.Height + 16, 16, Theme.Faint);
-        if (Server != "server.game.example:443")
+        if (Server != ClientSettings.PublicServer)
             Ui.TextCentered("Server: " + Server + " (from the command line)", cx, panel.Y + panel.Height + 64, 15, Theme.Dim);
 
         // The guide is reachable before a hero exists, and says as much.
