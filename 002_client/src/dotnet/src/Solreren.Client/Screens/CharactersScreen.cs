@@ -52,7 +52,10 @@ public sealed class CharactersScreen : IScreen
         float rowW = 640, left = cx - rowW / 2;
 
         if (_app.Characters.Length == 0)
+        {
             Ui.TextCentered("You have no characters in this world yet.", cx, y + 20, 20, Theme.Dim);
+            y += 74;   // the line takes a row's room, so the buttons stand below it
+        }
 
         foreach (var c in _app.Characters)
         {
