@@ -234,7 +234,7 @@ public sealed partial class Game
             said = $"You learn {spell.Name}, for {Coins(spell.Price)}: it is in your spellbook (C, Spells).";
         }
         s.Send(new LearnMsg(Lessons(h, b, said)));
-        Tell(s, h, said);
+        Sheet(s, h);   // the teachers' pane says what was bought: the log has it from there
     }
 
     // ---- rest and magic ----

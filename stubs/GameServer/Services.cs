@@ -109,7 +109,7 @@ public sealed partial class Game
                 if (care!.Restores == "hp") h.Hp = h.HpMax; else if (care.Restores == "mp") h.Mp = h.MpMax; else h.Wound = null;
                 string cared = $"{opt.Label}: done, for {Coins(opt.Price)}.";
                 s.Send(new HealMsg(Healers(h, temple, cared)));
-                Tell(s, h, cared);
+                Sheet(s, h);   // the healers' pane says what was done: the log has it from there
                 break;
             case HealCallAsk hc: Call(s, h, hc); break;
             case LearnAsk l:

@@ -70,7 +70,7 @@ public class ServicesTests
         {
             await Go(where);
             var first = (await Press<LearnMsg>("OpenTeachers")).Teachers;
-            foreach (int id in spells) { await Ask<LearnMsg>(new LearnBuy(first.BuildingId, id)); await Until<Chat>(); }
+            foreach (int id in spells) { await Ask<LearnMsg>(new LearnBuy(first.BuildingId, id)); await Until<SheetMsg>(); }
             return first;
         }
 
@@ -202,7 +202,7 @@ public class ServicesTests
         var heal = (await p.Press<HealMsg>("OpenHealers")).Healers;
         var mend = Assert.Single(heal.Options, o => o.Can);
         long purse = p.Me.Copper;
-        await p.Ask<Chat>(new HealBuy(heal.BuildingId, mend.Service));
+        await p.Ask<SheetMsg>(new HealBuy(heal.BuildingId, mend.Service));
         Assert.Equal(("Heal", p.Me.HpMax, purse - mend.Price), (p.Pane, p.Me.Hp, p.Me.Copper));
         Assert.NotNull(p.Get<HealInfo>("_heal").Result);
     }

@@ -162,13 +162,24 @@ public sealed partial class TownScreen : IScreen
                 if (ro.Result is { } said3) Log(said3, SystemColour);
                 break;
             }
-            case ChoicesMsg c: _choices.Take(c, !_sys.Open && !_menu && !_mapOpen && !_world.Open); break;
-            case HealMsg h: _heal = h.Healers; _paneErr = null; Show(Pane.Heal); break;
+            case ChoicesMsg c:
+                if (c.Result is { } said4) Log(said4, SystemColour);   // the card closes at once after the last choice
+                _choices.Take(c, !_sys.Open && !_menu && !_mapOpen && !_world.Open);
+                break;
+            case HealMsg h:
+                _heal = h.Healers; _paneErr = null;
+                if (h.Healers.Result is { } said5) Log(said5, SystemColour);
+                Show(Pane.Heal);
+                break;
             case HealCallsMsg { Fees: { } fees }:
                 if (_pendingFee > 0) { OfferFee(_pendingFee); _pendingFee = 0; }   // the script named its fee
                 else _feeOffer = fees;
                 break;
-            case LearnMsg l: _learn = l.Teachers; _paneErr = null; Show(Pane.Learn); break;
+            case LearnMsg l:
+                _learn = l.Teachers; _paneErr = null;
+                if (l.Teachers.Result is { } said6) Log(said6, SystemColour);
+                Show(Pane.Learn);
+                break;
             case Resting r: _resting = r.On; _restSecs = r.SecondsToWhole; break;
             // App says it on the status line, which the town does not show: the report's number goes in the log.
             case ReportTaken r when r.Ref.StartsWith("player-", StringComparison.Ordinal): Log(r.Text, r.Kept ? SystemColour : Theme.Bad); break;
