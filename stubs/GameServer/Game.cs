@@ -116,7 +116,7 @@ public sealed partial class Game(World world, HashSet<string> invites, Dictionar
             case TakeUp t:
                 if (a.Heirs.Find(h => h.Id == t.Id) is not { } heir) s.Send(new Error("heir", "There is no such heir."));
                 else if (a.Heroes.Count(h => h.Alive) >= 4) s.Send(new Error("full", "Four characters live already."));
-                else { a.Heirs.Remove(heir); heir.Alive = true; a.Heroes.Add(heir); }
+                else { a.Heirs.Remove(heir); heir.Alive = true; heir.Note = null; a.Heroes.Add(heir); }   // alive, its line says where it is
                 s.Send(CharactersOf(a));
                 break;
             case Play p:
