@@ -100,7 +100,6 @@ public sealed partial class Game
         if (s.Away?.Trip?.Delve is not { } d) { s.Send(new Error("delve", "You are not in a dungeon.")); return; }
         var me = d.F.First(f => f.Hero == s.Away);
         if (m is DelveAsk) { s.Send(new DelveMsg(Snap(d, me))); return; }
-        string town = World.Town(d.Trip.Town)!.Scene.Name;
         string? no = m switch
         {
             DelveDo { Kind: "leave" } => Out(d, me),
@@ -125,7 +124,7 @@ public sealed partial class Game
             DelveDo { Kind: "rest" or "camp" } a => Rest(d, me, a.Kind == "camp"),
             DelveDo { Kind: "down" } => Down(d, me),
             DelveDo { Kind: "run" } => !d.Floor.Edges ? "There is no open ground to run over here." : Engaged(d, me) ? "A foe is at your side: get clear of it first."
-                : Off(d, me, "runs for it", "Fled", $"You run for it, and get clear; back to {town} with nothing for it."),
+                : Off(d, me, "runs for it", "Fled", $"You run for it, and get clear; back to {World.Town(d.Trip.Town)!.Scene.Name} with nothing for it."),
             _ => "The dungeon knows no such thing to do.",
         };
         if (no != null) { s.Send(new Error("delve", no)); return; }
@@ -142,9 +141,9 @@ public sealed partial class Game
     }
 
     /// A deed done, and the line that tells it.
-    string? Said(Delve d, Fighter me, string line, Action done)
+    string? Said(Delve d, Fighter me, string line, Action? done = null)
     {
-        done();
+        done?.Invoke();
         Event(d, new("deed", me.Id, -1, 0, [], false, line));
         return null;
     }
@@ -252,7 +251,7 @@ public sealed partial class Game
         if (Leader(d) is not { } lead) return "There is no party here to follow.";
         if (lead == me) return "You lead: the others follow you.";
         me.Following = !me.Following;
-        return Said(d, me, me.Following ? $"{me.Name} follows {lead.Name}." : $"{me.Name} stops following {lead.Name}.", () => { });
+        return Said(d, me, me.Following ? $"{me.Name} follows {lead.Name}." : $"{me.Name} stops following {lead.Name}.");
     }
 
     ActionDef[] ArtsOf(Fighter f) => f.Hero is { } h ? World.Arts.GetValueOrDefault(World.Class(h.Class).Name, []) : [];
@@ -340,7 +339,7 @@ public sealed partial class Game
         foreach (var f in d.F.Where(Ours))
             (f.Hp, f.Mp, f.Sp) = camp ? (f.HpMax, f.MpMax, f.SpMax) : (Math.Min(f.HpMax, f.Hp + f.HpMax / 4), f.Mp, f.SpMax);
         (d.Rested, d.Camped) = (true, d.Camped || camp);
-        Said(d, me, camp ? $"{me.Name} makes camp by the stair: the company sleeps, and wakes whole." : $"{me.Name} calls a short rest by the stair.", () => { });
+        Said(d, me, camp ? $"{me.Name} makes camp by the stair: the company sleeps, and wakes whole." : $"{me.Name} calls a short rest by the stair.");
         return Next(d);
     }
 
@@ -351,7 +350,7 @@ public sealed partial class Game
         if ((me.X, me.Y) != Stair(d)) return "Stand on the stair to go down.";
         d.Depth++;
         Lay(d, below);
-        Said(d, me, $"{me.Name} leads the company down the stair, into {below.Name}.", () => { });
+        Said(d, me, $"{me.Name} leads the company down the stair, into {below.Name}.");
         Wake(d);
         return null;
     }
