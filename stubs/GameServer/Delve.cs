@@ -110,7 +110,7 @@ public sealed partial class Game
             DelveMove mv => Walk(d, me, mv.X, mv.Y),
             DelveDo { Kind: "act" } a => Act(d, me, a.Key, a.X, a.Y),
             DelveDo { Kind: "end" } => Next(d),
-            DelveDo { Kind: "potion" } => Draughts(me).Where(x => x.Good.Use == "Drink" && x.Good.Hp > 0).MaxBy(x => x.Good.Hp) is { Item: not null } best
+            DelveDo { Kind: "potion" } => Healing(Draughts(me)).MaxBy(x => x.Good.Hp) is { Item: not null } best
                 ? Draught(d, me, best.Key, -1, -1) : "You have no healing draught left.",
             DelveDo { Kind: "draught" } a => Draught(d, me, a.Key, a.X, a.Y),
             DelveDo { Kind: "loot" } l => Take(d, me, l.Key),
@@ -284,6 +284,9 @@ public sealed partial class Game
     /// The draughts a character carries, to drink or to throw, each by its place in their goods.
     IEnumerable<(int Key, ItemLine Item, GoodDef Good)> Draughts(Fighter f) =>
         (f.Hero?.Goods ?? []).Select((x, k) => (k, x, GoodOf(x.Good)!)).Where(x => x.Item2.Use is "Drink" or "Throw");
+
+    static IEnumerable<(int Key, ItemLine Item, GoodDef Good)> Healing(IEnumerable<(int Key, ItemLine Item, GoodDef Good)> draughts) =>
+        draughts.Where(x => x.Good.Use == "Drink" && x.Good.Hp > 0);
 
     /// Drinks a draught, or throws one at whoever stands on the tile; either takes the bonus action.
     string? Draught(Delve d, Fighter me, int key, int x, int y)
@@ -520,7 +523,7 @@ public sealed partial class Game
         var stair = Stair(d);
         return new DelveInfo(Cap(def.Name), def.Rank, def.Level, "turns", "", floor.Map[0].Length, floor.Map.Length, floor.Map, d.ExitX, d.ExitY,
             d.Round, now.Id, mine, mine ? d.Moves : 0, mine && d.Action, mine && d.Bonus,
-            draughts.Where(x => x.Good.Use == "Drink" && x.Good.Hp > 0).Sum(x => x.Item.Count), d.F.Any(f => f.Boss && f.Hp <= 0), d.Order,
+            Healing(draughts).Sum(x => x.Item.Count), d.F.Any(f => f.Boss && f.Hp <= 0), d.Order,
             fighters, arts, d.Events.ToArray(), d.Log.ToArray(), me.Result, me.Next, me.Id, d.Trip.Kind is "spar" or "work" ? d.Trip.Kind : "dungeon",
             Depth: d.Depth, Floors: Floors(def), DownX: stair.X, DownY: stair.Y,
             Loot: d.Loot is { } l ? [new DelveLootLine(1, l.X, l.Y, l.Kind, l.Name, l.Locked, false, "", true)] : [],

@@ -238,7 +238,7 @@ public sealed class DelveScreen : IScreen
         if (_throw >= 0) { Draught(_throw, x, y); return; }
         if (_pick >= 0) { Act(_pick, x, y); return; }
         if (you == null) return;
-        int far = Math.Max(Math.Abs(x - you.X), Math.Abs(y - you.Y));
+        int far = Far(you, x, y);
         var there = d.Fighters.Where(f => f.X == x && f.Y == y && f.Id != you.Id).OrderBy(f => !f.Alive).FirstOrDefault();
         // A foe in reach is struck with the first action that can fall on a foe; when none can now, the server says why.
         if (there is { Side: "foe", Alive: true } && far <= Math.Max(1, you.Reach) && d.Actions.Where(a => a.OnFoe).OrderBy(a => !a.Can).FirstOrDefault() is { } hit)
@@ -251,7 +251,10 @@ public sealed class DelveScreen : IScreen
 
     // One beside you in a state: a beaten foe to bind.
     private static DelveFighter? Beside(DelveInfo d, DelveFighter? you, string state) => you == null ? null
-        : d.Fighters.FirstOrDefault(f => f.State == state && f.Id != you.Id && Math.Max(Math.Abs(f.X - you.X), Math.Abs(f.Y - you.Y)) <= 1);
+        : d.Fighters.FirstOrDefault(f => f.State == state && f.Id != you.Id && Far(you, f.X, f.Y) <= 1);
+
+    // Steps from you to a tile, diagonals counting one, as the server counts them.
+    private static int Far(DelveFighter you, int x, int y) => Math.Max(Math.Abs(x - you.X), Math.Abs(y - you.Y));
 
     // ----- the map -----
 
@@ -509,7 +512,7 @@ public sealed class DelveScreen : IScreen
         bool onStair = you != null && you.X == d.DownX && you.Y == d.DownY && d.Depth < d.Floors;
         bool onWayOut = you != null && (At(d, you.X, you.Y) == '<' || (you.X == d.ExitX && you.Y == d.ExitY));
         var beaten = Beside(d, you, "beaten");
-        var chest = you == null ? null : d.Loot?.FirstOrDefault(l => l.Locked && Math.Max(Math.Abs(l.X - you.X), Math.Abs(l.Y - you.Y)) <= 1);
+        var chest = you == null ? null : d.Loot?.FirstOrDefault(l => l.Locked && Far(you, l.X, l.Y) <= 1);
         var deeds = new (string Label, bool Lit, Action Do)[]
         {
             ("End turn (Space)", mine, EndTurn), ("Drink (H)", mine && d.BonusLeft && d.Potions > 0, Potion),
