@@ -187,8 +187,7 @@ public sealed partial class Game
         s.Away = null;
         Leave(s);
         if (h?.Trip?.Delve is { } d && d.Now.Hero == h) { Next(d); Moved(d); }
-        foreach (var x in h?.Party?.Members ?? [])
-            foreach (var xs in Sessions.Where(o => o != s && (o.Hero == x || o.Away == x))) xs.Send(PartyFor(x));
+        PartyTold(h);
     }
 
     /// Where a character away stands, as its screen shows it: the road or the job, or the dungeon it is in.

@@ -383,6 +383,13 @@ public sealed partial class Game
         ? new(p.Members.Select(x => new PartyMember(x.Id, x.Name, x.Level, World.Class(x.Class).Name, x.Town == me.Town && SessionOf(x) != null)).ToArray(), p.Leader.Id)
         : new([], 0);
 
+    /// Each member of a character's party who is signed in gets the party box as it now stands.
+    void PartyTold(Hero? h)
+    {
+        foreach (var x in h?.Party?.Members ?? [])
+            foreach (var xs in Sessions.Where(o => o.Hero == x || o.Away == x)) xs.Send(PartyFor(x));
+    }
+
     readonly Dictionary<Hero, Hero> _invites = new();   // who was asked, and by whom
 
     void Invite(Session s, Hero h, string name)

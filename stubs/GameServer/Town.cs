@@ -26,7 +26,8 @@ public sealed partial class Game
     public Presence PresenceOf(int town) => new(InTown(town).Select(s => s.Hero!)
         .Select(h => new PlayerPos(h.Id, h.Name, h.X, h.Z, h.Facing, h.Moving, h.At)).ToArray());
 
-    /// Puts a character on the streets of its town: the scene, its sheet and where it stands, the hour, who is there.
+    /// Puts a character on the streets of its town: the scene, its sheet and where it stands, the hour, who is there;
+    /// and its party, each signed in, the party box as it now stands.
     public void Enter(Session s, Hero h)
     {
         Leave(s);
@@ -35,6 +36,7 @@ public sealed partial class Game
         s.Send(new EnterScene(scene with { Season = Season() }, SheetOf(h), h.X, h.Z, h.At));
         s.Send(ClockOf(h.Town));
         SendTown(h.Town, PresenceOf(h.Town));
+        PartyTold(h);
     }
 
     /// Takes the character off the streets; the others in that town see it go.

@@ -1,3 +1,4 @@
+using System.Reflection;
 using Solreren.Client;
 using Solreren.Client.Screens;
 using Solreren.Protocol;
@@ -134,9 +135,11 @@ public class AwayTests
 
         var back = await net.Next<EnterScene>();
         delve.Hold(back);                                            // as App holds it while the delve is finished
+        app.Route(await net.Next<Clock>());                          // the town's hour, come after it, is kept for the town
         Assert.Same(delve, app.Screen);
         delve.Leave();
-        Assert.IsType<TownScreen>(app.Screen);
+        var town = Assert.IsType<TownScreen>(app.Screen);
+        Assert.NotNull(typeof(TownScreen).GetField("_clock", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(town));
     }
 
     /// Walks up to the nearest foe and stands there (striking it, if told to), turn after turn, until the fight is over for you.

@@ -363,7 +363,7 @@ public class ServicesTests
     }
 
     [Fact]
-    public async Task AnInviteIsAnsweredAndThePartyLeft()
+    public async Task AnInviteIsAnsweredAMemberWhoComesBackIsSeenAndThePartyLeft()
     {
         using var a = await Enter();
         using var b = await Enter();
@@ -376,6 +376,11 @@ public class ServicesTests
         await b.Until<PartyMsg>(m => m.Members.Length == 2);
         Assert.Equal((a.Me.Id, null), (b.App.Party!.Leader, b.App.Party.InviteFrom));
         Assert.Equal([a.Me.Name, b.Me.Name], a.App.Party!.Members.Select(m => m.Name));
+        b.App.Send(new Quit());                                                     // quits, then plays the same character
+        await a.Until<PartyMsg>(m => !m.Members[1].Here);
+        b.App.Send(new Play(b.Me.Id));
+        await b.Until<PartyMsg>(m => m.Members.All(x => x.Here));                  // the one back in town, and the leader
+        await a.Until<PartyMsg>(m => m.Members.All(x => x.Here));
         a.App.Send(new PartyLeave());
         await a.Until<PartyMsg>(m => m.Members.Length == 0);
         await b.Until<PartyMsg>(m => m.Members.Length == 0);                         // one left alone is no party

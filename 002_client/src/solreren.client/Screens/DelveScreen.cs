@@ -18,6 +18,7 @@ public sealed class DelveScreen : IScreen
     private readonly App _app;
     private DelveInfo? _d;
     private Msg? _held;
+    private readonly List<Msg> _after = new();     // the clock and who is there, sent since the end, for the town after
     private bool _asked;
     private int _pick = -1;                 // the action being aimed, by its key
     private int _throw = -1;                // the draught being thrown, by its key
@@ -51,14 +52,18 @@ public sealed class DelveScreen : IScreen
     {
         if (m is DelveMsg dm) Show(dm.Delve);
         else if (m is Error e) Note(e.Text);
+        else if (Finished && m is Clock or Presence) _after.Add(m);
     }
 
-    /// <summary>Out of a finished delve: the message held since the end goes on to the app now.</summary>
+    /// <summary>Out of a finished delve: the message held since the end goes on to the app now, then the clock and
+    /// who is there, in the order they came.</summary>
     public void Leave()
     {
         if (_held is not { } m) return;
         _held = null;
         _app.Route(m);
+        foreach (var a in _after) _app.Route(a);
+        _after.Clear();
     }
 
     // What the screen asks of the server, every kind of it here.
@@ -293,7 +298,7 @@ public sealed class DelveScreen : IScreen
     private static void World(DelveInfo d, bool outdoors)
     {
         var ground = Ground(d, outdoors);
-        if (outdoors && !Lighting.On) Shapes.Flat(-40, -40, d.W + 40, d.H + 40, -0.03f, ColorBrightness(ground, -0.25f));
+        if (outdoors && !Lighting.On) Shapes.Flat(-40, -40, d.W + 40, d.H + 40, -0.05f, ColorBrightness(ground, -0.25f));
         for (int y = 0; y < d.H; y++)
             for (int x = 0; x < d.W; x++)
             {
