@@ -11,7 +11,7 @@ public sealed class NotesPreview : IScreen
     private readonly App _app;
     private readonly NotesWindow _win;
     private readonly string _shot;
-    private readonly int _steps;
+    private int _steps;
     private readonly double _start = Raylib.GetTime();
 
     public NotesPreview(App app)
@@ -58,8 +58,8 @@ public sealed class NotesPreview : IScreen
     public void Frame()
     {
         double t = Raylib.GetTime() - _start;
-        if (_steps > 0 && t > 0.5 && t < 0.6)
-            for (int i = 0; i < _steps; i++) In.ScriptPressed.Add(KeyboardKey.Down);
+        // One press a frame, from half a second in, until the count is spent: pressed keys are a set.
+        if (_steps > 0 && t > 0.5) { In.ScriptPressed.Add(KeyboardKey.Down); _steps--; }
         if (!_win.Draw()) _app.Quit = true;
         if (_shot != null && t > 1.5) { Rlgl.DrawRenderBatchActive(); Raylib.TakeScreenshot(_shot); _app.Quit = true; }
     }

@@ -77,7 +77,7 @@ public sealed partial class TownScreen : IScreen
     RosterInfo? _roster;
     List<long>? _rosterPick;
     float _rosterScroll;
-    int _confirmQuest = -1;
+    int _confirmQuest = int.MinValue;   // no listing: a delve's id may be -1
     int? _focusQuest;
     double _confirmUntil, _reaskAt;
 

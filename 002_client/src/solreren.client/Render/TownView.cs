@@ -113,7 +113,7 @@ public sealed class TownView
             if (Art.Get("ground/" + art) is { } t)
                 Shapes.FlatTextured(x0, z0, x1, z1, -0.015f, t, lift, kind == "fields" ? 160 : 8);
             else
-                Shapes.Flat(x0, z0, x1, z1, -0.015f, color);
+                Shapes.Flat(x0, z0, x1, z1, -0.015f, kind == "swamp" ? C(92, 108, 70) : color);   // swamp's look is the mud picture's tint, not a fill
         }
     }
 

@@ -201,9 +201,9 @@ public sealed partial class TownScreen : IScreen
                     }
                     var wR0 = actBtns[actBtns.Length - 1];
                     bool doWith0 = Ui.Button(wR0, pending ? "Set out?" : (q.Playable ? "Send party" : "Take"), true, actFont);
-                    if (doWith0 && pending) { _confirmQuest = -1; _app.Send(new TakeQuest(_board.BuildingId, q.Id, null)); }
+                    if (doWith0 && pending) { _confirmQuest = int.MinValue; _app.Send(new TakeQuest(_board.BuildingId, q.Id, null)); }
                     else if (doWith0) { _confirmQuest = q.Id; _confirmUntil = GetTime() + 4.0; }
-                    if (doAlone && pendingAlone) { _confirmQuest = -1; _app.Send(new DelveTake(_board.BuildingId, q.Id, null)); }
+                    if (doAlone && pendingAlone) { _confirmQuest = int.MinValue; _app.Send(new DelveTake(_board.BuildingId, q.Id, null)); }
                     else if (doAlone) { _confirmQuest = -q.Id - 1_000_000; _confirmUntil = GetTime() + 4.0; }
                 }
                 Ui.Blocked = qui;

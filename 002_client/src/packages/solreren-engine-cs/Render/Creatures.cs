@@ -147,7 +147,7 @@ public static partial class Creatures
             stretch += 0.16f * step - (pace < 0.12f ? 0.22f * (1 - pace / 0.12f) : 0);
             squash -= 0.08f * step - (pace < 0.12f ? 0.14f * (1 - pace / 0.12f) : 0);
         }
-        else if (anim.Contains("Attack") || anim.Contains("Shoot") || anim.StartsWith("Spellcast"))
+        else if (anim.Contains("Attack") || anim.Contains("Shoot") || (anim.StartsWith("Spellcast") && !anim.StartsWith("Spellcast_Long")))
         {
             var k = (float)Math.Clamp(t / 0.6, 0, 1);
             if (k < 0.35f)                       // wind back

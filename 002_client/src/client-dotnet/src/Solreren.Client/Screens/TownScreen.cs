@@ -84,7 +84,7 @@ public sealed partial class TownScreen : IScreen
         if (_pane == Pane.Board) { _pane = Pane.None; return; }
         if (!AtBoard) { Log("The quest board is at the Adventurers' Guild hall. Go there first (G for places).", Theme.Faint); return; }
         _paneScroll = 0;
-        _confirmQuest = -1;
+        _confirmQuest = int.MinValue;
         _app.Send(new BoardAsk(_here.Anchor));
     }
 
