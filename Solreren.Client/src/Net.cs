@@ -57,7 +57,7 @@ public sealed class Connection : IDisposable
         }
         _ = Task.Run(c.ReadLoop);
         _ = Task.Run(c.WriteLoop);
-        c.Send(new Hello(1, "solreren-client/" + Updater.Version));
+        c.Send(new Hello(Wire.Version, "solreren-client/" + Updater.Version));
         return c;
     }
 
@@ -70,10 +70,10 @@ public sealed class Connection : IDisposable
     {
         server = server.Trim().TrimEnd('/');
         if (server.StartsWith("ws://") || server.StartsWith("wss://")) return server;
-        if (server.StartsWith("https://")) return "wss://" + server[8..] + "/game/ws";
-        if (server.StartsWith("http://")) return "ws://" + server[7..] + "/game/ws";
-        if (server.EndsWith(":443")) return "wss://" + server[..^4] + "/game/ws";
-        return "ws://" + server + "/game/ws";
+        if (server.StartsWith("https://")) return "wss://" + server[8..] + Wire.Path;
+        if (server.StartsWith("http://")) return "ws://" + server[7..] + Wire.Path;
+        if (server.EndsWith(":443")) return "wss://" + server[..^4] + Wire.Path;
+        return "ws://" + server + Wire.Path;
     }
 
     /// <summary>Whether a host is one that never crosses a network between the player and the
@@ -155,7 +155,7 @@ public sealed class Connection : IDisposable
 }
 
 /// <summary>
-/// The settings: where the server is, and the user. Written to %APPDATA%\Arenia\client.json,
+/// The settings: where the server is, and the user. Written to %APPDATA%\Solreren\client.json,
 /// so the game keeps its way home.
 /// </summary>
 public sealed class ClientSettings
