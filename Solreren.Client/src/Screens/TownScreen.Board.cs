@@ -27,9 +27,9 @@ public sealed partial class TownScreen : IScreen
 
         // While the choice of way or the roster chooser is up, this listing sits behind it, unclickable,
         // until the choice is answered.
-        bool succumbed = _far != null && _boardFar && !_boardTerrors;
-        bool rosterUp = _roster != null && !succumbed;
-        bool blocked = Ui.Blocked; if (succumbed || rosterUp) Ui.Blocked = true;
+        bool farUp = _far != null && _boardFar && !_boardTerrors;
+        bool rosterUp = _roster != null && !farUp;
+        bool blocked = Ui.Blocked; if (farUp || rosterUp) Ui.Blocked = true;
 
         float x = r.X + 18, y = r.Y + 14, w = r.Width - 36;
         Ui.Text("Quest board", x, y, 24, Theme.Gold);
@@ -47,21 +47,21 @@ public sealed partial class TownScreen : IScreen
         y -= _paneScroll;
 
         string? hover = null; bool overAlone = false;
-        bool wx = y + 40 > listTop && y < listBottom;
+        bool sparVis = y + 40 > listTop && y < listBottom;
 
         // A button disables while it is scrolled out of the list, else it would fire outside it.
         var sparR = new Rectangle(x, y, w, 34);
-        if (wx)
+        if (sparVis)
         {
-            bool sparUp = Ui.Blocked;
-            Ui.Blocked = sparUp || !Live || In.Mouse.Y <= listTop || In.Mouse.Y >= listBottom;
+            bool wasBlocked = Ui.Blocked;
+            Ui.Blocked = wasBlocked || !Live || In.Mouse.Y <= listTop || In.Mouse.Y >= listBottom;
             if (Ui.Button(sparR, _board.Spar == null ? $"Spar in the practice yard  ({_board.SparLeft} left today)" : "The practice yard", _board.Spar == null, 15))
                 _app.Send(new SparAsk(_board.BuildingId));
-            Ui.Blocked = sparUp;
+            Ui.Blocked = wasBlocked;
             if (Live && CheckCollisionPointRec(In.Mouse, sparR))
                 hover = _board.Spar ?? "A blunted bout with one of the guild's own of about your level. Nobody dies; a little experience, more if you win.";
         }
-        y += Top;
+        y += 44;
 
         // The guild's own standing orders first: a cull or a town errand, done now on the battle map.
         if ((_board.Work?.Length ?? 0) > 0)
@@ -84,10 +84,10 @@ public sealed partial class TownScreen : IScreen
                 var wbr = new Rectangle(x + w - 96, y + 38, 96, 30);
                 if (lw.Can && wvis)
                 {
-                    bool wui = Ui.Blocked;
-                    Ui.Blocked = wui || !Live || In.Mouse.Y <= listTop || In.Mouse.Y >= listBottom;
+                    bool wasBlocked = Ui.Blocked;
+                    Ui.Blocked = wasBlocked || !Live || In.Mouse.Y <= listTop || In.Mouse.Y >= listBottom;
                     if (Ui.Button(wbr, "Go", true, 15)) _app.Send(new WorkTake(_board.BuildingId, lw.Id));
-                    Ui.Blocked = wui;
+                    Ui.Blocked = wasBlocked;
                 }
                 else if (lw.Locked != null) Ui.Text(Fit(lw.Locked, w - 110, 12), x, y + 64, 12, Theme.Faint);
                 if (wHover) hover = string.Join("\n", new[] { lw.Title }.Concat(WrapLines(lw.Text, 380f, 15f)));
@@ -107,13 +107,13 @@ public sealed partial class TownScreen : IScreen
         var btnTerrors = new Rectangle(x + 2 * (thirdsW + 6), y, thirdsW, 28);
         if (y + 28 > listTop && y < listBottom)
         {
-            bool tui = Ui.Blocked;
-            Ui.Blocked = tui || !Live || In.Mouse.Y <= listTop || In.Mouse.Y >= listBottom;
+            bool wasBlocked = Ui.Blocked;
+            Ui.Blocked = wasBlocked || !Live || In.Mouse.Y <= listTop || In.Mouse.Y >= listBottom;
             float thirdFont = thirdsW < 150 ? 12 : 14; // a third this narrow steps the label to a smaller size, no elision.
             if (Ui.Button(btnHere, $"Here ({here})", _boardFar || _boardTerrors, thirdFont)) { _boardFar = false; _boardTerrors = false; _far = null; _paneScroll = 0; }
             if (Ui.Button(btnFar, $"Farther afield ({far})", !_boardFar || _boardTerrors, thirdFont)) { _boardFar = true; _boardTerrors = false; _paneScroll = 0; }
             if (Ui.Button(btnTerrors, "Terrors", !_boardTerrors, thirdFont)) { _boardTerrors = true; _far = null; _roster = null; _paneScroll = 0; _app.Send(new TerrorsAsk(_board.BuildingId)); }
-            Ui.Blocked = tui;
+            Ui.Blocked = wasBlocked;
             Raylib.DrawRectangleLinesEx(_boardTerrors ? btnTerrors : _boardFar ? btnFar : btnHere, 2, Theme.Gold);
             if (Live && CheckCollisionPointRec(In.Mouse, btnTerrors)) hover = "The guild's roll of the terrors it knows of, nearest first: what each is, where it haunts, what it has done,\nand the price on it. Go after one from here — a quiet one with no bounty too, for its hoard and the glory.";
             if (Live && CheckCollisionPointRec(In.Mouse, btnFar)) hover = "Work posted by the other guild halls of your realm, and the world's great work wherever it is: terrors, rifts, the Tower,\ndragons' hoards, Gold rank and up, and in a Convergence its dungeons. You go to the hall that posted it — your choice of way —\nand its own adventurers go with you.";
@@ -148,9 +148,9 @@ public sealed partial class TownScreen : IScreen
             Ui.Text(Fit(q.Title, rkX - x - 10, StorySize), x, y, StorySize, q.CanTake ? Theme.Ink : Theme.Dim);
             Ui.Text(Fit($"{q.Kind} · level {q.Level} · {q.Where}", w, 13), x, y + 22, 13, Theme.Dim);
             Ui.Text(q.RewardText, x, y + 40, 15, Theme.Gold);
-            float rewW = x + Ui.Measure(q.RewardText, 15).X + 12;
+            float rewardEnd = x + Ui.Measure(q.RewardText, 15).X + 12;
             // The days remaining, fitted to what the reward leaves so the two never run together.
-            Ui.Text(Fit((q.Far ? "posted at " + q.Board + " · " : "") + (q.Days <= 1 ? "a day away" : $"{q.Days} days away") + " · " + (q.DaysLeft >= 3000 ? "no time limit" : $"{q.DaysLeft} days left"), x + w - rewW, 13), rewW, y + 42, 13, Theme.Faint);
+            Ui.Text(Fit((q.Far ? "posted at " + q.Board + " · " : "") + (q.Days <= 1 ? "a day away" : $"{q.Days} days away") + " · " + (q.DaysLeft >= 3000 ? "no time limit" : $"{q.DaysLeft} days left"), x + w - rewardEnd, 13), rewardEnd, y + 42, 13, Theme.Faint);
 
             // The odds, a coloured bar with the number — computed at the guild for the party that would go.
             float barY = y + 62f;
@@ -169,8 +169,8 @@ public sealed partial class TownScreen : IScreen
             float ay = y + 86f; // the actions row
             if (q.CanTake && vis)
             {
-                bool qui = Ui.Blocked;
-                Ui.Blocked = qui || !Live || In.Mouse.Y <= listTop || In.Mouse.Y >= listBottom;
+                bool wasBlocked = Ui.Blocked;
+                Ui.Blocked = wasBlocked || !Live || In.Mouse.Y <= listTop || In.Mouse.Y >= listBottom;
                 bool delve = q.Id < 0 || q.Kind.Contains("ungeon");
                 bool pending = _confirmQuest == q.Id && GetTime() < _confirmUntil;
                 bool pendingAlone = _confirmQuest == -q.Id - 1_000_000 && GetTime() < _confirmUntil;
@@ -199,14 +199,14 @@ public sealed partial class TownScreen : IScreen
                         doAlone = Ui.Button(aloneBox, aloneTxt, true, actFont);
                         if (CheckCollisionPointRec(In.Mouse, actBtns[1])) overAlone = true;
                     }
-                    var wR0 = actBtns[actBtns.Length - 1];
-                    bool doWith0 = Ui.Button(wR0, pending ? "Set out?" : (q.Playable ? "Send party" : "Take"), true, actFont);
-                    if (doWith0 && pending) { _confirmQuest = int.MinValue; _app.Send(new TakeQuest(_board.BuildingId, q.Id, null)); }
-                    else if (doWith0) { _confirmQuest = q.Id; _confirmUntil = GetTime() + 4.0; }
+                    var withBox = actBtns[actBtns.Length - 1];
+                    bool doWith = Ui.Button(withBox, pending ? "Set out?" : (q.Playable ? "Send party" : "Take"), true, actFont);
+                    if (doWith && pending) { _confirmQuest = int.MinValue; _app.Send(new TakeQuest(_board.BuildingId, q.Id, null)); }
+                    else if (doWith) { _confirmQuest = q.Id; _confirmUntil = GetTime() + 4.0; }
                     if (doAlone && pendingAlone) { _confirmQuest = int.MinValue; _app.Send(new DelveTake(_board.BuildingId, q.Id, null)); }
                     else if (doAlone) { _confirmQuest = -q.Id - 1_000_000; _confirmUntil = GetTime() + 4.0; }
                 }
-                Ui.Blocked = qui;
+                Ui.Blocked = wasBlocked;
             }
             else if (!q.CanTake && q.Locked != null) Ui.Text(Fit(q.Locked, w, 12), x, ay + 6, 12, Theme.Bad);
 
@@ -231,7 +231,7 @@ public sealed partial class TownScreen : IScreen
         EndScissorMode();
         _paneScroll = MathF.Min(_paneScroll, MathF.Max(0, y + _paneScroll - listBottom)); // never scroll past the end
         // The choice of way and who goes, in front of the listing.
-        if (succumbed) { Ui.Blocked = blocked; DrawFar(r, _board); return; }
+        if (farUp) { Ui.Blocked = blocked; DrawFar(r, _board); return; }
         // The roster chooser, in front of the listing.
         if (rosterUp) { Ui.Blocked = blocked; DrawRoster(r, _board); return; }
         if (hover != null && !_mapOpen && !_menu) Tip(hover);
@@ -261,16 +261,16 @@ public sealed partial class TownScreen : IScreen
         if (fi.Ways.Length == 0) { Ui.Text("There is no way there from here.", x, y, 14, Theme.Bad); y += 24; }
         for (int i = 0; i < fi.Ways.Length; i++)
         {
-            var wy = fi.Ways[i]; var wr = new Rectangle(x, y, w, 32);
+            var way = fi.Ways[i]; var wr = new Rectangle(x, y, w, 32);
             bool on = i == _farWay, hover = Live && CheckCollisionPointRec(In.Mouse, wr);
-            Raylib.DrawRectangleRec(wr, on ? new Color(46, 40, 30, 255) : hover && wy.Can ? new Color(30, 28, 38, 255) : new Color(20, 19, 26, 255));
+            Raylib.DrawRectangleRec(wr, on ? new Color(46, 40, 30, 255) : hover && way.Can ? new Color(30, 28, 38, 255) : new Color(20, 19, 26, 255));
             if (on) Raylib.DrawRectangleLinesEx(wr, 1, Theme.Gold);
-            string days = wy.Days <= 0 ? "at once" : wy.Days == 1 ? "a day" : $"{wy.Days} days";
-            string pay = wy.Price > 0 ? Coins(wy.Price) : "free";
-            Ui.Text(Fit(wy.Label, w - 190, 14), wr.X + 10, wr.Y + 8, 14, wy.Can ? Theme.Ink : Theme.Faint);
-            Ui.Text(days + " · " + pay, wr.X + w - 10 - Ui.Measure(days + " · " + pay, 14).X, wr.Y + 8, 14, wy.Can ? Theme.Gold : Theme.Faint);
-            if (hover && !wy.Can && wy.Why != null) Tip(wy.Why);
-            if (hover && wy.Can && In.Click) _farWay = i;
+            string days = way.Days <= 0 ? "at once" : way.Days == 1 ? "a day" : $"{way.Days} days";
+            string pay = way.Price > 0 ? Coins(way.Price) : "free";
+            Ui.Text(Fit(way.Label, w - 190, 14), wr.X + 10, wr.Y + 8, 14, way.Can ? Theme.Ink : Theme.Faint);
+            Ui.Text(days + " · " + pay, wr.X + w - 10 - Ui.Measure(days + " · " + pay, 14).X, wr.Y + 8, 14, way.Can ? Theme.Gold : Theme.Faint);
+            if (hover && !way.Can && way.Why != null) Tip(way.Why);
+            if (hover && way.Can && In.Click) _farWay = i;
             y += 36;
         }
         y += 6;
@@ -279,10 +279,10 @@ public sealed partial class TownScreen : IScreen
         if (Ui.Button(here, "Come home (" + (fi.HomeDays <= 1 ? "a day" : $"{fi.HomeDays} days") + ")", _farStay, 13)) _farStay = false;
         if (Ui.Button(there, Fit("Stay in " + fi.Hall, there.Width - 16, 13), !_farStay, 13)) _farStay = true;
         Raylib.DrawRectangleLinesEx(_farStay ? there : here, 2, Theme.Gold);
-        y += Top;
+        y += 44;
         bool send = _farWay >= 0 && _farWay < fi.Ways.Length && fi.Ways[_farWay].Can;
         float bx = pr.X + pr.Width - 18;
-        var cancel = new Rectangle(bx - 100, pr.Y + pr.Height - Top, 100, 30);
+        var cancel = new Rectangle(bx - 100, pr.Y + pr.Height - 44, 100, 30);
         if (Ui.Button(cancel, "Back", true, 14)) { _far = null; _farPicks = null; return; }
         bx -= 108;
         if (fi.Playable)

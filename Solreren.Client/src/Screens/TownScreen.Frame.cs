@@ -2,11 +2,8 @@ using System.Numerics;
 using Solreren.Client.Render;
 using Solreren.Client.Town;
 using Solreren.Protocol;
+using Raylib_cs;
 using Rl = Raylib_cs.Raylib;
-using Rg = Raylib_cs.Rlgl;
-using RColor = Raylib_cs.Color;
-using RKey = Raylib_cs.KeyboardKey;
-using RRect = Raylib_cs.Rectangle;
 
 namespace Solreren.Client.Screens;
 
@@ -101,17 +98,17 @@ public sealed partial class TownScreen : IScreen
     Frames Lay(int W, int H)
     {
         var f = default(Frames);
-        f.Rail = new RRect(0, 36, RailW, H - Top + 8);
+        f.Rail = new Rectangle(0, 36, RailW, H - Top + 8);
         float left = 86;                                 // right of the rail
         float width = W - left - 12;
         float picH = MathF.Min(width * 0.5f, (H - Top) * 0.6f);
-        f.Picture = new RRect(left, Top, width, picH);
-        f.Actions = new RRect(left, H - 50, width, 38);
-        f.Log = new RRect(left, Top + picH + 8, width, H - (Top + picH + 8) - 58);
+        f.Picture = new Rectangle(left, Top, width, picH);
+        f.Actions = new Rectangle(left, H - 50, width, 38);
+        f.Log = new Rectangle(left, Top + picH + 8, width, H - (Top + picH + 8) - 58);
         float placesW = MathF.Min(360, W * 0.32f);
-        f.Places = new RRect(RailW - placesW * (1 - Ease(_placesT)), 40, placesW, H - Top - 4);
+        f.Places = new Rectangle(RailW - placesW * (1 - Ease(_placesT)), 40, placesW, H - Top - 4);
         float paneW = MathF.Min(460, W * 0.38f);
-        f.Pane = new RRect(W - 10 - paneW + (paneW + 12) * (1 - Ease(_paneT)), 40, paneW, H - Top - 4);
+        f.Pane = new Rectangle(W - 10 - paneW + (paneW + 12) * (1 - Ease(_paneT)), 40, paneW, H - Top - 4);
         return f;
     }
 
@@ -133,10 +130,10 @@ public sealed partial class TownScreen : IScreen
         _paneT = Math.Clamp(_paneT + (_pane != Pane.None ? dt : -dt) * SlideSpeed, 0, 1);
         if (_pane != Pane.None) _shownPane = _pane;
         var F = Lay(W, H);
-        bool paneShown = _paneT > 0, otherShown = _placesT > 0;
+        bool paneShown = _paneT > 0, placesShown = _placesT > 0;
         Rl.ClearBackground(Theme.Back);
         Ui.Blocked = _world.Open || _sys.Open || _choices.Open ||
-            (otherShown && Rl.CheckCollisionPointRec(In.Mouse, F.Places)) ||
+            (placesShown && Rl.CheckCollisionPointRec(In.Mouse, F.Places)) ||
             (paneShown && Rl.CheckCollisionPointRec(In.Mouse, F.Pane));
         float hour = _clock is { Hour: var h24 } ? h24 % 24 : 12;
         _picture.Draw(F.Picture, _view, _here, _town.Scene.People,
@@ -145,7 +142,7 @@ public sealed partial class TownScreen : IScreen
         DrawPictureCaption(F.Picture);
         if (_resting)
         {
-            Rl.DrawRectangleRec(F.Picture, new RColor(4, 6, 14, 170));
+            Rl.DrawRectangleRec(F.Picture, new Color(4, 6, 14, 170));
             string mins = _restSecs > 0 ? $"Resting… whole in about {Math.Max(1, (_restSecs + 59) / 60)} min" : "Resting…";
             Ui.TextCentered(mins, F.Picture.X + F.Picture.Width / 2, F.Picture.Y + F.Picture.Height / 2 - 20, 24, Theme.Ink);
             Ui.TextCentered("R or anything you do gets you up", F.Picture.X + F.Picture.Width / 2, F.Picture.Y + F.Picture.Height / 2 + 14, 15, Theme.Dim);
@@ -175,7 +172,7 @@ public sealed partial class TownScreen : IScreen
                 case Pane.Travel: DrawTravel(F.Pane); break;
             }
         }
-        if (otherShown)
+        if (placesShown)
         {
             DrawShadow(F.Places, left: false);
             Rl.DrawRectangleRec(F.Places, Drawer);
@@ -194,13 +191,13 @@ public sealed partial class TownScreen : IScreen
         {
             // The frame is drawn and batched but not presented yet; flush so the
             // screenshot is of this frame, not the one before.
-            Rg.DrawRenderBatchActive();
+            Rlgl.DrawRenderBatchActive();
             Rl.TakeScreenshot(_shot);
             _shot = null;
         }
     }
 
-    void DrawParty(RRect pic)
+    void DrawParty(Rectangle pic)
     {
         var party = _app.Party;
         if (party == null) return;
@@ -208,10 +205,10 @@ public sealed partial class TownScreen : IScreen
         if (party.Members.Length > 0)
         {
             float w = 230f, h = 34 + party.Members.Length * 20 + 30;
-            var box = new RRect(pic.X + pic.Width - w - 10, pic.Y + 10, w, h);
-            Rl.DrawRectangleRec(box, new RColor(10, 12, 20, 210));
+            var box = new Rectangle(pic.X + pic.Width - w - 10, pic.Y + 10, w, h);
+            Rl.DrawRectangleRec(box, new Color(10, 12, 20, 210));
             Rl.DrawRectangleLinesEx(box, 1, Theme.PanelEdge);
-            Ui.Text("[ PARTY ]", box.X + 10, box.Y + 8, 14, new RColor(118, 214, 255, 255));
+            Ui.Text("[ PARTY ]", box.X + 10, box.Y + 8, 14, new Color(118, 214, 255, 255));
             float ly = box.Y + 30;
             foreach (var m in party.Members)
             {
@@ -221,7 +218,7 @@ public sealed partial class TownScreen : IScreen
                 Ui.Text($"L{m.Level}", box.X + w - 42, ly, 13, Theme.Dim);
                 ly += 20;
             }
-            if (Ui.Button(new RRect(box.X + 10, ly + 2, 100, 22), "Leave party", size: 13))
+            if (Ui.Button(new Rectangle(box.X + 10, ly + 2, 100, 22), "Leave party", size: 13))
                 _app.Send(new PartyLeave());
             if (Rl.CheckCollisionPointRec(In.Mouse, box))
                 Tip(party.Leader == _me.Id
@@ -232,14 +229,14 @@ public sealed partial class TownScreen : IScreen
         if (party.InviteFrom != null)
         {
             float w = 420, h = 110;
-            var box = new RRect(pic.X + (pic.Width - w) / 2, pic.Y + pic.Height / 2 - h / 2, w, h);
-            Rl.DrawRectangleRec(box, new RColor(7, 16, 34, 240));
-            Rl.DrawRectangleLinesEx(box, 2, new RColor(96, 196, 255, 255));
+            var box = new Rectangle(pic.X + (pic.Width - w) / 2, pic.Y + pic.Height / 2 - h / 2, w, h);
+            Rl.DrawRectangleRec(box, new Color(7, 16, 34, 240));
+            Rl.DrawRectangleLinesEx(box, 2, new Color(96, 196, 255, 255));
             Ui.TextCentered($"{party.InviteFrom} asks you to join their party.", box.X + w / 2, box.Y + 16, StorySize, Theme.Ink);
             Ui.TextCentered("When they take a dungeon, you go down with them.", box.X + w / 2, box.Y + 40, 13, Theme.Dim);
-            if (Ui.Button(new RRect(box.X + w / 2 - 150, box.Y + 64, 140, 32), "Join  · Y", size: 15))
+            if (Ui.Button(new Rectangle(box.X + w / 2 - 150, box.Y + 64, 140, 32), "Join  · Y", size: 15))
                 _app.Send(new PartyAnswer(true));
-            if (Ui.Button(new RRect(box.X + w / 2 + 10, box.Y + 64, 140, 32), "No thanks  · N", size: 15))
+            if (Ui.Button(new Rectangle(box.X + w / 2 + 10, box.Y + 64, 140, 32), "No thanks  · N", size: 15))
                 _app.Send(new PartyAnswer(false));
         }
     }
@@ -264,29 +261,29 @@ public sealed partial class TownScreen : IScreen
     /// The calls for a healer, here and in other towns, and the fees on offer
     /// for your own call.
     /// </summary>
-    void DrawCalls(RRect pic)
+    void DrawCalls(Rectangle pic)
     {
         var list = _app.Calls?.Calls ?? Array.Empty<HealCallLine>();
         if (list.Length > 0)
         {
             int shown = Math.Min(4, list.Length);
             float w = 330, h = 34 + shown * 40 + (list.Length > shown ? 18 : 0);
-            var box = new RRect(pic.X + 10, pic.Y + Top, w, h);
-            Rl.DrawRectangleRec(box, new RColor(10, 12, 20, 215));
-            Rl.DrawRectangleLinesEx(box, 1, new RColor(196, 120, 120, 255));
-            Ui.Text("[ CALLS FOR A HEALER ]", box.X + 10, box.Y + 8, 14, new RColor(255, 160, 150, 255));
+            var box = new Rectangle(pic.X + 10, pic.Y + 44, w, h);
+            Rl.DrawRectangleRec(box, new Color(10, 12, 20, 215));
+            Rl.DrawRectangleLinesEx(box, 1, new Color(196, 120, 120, 255));
+            Ui.Text("[ CALLS FOR A HEALER ]", box.X + 10, box.Y + 8, 14, new Color(255, 160, 150, 255));
             float y = box.Y + 30;
             for (int i = 0; i < shown; i++)
             {
                 var c = list[i];
-                var r = new RRect(box.X + 6, y, w - 12, 36);
+                var r = new Rectangle(box.X + 6, y, w - 12, 36);
                 bool hot = !Ui.Blocked && Rl.CheckCollisionPointRec(In.Mouse, r);
-                if (hot) Rl.DrawRectangleRec(r, new RColor(40, 30, 36, 255));
+                if (hot) Rl.DrawRectangleRec(r, new Color(40, 30, 36, 255));
                 string what = c.Wound != null ? $"{c.Health}%, {c.Wound}" : $"{c.Health}% health";
                 Ui.Text(Fit($"{c.Name}{(c.Party ? " (party)" : "")} · {what}", w - 24, 14), r.X + 6, r.Y + 2, 14, c.Here ? Theme.Ink : Theme.Dim);
-                string offer = c.Here ? "here in town" : $"in {c.Town}";
+                string place = c.Here ? "here in town" : $"in {c.Town}";
                 string fee = c.Fee > 0 ? $" · offers {Coins(c.Fee)}" : "";
-                Ui.Text(Fit($"{offer}{fee} · {Math.Max(0, c.Minutes)} min", w - 24, 13), r.X + 6, r.Y + 19, 13, c.Fee > 0 ? Theme.Gold : Theme.Faint);
+                Ui.Text(Fit($"{place}{fee} · {Math.Max(0, c.Minutes)} min", w - 24, 13), r.X + 6, r.Y + 19, 13, c.Fee > 0 ? Theme.Gold : Theme.Faint);
                 if (hot)
                 {
                     Ui.MouseTaken = true;
@@ -307,32 +304,32 @@ public sealed partial class TownScreen : IScreen
         if (_feeOffer is { } fees)
         {
             float w = 460, h = 70 + Math.Min(3, fees.Length) * 38 + 72;
-            var box = new RRect(pic.X + (pic.Width - w) / 2, pic.Y + pic.Height / 2 - h / 2, w, h);
-            Rl.DrawRectangleRec(box, new RColor(7, 16, 34, 245));
-            Rl.DrawRectangleLinesEx(box, 2, new RColor(255, 160, 150, 255));
+            var box = new Rectangle(pic.X + (pic.Width - w) / 2, pic.Y + pic.Height / 2 - h / 2, w, h);
+            Rl.DrawRectangleRec(box, new Color(7, 16, 34, 245));
+            Rl.DrawRectangleLinesEx(box, 2, new Color(255, 160, 150, 255));
             Ui.TextCentered("Call for a healer", box.X + w / 2, box.Y + 14, 18, Theme.Ink);
             Ui.TextCentered("The players in town hear you, and your party wherever they are.", box.X + w / 2, box.Y + 40, 13, Theme.Dim);
             float fy = box.Y + 66;
             for (int i = 0; i < fees.Length && i < 3; i++)
             {
                 string label = i == 0 ? "No fee" : i == 1 ? $"Half the healers' price: {Coins(fees[i])}" : $"The healers' price: {Coins(fees[i])}";
-                if (Ui.Button(new RRect(box.X + 30, fy, w - 60, 32), $"{label}  · {i + 1}", enabled: fees[i] <= _me.Copper, size: 15))
+                if (Ui.Button(new Rectangle(box.X + 30, fy, w - 60, 32), $"{label}  · {i + 1}", enabled: fees[i] <= _me.Copper, size: 15))
                 { OfferFee(fees[i]); return; }
                 fy += 38;
             }
             Ui.TextCentered("A fee is paid from your purse to whoever heals you, when they do.", box.X + w / 2, fy + 2, 13, Theme.Faint);
-            if (Ui.Button(new RRect(box.X + w - 120, box.Y + h - 38, 100, 28), "Cancel  · Esc", size: 13))
+            if (Ui.Button(new Rectangle(box.X + w - 120, box.Y + h - 38, 100, 28), "Cancel  · Esc", size: 13))
                 _feeOffer = null;
         }
     }
 
-    static void DrawShadow(RRect r, bool left)
+    static void DrawShadow(Rectangle r, bool left)
     {
         for (int i = 0; i < 14; i++)
         {
             byte alpha = (byte)(70 - i * 5);
             int x = left ? (int)r.X - 1 - i : (int)(r.X + r.Width) + i;
-            Rl.DrawRectangle(x, (int)r.Y, 1, (int)r.Height, new RColor((byte)0, (byte)0, (byte)0, alpha));
+            Rl.DrawRectangle(x, (int)r.Y, 1, (int)r.Height, new Color((byte)0, (byte)0, (byte)0, alpha));
         }
     }
 
@@ -341,29 +338,29 @@ public sealed partial class TownScreen : IScreen
     void HandleKeys()
     {
         if (_pane != Pane.Travel) _find.Focused = false;
-        bool typingWords = _deedWords.Focused && (_openDeed != _deedWordsFor || _pane is not (Pane.Place or Pane.Deeds));
-        if (typingWords) _deedWords.Focused = false;                // its page closed: nothing is unsaved, the server holds the words
+        bool wordsPageClosed = _deedWords.Focused && (_openDeed != _deedWordsFor || _pane is not (Pane.Place or Pane.Deeds));
+        if (wordsPageClosed) _deedWords.Focused = false;                // its page closed: nothing is unsaved, the server holds the words
         if (_deedWords.Focused)
         {
-            if (In.Pressed(RKey.Enter) || In.Pressed(RKey.KpEnter)) SendDeedWords();
-            else if (In.Pressed(RKey.Escape)) _deedWords.Focused = false;
+            if (In.Pressed(KeyboardKey.Enter) || In.Pressed(KeyboardKey.KpEnter)) SendDeedWords();
+            else if (In.Pressed(KeyboardKey.Escape)) _deedWords.Focused = false;
             return;
         }
         if (_find.Focused)
         {
-            if (In.Pressed(RKey.Enter) || In.Pressed(RKey.KpEnter))
+            if (In.Pressed(KeyboardKey.Enter) || In.Pressed(KeyboardKey.KpEnter))
             {
                 _find.Focused = false;
                 _route = null;
                 _app.Send(new TravelAsk(_travel?.BuildingId ?? _here.Anchor, _find.Value.Trim() is { Length: > 0 } v ? v : null));
             }
-            else if (In.Pressed(RKey.Escape))
+            else if (In.Pressed(KeyboardKey.Escape))
                 _find.Focused = false;
             return;
         }
         if (_typing)
         {
-            if (In.Pressed(RKey.Enter) || In.Pressed(RKey.KpEnter))
+            if (In.Pressed(KeyboardKey.Enter) || In.Pressed(KeyboardKey.KpEnter))
             {
                 string text = _say.Value.Trim();
                 if (text.StartsWith("/invite ", StringComparison.OrdinalIgnoreCase))
@@ -377,7 +374,7 @@ public sealed partial class TownScreen : IScreen
                 else if (text.Length > 0) _app.Send(new Say(text));
                 _say.Value = ""; _typing = false; _say.Focused = false;
             }
-            else if (In.Pressed(RKey.Escape))
+            else if (In.Pressed(KeyboardKey.Escape))
             {
                 _typing = false; _say.Focused = false; _say.Value = "";
             }
@@ -390,16 +387,16 @@ public sealed partial class TownScreen : IScreen
         if (_feeOffer != null && !_menu)
         {
             for (int i = 0; i < _feeOffer.Length && i < 3; i++)
-                if (In.Pressed(RKey.One + i) || In.Pressed(RKey.Kp1 + i))
+                if (In.Pressed(KeyboardKey.One + i) || In.Pressed(KeyboardKey.Kp1 + i))
                 { OfferFee(_feeOffer[i]); return; }
-            if (In.Pressed(RKey.Escape) || In.Pressed(RKey.U)) { _feeOffer = null; return; }
+            if (In.Pressed(KeyboardKey.Escape) || In.Pressed(KeyboardKey.U)) { _feeOffer = null; return; }
         }
         if (_app.Party?.InviteFrom != null && !_menu)
         {
-            if (In.Pressed(RKey.Y)) { _app.Send(new PartyAnswer(true)); return; }
-            if (In.Pressed(RKey.N)) { _app.Send(new PartyAnswer(false)); return; }
+            if (In.Pressed(KeyboardKey.Y)) { _app.Send(new PartyAnswer(true)); return; }
+            if (In.Pressed(KeyboardKey.N)) { _app.Send(new PartyAnswer(false)); return; }
         }
-        if (In.Pressed(RKey.Escape))
+        if (In.Pressed(KeyboardKey.Escape))
         {
             if (_mapOpen) { _mapOpen = false; if (_moveCast != null) { _moveCast = null; Log("You let the spell go unspoken.", Theme.Faint); } }
             else if (_menu && _reportOpen) { _reportOpen = false; _reportText.Focused = false; }
@@ -409,26 +406,26 @@ public sealed partial class TownScreen : IScreen
             else _menu = true;
         }
         if (_menu) return;
-        if (In.Pressed(RKey.O)) { OpenWorld(); return; }
-        if (In.Pressed(RKey.M)) _mapOpen = !_mapOpen;
+        if (In.Pressed(KeyboardKey.O)) { OpenWorld(); return; }
+        if (In.Pressed(KeyboardKey.M)) _mapOpen = !_mapOpen;
         if (_mapOpen) return;
-        if (In.Pressed(RKey.Enter) || In.Pressed(RKey.KpEnter)) { _typing = true; _say.Focused = true; Rl.GetCharPressed(); return; }
-        if (In.Pressed(RKey.G) || In.Pressed(RKey.Tab)) TogglePlaces();
-        if (In.Pressed(RKey.P)) Toggle(Pane.Place);
-        if (In.Pressed(RKey.C)) _sys.Toggle(-1);
-        if (In.Pressed(RKey.I)) _sys.Toggle(3);
-        if (In.Pressed(RKey.K)) _choices.Ask();
-        if (In.Pressed(RKey.T)) Toggle(Pane.Town);
-        if (In.Pressed(RKey.D) && _pane == Pane.Talk && _talkNpc != null) OpenDeeds(_talkNpc.Id, true);
-        if (In.Pressed(RKey.F1) || In.Pressed(RKey.H)) Toggle(Pane.Help);
-        if (In.Pressed(RKey.E)) OpenTrade();
-        if (In.Pressed(RKey.B)) OpenBoard();
-        if (In.Pressed(RKey.R)) ToggleRest();
-        if (In.Pressed(RKey.U)) ToggleCall();
-        if (In.Pressed(RKey.J)) OpenTravel();
+        if (In.Pressed(KeyboardKey.Enter) || In.Pressed(KeyboardKey.KpEnter)) { _typing = true; _say.Focused = true; Rl.GetCharPressed(); return; }
+        if (In.Pressed(KeyboardKey.G) || In.Pressed(KeyboardKey.Tab)) TogglePlaces();
+        if (In.Pressed(KeyboardKey.P)) Toggle(Pane.Place);
+        if (In.Pressed(KeyboardKey.C)) _sys.Toggle(-1);
+        if (In.Pressed(KeyboardKey.I)) _sys.Toggle(3);
+        if (In.Pressed(KeyboardKey.K)) _choices.Ask();
+        if (In.Pressed(KeyboardKey.T)) Toggle(Pane.Town);
+        if (In.Pressed(KeyboardKey.D) && _pane == Pane.Talk && _talkNpc != null) OpenDeeds(_talkNpc.Id, true);
+        if (In.Pressed(KeyboardKey.F1) || In.Pressed(KeyboardKey.H)) Toggle(Pane.Help);
+        if (In.Pressed(KeyboardKey.E)) OpenTrade();
+        if (In.Pressed(KeyboardKey.B)) OpenBoard();
+        if (In.Pressed(KeyboardKey.R)) ToggleRest();
+        if (In.Pressed(KeyboardKey.U)) ToggleCall();
+        if (In.Pressed(KeyboardKey.J)) OpenTravel();
         if (_pane == Pane.Talk && _talkNpc != null)
             for (int i = 0; i < Topics.Length && i < 9; i++)
-                if (In.Pressed(RKey.One + i) || In.Pressed(RKey.Kp1 + i))
+                if (In.Pressed(KeyboardKey.One + i) || In.Pressed(KeyboardKey.Kp1 + i))
                     Ask(_talkNpc, Topics[i].Id);
     }
 
@@ -467,7 +464,7 @@ public sealed partial class TownScreen : IScreen
     {
         // The bar is the one part of this screen that may not wrap: the scene line
         // and the purse are the game, and everything squeezes around them.
-        Rl.DrawRectangle(0, 0, W, 36, new RColor(16, 14, 20, 235));
+        Rl.DrawRectangle(0, 0, W, 36, new Color(16, 14, 20, 235));
         SceneInfo scene = _town.Scene;
         Ui.Text(scene.Name, 14, 7, 21, Theme.Gold);
         float left = 14 + Ui.Measure(scene.Name, 21).X + 12;

@@ -18,9 +18,9 @@ public sealed partial class TownScreen : IScreen
         for (var i = 0; i < 56; i++)
             DrawRectangle((int)r.X, (int)(r.Y + r.Height - 56 + i), (int)r.Width, 1, new Color((byte)0, (byte)0, (byte)0, (byte)(i * 3.2)));
         // Time, season and weather are always in the caption
-        var di = _town!.District(_here!.District);
+        var district = _town!.District(_here!.District);
         Ui.Text(_here.Name, r.X + 16, r.Y + r.Height - 40, 26, Theme.Gold);
-        if (di != null) Ui.Text(di.Name, r.X + 20 + Ui.Measure(_here.Name, 26).X + 10, r.Y + r.Height - 33, 17, Theme.Ink);
+        if (district != null) Ui.Text(district.Name, r.X + 20 + Ui.Measure(_here.Name, 26).X + 10, r.Y + r.Height - 33, 17, Theme.Ink);
         if (_clock is { } clock)
         {
             var tod = clock.Hour % 24 < 5 ? "Night" : clock.Hour % 24 < 8 ? "Dawn" : clock.Hour % 24 < 12 ? "Morning" : clock.Hour % 24 < 14 ? "Midday" : clock.Hour % 24 < 18 ? "Afternoon" : clock.Hour % 24 < 21 ? "Evening" : "Night";
@@ -30,8 +30,8 @@ public sealed partial class TownScreen : IScreen
             if (clock.Plague is { } sick)
             {
                 var said = char.ToUpperInvariant(sick[0]) + sick[1..] + " holds the town";
-                var tell = sick.IndexOf(" · ", StringComparison.Ordinal);
-                if (tell > 0) said = char.ToUpperInvariant(sick[0]) + sick[1..tell] + " holds the town" + sick[tell..];
+                var sep = sick.IndexOf(" · ", StringComparison.Ordinal);
+                if (sep > 0) said = char.ToUpperInvariant(sick[0]) + sick[1..sep] + " holds the town" + sick[sep..];
                 DrawRectangle((int)r.X, (int)r.Y, (int)(Ui.Measure(said, 17).X + 32), 38, new Color(10, 6, 8, 190));
                 Ui.Text(said, r.X + 16, r.Y + 10, 17, new Color(240, 128, 110, 255));
             }
@@ -79,10 +79,10 @@ public sealed partial class TownScreen : IScreen
     private void DrawActions(Rectangle r)
     {
         float x = r.X, h = r.Height;
-        var could = _me.System?.Choices ?? 0;
-        if (could > 0)
+        var choices = _me.System?.Choices ?? 0;
+        if (choices > 0)
         {
-            var ask = could == 1 ? "Choose  · K" : $"Choose ({could})  · K";
+            var ask = choices == 1 ? "Choose  · K" : $"Choose ({choices})  · K";
             var w = Ui.Measure(ask, 16).X + 34;
             if (Live && Ui.Button(new Rectangle(x, r.Y, w, h), ask, true, 16)) _choices.Ask();
             x += w + 8;
@@ -134,12 +134,12 @@ public sealed partial class TownScreen : IScreen
             x += w + 8;
         }
 
-        var who = PeopleHere().Count;
-        var about = PlayersHere().Count;
+        var people = PeopleHere().Count;
+        var players = PlayersHere().Count;
         var todo = _hereDeeds?.Deeds.Count(d => d.Why == null) ?? 0;
-        var places = (who + about == 0 ? "This place" : $"People here ({who + about})") + (todo > 0 ? $" · {todo} to do" : "") + "  · P";
-        var pw = Ui.Measure(places, 16).X + 34;
-        if (Live && Ui.Button(new Rectangle(x, r.Y, pw, h), places, true, 16)) Toggle(Pane.Place);
+        var placeLabel = (people + players == 0 ? "This place" : $"People here ({people + players})") + (todo > 0 ? $" · {todo} to do" : "") + "  · P";
+        var pw = Ui.Measure(placeLabel, 16).X + 34;
+        if (Live && Ui.Button(new Rectangle(x, r.Y, pw, h), placeLabel, true, 16)) Toggle(Pane.Place);
         x += pw + 8;
 
         var field = new Rectangle(x, r.Y, r.X + r.Width - x, h);
@@ -309,20 +309,20 @@ public sealed partial class TownScreen : IScreen
             if (!expanded) continue;   // the rest of what's here pushes the rest down the drawer
             foreach (var p in _town.In(d.Kind))
             {
-                var p2 = p == _here;
+                var isHere = p == _here;
                 var row2 = new Rectangle(r.X + 4, y, r.Width - 8, rowH - 6);
-                var h2 = over && CheckCollisionPointRec(In.Mouse, row2);
-                if (p2) DrawRectangleRounded(row2, 0.20f, 6, new Color(70, 60, 40, 200));
-                else if (h2) DrawRectangleRounded(row2, 0.20f, 6, Theme.ButtonHot);
+                var hPlace = over && CheckCollisionPointRec(In.Mouse, row2);
+                if (isHere) DrawRectangleRounded(row2, 0.20f, 6, new Color(70, 60, 40, 200));
+                else if (hPlace) DrawRectangleRounded(row2, 0.20f, 6, Theme.ButtonHot);
                 if (p.Trades) DrawCircle((int)(x + 26), (int)y + 12, 3, Theme.Gold);
-                var here2 = _town.Scene.People.Count(n => (n.At >= 0 ? _town.PlaceOf(n.At) : _town.Square) == p);
+                var peopleThere = _town.Scene.People.Count(n => (n.At >= 0 ? _town.PlaceOf(n.At) : _town.Square) == p);
                 var among = _others.Values.Count(o => o.At >= 0 && _town.PlaceOf(o.At) == p);
                 // More than one there names how many
-                Ui.Text(p.Count > 1 ? $"{p.Name} ×{p.Count}" : p.Name, x + 36, y + 3, 15, p2 ? Theme.Gold : h2 ? Theme.Ink : Theme.Dim);
+                Ui.Text(p.Count > 1 ? $"{p.Name} ×{p.Count}" : p.Name, x + 36, y + 3, 15, isHere ? Theme.Gold : hPlace ? Theme.Ink : Theme.Dim);
                 var tail = r.X + r.Width - 18;   // counts, in their own columns
                 if (among > 0) { var t = $"{among}"; tail -= Ui.Measure(t, 13).X; Ui.Text(t, tail, y + 5, 13, Theme.Accent); tail -= 8; }
-                if (here2 > 0) { var t = $"{here2}"; tail -= Ui.Measure(t, 13).X; Ui.Text(t, tail, y + 5, 13, Theme.Faint); }
-                if (h2 && In.Click) GoTo(p);
+                if (peopleThere > 0) { var t = $"{peopleThere}"; tail -= Ui.Measure(t, 13).X; Ui.Text(t, tail, y + 5, 13, Theme.Faint); }
+                if (hPlace && In.Click) GoTo(p);
                 y += 24;
             }
             y += 6;

@@ -31,34 +31,34 @@ public sealed partial class TownScreen : IScreen
         if (_here.Trades)
         {
             if (Live && Ui.Button(new Rectangle(x, y, w, 34), "Trade here  (E)", true, StorySize)) OpenTrade();
-            y += Top;
+            y += 44;
         }
         if (AtBoard)
         {
             if (Live && Ui.Button(new Rectangle(x, y, w, 34), "The quest board  (B)", true, StorySize)) OpenBoard();
-            y += Top;
+            y += 44;
         }
         if (AtDeparture)
         {
             if (Live && Ui.Button(new Rectangle(x, y, w, 34), "Travel to another town  (J)", true, StorySize)) OpenTravel();
-            y += Top;
+            y += 44;
         }
         if (AtHealers)
         {
             if (Live && Ui.Button(new Rectangle(x, y, w, 34), "The healers", true, StorySize)) OpenHealers();
-            y += Top;
+            y += 44;
         }
         if (AtTeachers)
         {
             if (Live && Ui.Button(new Rectangle(x, y, w, 34), "Learn magic", true, StorySize)) OpenTeachers();
-            y += Top;
+            y += 44;
         }
         // Lies down and gets up.
         if (AtStay)
         {
             if (Live && Ui.Button(new Rectangle(x, y, w, 34), _resting ? "Get up  (R)" : "Lie down and rest  (R)", true, StorySize))
                 ToggleRest();
-            y += Top;
+            y += 44;
         }
         if (_hereDeeds is { Deeds.Length: > 0 } dl)
         {
@@ -71,7 +71,7 @@ public sealed partial class TownScreen : IScreen
         y += 26;
         foreach (var n in people)
         {
-            var row = new Rectangle(r.X + 6, y - 3, r.Width - 12, Top);
+            var row = new Rectangle(r.X + 6, y - 3, r.Width - 12, 44);
             bool hover = Live && Rl.CheckCollisionPointRec(In.Mouse, row) && Rl.CheckCollisionPointRec(In.Mouse, r);
             if (hover) { Rl.DrawRectangleRounded(row, 0.2f, 6, Theme.ButtonHot); Ui.MouseTaken = true; }
             // You look at someone to find out who they are; a press on their
@@ -131,18 +131,16 @@ public sealed partial class TownScreen : IScreen
         Ui.Text(Fit(Seen(npc), w, 14f), x, r.Y + 40f, 14f, Theme.Dim);
         if (mood.Length > 0)
         {
-            string word = mood;
-            float wx = r.X + r.Width - 18 - Ui.Measure(word, 14).X;
-            Ui.Text(word, wx, r.Y + 18, 14, mood is "warm" ? Theme.Good : mood is "curt" ? Theme.Bad : mood is "haughty" ? Theme.Rarity("Epic") : Theme.Faint);
+            float wx = r.X + r.Width - 18 - Ui.Measure(mood, 14).X;
+            Ui.Text(mood, wx, r.Y + 18, 14, mood is "warm" ? Theme.Good : mood is "curt" ? Theme.Bad : mood is "haughty" ? Theme.Rarity("Epic") : Theme.Faint);
         }
 
         // The conversation so far, with what you asked in your own colour.
         var area = new Rectangle(lines.X, lines.Y + 64, lines.Width, lines.Height - 64);
         Rl.DrawLine((int)x, (int)area.Y - 4, (int)(x + w), (int)area.Y - 4, Theme.PanelEdge);
-        float total = 0;
         var heights = _talkLines.Select(l => Ui.Wrapped(Line(l), x, 0, w, 16, Theme.Ink,
             false) + (l.Kind == "ask" ? 14 : 6)).ToList();
-        total = heights.Sum();
+        float total = heights.Sum();
         if (Rl.CheckCollisionPointRec(In.Mouse, area) && Live)
             _paneScroll = MathF.Max(0, _paneScroll + Rl.GetMouseWheelMove() * 40);
         _paneScroll = MathF.Min(_paneScroll, MathF.Max(0, total - area.Height + 16));
@@ -248,7 +246,7 @@ public sealed partial class TownScreen : IScreen
                 {
                     // A choice too wide for a row on its own is cut to fit,
                     // with the full sentence on mouse-over.
-                    string cl = Ui.Measure(c.Label, 14f).X + 24 > w - 10 ? Fit(c.Label, w - Top, 14) : c.Label;
+                    string cl = Ui.Measure(c.Label, 14f).X + 24 > w - 10 ? Fit(c.Label, w - 44, 14) : c.Label;
                     float cw = Ui.Measure(cl, 14f).X + 24;
                     if (cx + cw > x + w) { cx = x + 10; y += 32f; }
                     var cb = new Rectangle(cx, y, cw, 28f);
@@ -311,7 +309,7 @@ public sealed partial class TownScreen : IScreen
 
             Ui.Text(l.Good, x, y, 18, Theme.Ink);
             if (l.What is not null && Live && y > topY - 10 && y < stockBottom
-                && Rl.CheckCollisionPointRec(In.Mouse, new Rectangle(x - 6, y - 4, w + 12, Top)))
+                && Rl.CheckCollisionPointRec(In.Mouse, new Rectangle(x - 6, y - 4, w + 12, 44)))
                 tip = $"{l.Good}\n{l.What}";
             string unit = $"a {l.Unit}, {l.Weight:0.#} kg";
             Ui.Text(unit, x + w - Ui.Measure(unit, 14).X, y + 3, 14, Theme.Faint);
@@ -371,15 +369,15 @@ public sealed partial class TownScreen : IScreen
         Ui.Text($"Travel from {td.Here}", x, y, 22, Theme.Gold); y += 30;
         if (td.Note is not null) y += Ui.Wrapped(td.Note, x, y, w, 13, Theme.Faint) + 6;
         var field = new Rectangle(x, y, w - 90, 32);
-        bool ktaken = Ui.Blocked;
-        Ui.Blocked = ktaken || !Live;
+        bool wasBlocked = Ui.Blocked;
+        Ui.Blocked = wasBlocked || !Live;
         _find.Draw(field, 16f);
         if (Ui.Button(new Rectangle(x + w - 82, y, 82, 32), "Find", true, 15f))
         {
             _find.Focused = false;
             _route = null; _app.Send(new TravelAsk(_travel?.BuildingId ?? _here.Anchor, _find.Value.Trim().Length > 0 ? _find.Value.Trim() : null));
         }
-        Ui.Blocked = ktaken;
+        Ui.Blocked = wasBlocked;
         y += 42;
         if (_paneErr is not null) y += Ui.Wrapped(_paneErr, x, y, w, 14, Theme.Bad) + 6;
         // The list is longer than the box: scrolled like the goods list and

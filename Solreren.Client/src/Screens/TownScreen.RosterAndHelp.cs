@@ -35,8 +35,8 @@ public sealed partial class TownScreen : IScreen
         foreach (var p in ro.People)
         {
             var row = new Rectangle(x - 4, ry, tw + 8, 42);
-            bool on = ry + 46 > listTop && ry < listBottom;
-            bool sel = _rosterPick!.Contains(p.Id), hot = on && Live
+            bool vis = ry + 46 > listTop && ry < listBottom;
+            bool sel = _rosterPick!.Contains(p.Id), hot = vis && Live
                 && Rl.CheckCollisionPointRec(In.Mouse, row) && In.Mouse.Y > listTop && In.Mouse.Y < listBottom;
             Rl.DrawRectangleRec(row, sel ? new Color(40, 36, 26, 255) : hot ? new Color(28, 26, 34, 255) : new Color(20, 19, 26, 255));
             var box = new Rectangle(row.X + 8, ry + 12, 16, 16);
@@ -49,12 +49,12 @@ public sealed partial class TownScreen : IScreen
             string terms = (p.Fee > 0 ? "asks " + Coins(p.Fee) + " up front · " : "")
                 + $"{p.Rank} rank · {p.Role} · health {p.Health}%";
             Ui.Text(Fit(p.Why ?? terms, tw - 170, 12), x + 26, ry + 23, 12, p.Why is { } ? Theme.Bad : p.Fee > 0 ? Theme.Gold : Theme.Faint);
-            if (ro.CanHire && !p.Retainer && p.Why is null && on)
+            if (ro.CanHire && !p.Retainer && p.Why is null && vis)
             {
                 var hb = new Rectangle(row.X + row.Width - 150, ry + 8, 142, 26);
-                bool lock_ = Ui.Blocked; Ui.Blocked = lock_ || !Live || In.Mouse.Y <= listTop || In.Mouse.Y >= listBottom;
+                bool wasBlocked = Ui.Blocked; Ui.Blocked = wasBlocked || !Live || In.Mouse.Y <= listTop || In.Mouse.Y >= listBottom;
                 if (Ui.Button(hb, "Hire · " + Coins(p.Wage) + "/wk", true, 12)) _app.Send(new HireAsk(ro.BuildingId, ro.QuestId, p.Id));
-                bool onHire = Rl.CheckCollisionPointRec(In.Mouse, hb); Ui.Blocked = lock_;
+                bool onHire = Rl.CheckCollisionPointRec(In.Mouse, hb); Ui.Blocked = wasBlocked;
                 if (onHire) hot = false;
             }
             if (hot && In.Click && p.Why is null && !p.Retainer)

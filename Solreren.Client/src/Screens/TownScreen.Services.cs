@@ -141,17 +141,17 @@ public sealed partial class TownScreen : IScreen
             Ui.Text(Fit(tr.Name, right - rankW - x - 10, StorySize), x, y, StorySize, tr.CanHunt ? Theme.Ink : Theme.Dim);
             Ui.Text(Fit($"{tr.Kind} · level {tr.Level} · {(tr.AtSea ? "at sea, " : "")}{tr.Where}", w, 13), x, y + 22, 13, Theme.Dim);
             Ui.Text(tr.BountyText, x, y + 40, 15, tr.Bounty > 0 ? Theme.Gold : Theme.Faint);
-            float dw = x + Ui.Measure(tr.BountyText, 15).X + 12;
-            Ui.Text(Fit((tr.Days <= 1 ? "a day away" : $"about {tr.Days} days away") + (tr.Posted ? " · on the boards" : ""), x + w - dw, 13), dw, y + 42, 13, Theme.Faint);
+            float daysX = x + Ui.Measure(tr.BountyText, 15).X + 12;
+            Ui.Text(Fit((tr.Days <= 1 ? "a day away" : $"about {tr.Days} days away") + (tr.Posted ? " · on the boards" : ""), x + w - daysX, 13), daysX, y + 42, 13, Theme.Faint);
             Ui.Text(Fit(tr.Deeds, w, 13), x, y + 62, 13, Theme.Dim);
             float by = y + 84;
             if (tr.CanHunt && showing)
             {
-                bool page = Ui.Blocked;
-                Ui.Blocked = page || !Live || In.Mouse.Y <= top || In.Mouse.Y >= bottom;
+                bool wasBlocked = Ui.Blocked;
+                Ui.Blocked = wasBlocked || !Live || In.Mouse.Y <= top || In.Mouse.Y >= bottom;
                 var (cells, size) = ButtonRow(x + w, by, 28, w, 124);
                 if (Ui.Button(cells[0], "Hunt it…", true, size)) _app.Send(new TerrorHunt(b.BuildingId, tr.Id));
-                Ui.Blocked = page;
+                Ui.Blocked = wasBlocked;
             }
             else if (!tr.CanHunt && tr.Locked != null) Ui.Text(Fit(tr.Locked, w, 12), x, by + 6, 12, Theme.Bad);
             if (hot)
