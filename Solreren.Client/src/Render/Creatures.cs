@@ -39,7 +39,7 @@ public static partial class Creatures
                 if (m.MeshCount > 0)
                 {
                     var box = Rl.GetModelBoundingBox(m);
-                    if (look.Shift is { } e) Recolour(m, e.h, e.s, e.l);
+                    if (look.Shift is { } shift) Recolour(m, shift.h, shift.s, shift.l);
                     body = new Body(m, MathF.Max(1e-2f, box.Max.Y - box.Min.Y),
                         MathF.Max(1e-2f, (box.Max.X - box.Min.X) / 2));
                 }
@@ -57,43 +57,43 @@ public static partial class Creatures
     private static bool Scurry(Look look, Body body, Pose p, string a, double t, double now,
         Vector3 at, float face, Color tint)
     {
-        float stretch = 1, spin = 0, gag = 0, rise = 0, jku = 0, tilt = 0;
+        float stretch = 1, lift = 0, topple = 0, pitch = 0, lunge = 0, tilt = 0;
         float phase = (float)now + at.X * 1.3f + at.Z * 0.7f;
         stretch += 0.015f * MathF.Sin(phase * 3.1f);
-        rise = 0.035f * MathF.Max(0f, MathF.Sin(phase * 1.7f)) * MathF.Sin(phase * 19f);
+        pitch = 0.035f * MathF.Max(0f, MathF.Sin(phase * 1.7f)) * MathF.Sin(phase * 19f);
         if (a is "Walking_A" or "Running_A")
         {
             var hz = a == "Running_A" ? 17 : 12;
-            spin = 0.035f * MathF.Abs(MathF.Sin((float)t * hz));
+            lift = 0.035f * MathF.Abs(MathF.Sin((float)t * hz));
             tilt = 0.07f * MathF.Sin((float)t * hz * 0.5f);
-            rise = 0.04f * MathF.Sin((float)t * hz + 0.8f);
+            pitch = 0.04f * MathF.Sin((float)t * hz + 0.8f);
         }
         else if (a.Contains("Attack") || a.Contains("Shoot") || a.StartsWith("Spellcast"))
         {
             var k = (float)Math.Clamp(t / 0.55, 0, 1);
-            if (k < 0.3f) { var u = k / 0.3f; jku = -0.08f * u; rise = -0.08f * u; }
-            else if (k < 0.55f) { var u = (k - .3f) / .25f; jku = -0.08f + 0.38f * u; rise = -0.08f + 0.26f * u; spin = 0.06f * MathF.Sin(u * MathF.PI); }
-            else { var u = (k - 0.55f) / .45f; jku = 0.30f * (1 - u); rise = 0.18f * (1 - u); }
+            if (k < 0.3f) { var u = k / 0.3f; lunge = -0.08f * u; pitch = -0.08f * u; }
+            else if (k < 0.55f) { var u = (k - .3f) / .25f; lunge = -0.08f + 0.38f * u; pitch = -0.08f + 0.26f * u; lift = 0.06f * MathF.Sin(u * MathF.PI); }
+            else { var u = (k - 0.55f) / .45f; lunge = 0.30f * (1 - u); pitch = 0.18f * (1 - u); }
         }
         else if (a.StartsWith("Hit") || a == "Block" || a.StartsWith("Dodge"))
         {
             float tt = (float)t, e = MathF.Exp(-6f * tt);
-            jku = -0.14f * MathF.Sin(MathF.Min(1f, tt * 6f) * MathF.PI / 2) * e * 2f;
-            rise = -0.10f * e;
+            lunge = -0.14f * MathF.Sin(MathF.Min(1f, tt * 6f) * MathF.PI / 2) * e * 2f;
+            pitch = -0.10f * e;
             tilt = 0.06f * MathF.Sin(tt * 40f) * e;
         }
         else if (a.StartsWith("Death"))
         {
             var u = (float)Math.Clamp(p.Hold && p.Start < 0 ? 1.0 : t / 0.5, 0, 1);
             var k = 1 - (1 - u) * (1 - u);
-            gag = 1.45f * k;
+            topple = 1.45f * k;
         }
-        var nrm = look.Scale * 1.15f / body.Height;
-        spin += body.HalfWidth * nrm * MathF.Sin(gag);
+        var nrm = look.Scale * Figures.Standing / body.Height;
+        lift += body.HalfWidth * nrm * MathF.Sin(topple);
         var world = RM.MatrixMultiply(RM.MatrixMultiply(RM.MatrixMultiply(RM.MatrixMultiply(
-            RM.MatrixScale(nrm, nrm * stretch, nrm), RM.MatrixRotateX(rise)), RM.MatrixRotateZ(gag)),
+            RM.MatrixScale(nrm, nrm * stretch, nrm), RM.MatrixRotateX(pitch)), RM.MatrixRotateZ(topple)),
             RM.MatrixRotateY(face + tilt)), RM.MatrixTranslate(
-                at.X + MathF.Sin(face) * jku, at.Y + spin, at.Z + MathF.Cos(face) * jku));
+                at.X + MathF.Sin(face) * lunge, at.Y + lift, at.Z + MathF.Cos(face) * lunge));
         var model = body.Model;
         model.Transform = RM.MatrixMultiply(body.Model.Transform, world);
         Rl.DrawModel(model, Vector3.Zero, 1f, Figures.Mul(look.Tint, tint));
@@ -135,7 +135,7 @@ public static partial class Creatures
         // the attacks, flinch for the hits, collapse for the dead. At rest a constant
         // breathing, phase-offset per position so a group is not a board of clones
         float squash = 1, stretch = 1;
-        float spin = 0, jku = 0, tilt = 0;
+        float lift = 0, lunge = 0, tilt = 0;
         float phase = (float)now * 2.4f + at.X * 1.7f + at.Z;
         stretch += 0.045f * MathF.Sin(phase);
         squash -= 0.03f * MathF.Sin(phase);
@@ -143,7 +143,7 @@ public static partial class Creatures
         {
             var pace = (float)(t * (anim == "Running_A" ? 2.8 : 2.0) % 1.0);
             var step = MathF.Sin(pace * MathF.PI);
-            spin = 0.14f * step;
+            lift = 0.14f * step;
             stretch += 0.16f * step - (pace < 0.12f ? 0.22f * (1 - pace / 0.12f) : 0);
             squash -= 0.08f * step - (pace < 0.12f ? 0.14f * (1 - pace / 0.12f) : 0);
         }
@@ -153,17 +153,17 @@ public static partial class Creatures
             if (k < 0.35f)                       // wind back
             {
                 var u = k / 0.35f;
-                stretch += 0.30f * u; squash -= 0.15f * u; jku = -0.05f * u;
+                stretch += 0.30f * u; squash -= 0.15f * u; lunge = -0.05f * u;
             }
             else if (k < 0.6f)                   // strike forward
             {
                 var u = (k - 0.35f) / 0.25f;
-                stretch += 0.30f - 0.65f * u; squash += -0.15f + 0.45f * u; jku = 0.32f * u;
+                stretch += 0.30f - 0.65f * u; squash += -0.15f + 0.45f * u; lunge = 0.32f * u;
             }
             else                                 // settle
             {
                 var u = (k - 0.6f) / 0.4f;
-                stretch += -0.35f * (1 - u); squash += 0.30f * (1 - u); jku = 0.32f * (1 - u);
+                stretch += -0.35f * (1 - u); squash += 0.30f * (1 - u); lunge = 0.32f * (1 - u);
             }
         }
         else if (anim.StartsWith("Hit") || anim == "Block" || anim.StartsWith("Dodge"))
@@ -186,15 +186,14 @@ public static partial class Creatures
             squash -= 0.06f * MathF.Sin((float)t * 9f);
         }
 
-        var nrm = look.Scale * 1.15f / body.Height;          // ~1.15m tall
-        var shear = new Matrix4x4(1, tilt, 0, 0, 0, 1, 0, 0, 0, jku, 1, 0, 0, 0, 0, 1);
+        var nrm = look.Scale * Figures.Standing / body.Height;  // ~1.15m tall
+        var shear = new Matrix4x4(1, tilt, 0, 0, 0, 1, 0, 0, 0, lunge, 1, 0, 0, 0, 0, 1);
         var world = RM.MatrixMultiply(RM.MatrixMultiply(
             RM.MatrixMultiply(RM.MatrixScale(nrm * squash, nrm * stretch, nrm * squash), shear),
-            RM.MatrixRotateY(face)), RM.MatrixTranslate(at.X, at.Y + spin, at.Z));
-        var tn = Figures.Mul(look.Tint, tint);
+            RM.MatrixRotateY(face)), RM.MatrixTranslate(at.X, at.Y + lift, at.Z));
         var model = body.Model;
         model.Transform = RM.MatrixMultiply(body.Model.Transform, world);
-        Rl.DrawModel(model, Vector3.Zero, 1f, tn);
+        Rl.DrawModel(model, Vector3.Zero, 1f, Figures.Mul(look.Tint, tint));
         return true;
     }
 }

@@ -332,11 +332,11 @@ public static class DarkFx
         if (hurt > .01f)
         {
             float a = 0.65f + 0.35f * MathF.Sin((float)GetTime() * (2f + hurt * 4));
-            byte R = (byte)Math.Min(200, 160 * hurt * a);
-            DrawRectangleGradientV(0, 0, w, h / 3, new Color((byte)120, (byte)0, (byte)0, R), new Color(120, 0, 0, 0));
-            DrawRectangleGradientV(0, h - h / 3, w, h / 3, new Color(120, 0, 0, 0), new Color((byte)120, (byte)0, (byte)0, R));
-            DrawRectangleGradientH(0, 0, w / 4, h, new Color((byte)120, (byte)0, (byte)0, R), new Color(120, 0, 0, 0));
-            DrawRectangleGradientH(w - w / 4, 0, w / 4, h, new Color(120, 0, 0, 0), new Color((byte)120, (byte)0, (byte)0, R));
+            byte alpha = (byte)Math.Min(200, 160 * hurt * a);
+            DrawRectangleGradientV(0, 0, w, h / 3, new Color((byte)120, (byte)0, (byte)0, alpha), new Color(120, 0, 0, 0));
+            DrawRectangleGradientV(0, h - h / 3, w, h / 3, new Color(120, 0, 0, 0), new Color((byte)120, (byte)0, (byte)0, alpha));
+            DrawRectangleGradientH(0, 0, w / 4, h, new Color((byte)120, (byte)0, (byte)0, alpha), new Color(120, 0, 0, 0));
+            DrawRectangleGradientH(w - w / 4, 0, w / 4, h, new Color(120, 0, 0, 0), new Color((byte)120, (byte)0, (byte)0, alpha));
         }
     }
 

@@ -132,16 +132,16 @@ public static partial class Figures
     static unsafe void Hold(Rig rig, Transform* poses, string? prop, string bone, Matrix4x4 world, Color c)
     {
         if (prop == null || !rig.Bone.TryGetValue(bone, out var hand) ||
-            Prop(prop) is not { } put) return;
+            Prop(prop) is not { } held) return;
         var pose = poses[hand];
         var at = MatrixMultiply(MatrixMultiply(
             MatrixScale(pose.Scale.X, pose.Scale.Y, pose.Scale.Z),
             QuaternionToMatrix(pose.Rotation)), MatrixTranslate(
             pose.Translation.X, pose.Translation.Y, pose.Translation.Z));
         var m = MatrixMultiply(MatrixMultiply(rig.Model.Transform, at), world);
-        for (int i = 0; i < put.MeshCount; i++)
-            DrawTinted(put.Meshes[i], put.Materials[put.MeshMaterial[i]],
-                MatrixMultiply(put.Transform, m), c);
+        for (int i = 0; i < held.MeshCount; i++)
+            DrawTinted(held.Meshes[i], held.Materials[held.MeshMaterial[i]],
+                MatrixMultiply(held.Transform, m), c);
     }
 
     // raylib 5.5 has no blend between two clips: mix the two frames' bone poses, pose the

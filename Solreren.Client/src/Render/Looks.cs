@@ -23,7 +23,7 @@ public static class Looks
 
     static Look Person(DelveFighter f)
     {
-        var (rig, aMain, aOff, style) = f.Role switch
+        var (rig, main, off, style) = f.Role switch
         {
             "Warrior" or "Spellblade" or "Leader" or "Civic" =>
                 ("Knight", "sword_1handed", "shield_badge", "1h"),
@@ -49,18 +49,18 @@ public static class Looks
             // Worn weapon: the kind's own model in a COMBAT stance — bows and
             // polearms brace against a body, a sword is drawn, not spread.
             var (w, ws) = Weapon(parts[0]);
-            aMain = w;
+            main = w;
             if (ws is not null) style = f.Caster ? "spell" : ws;
-            aOff = parts.Length > 1 ? Shield(parts[1]) : null;
+            off = parts.Length > 1 ? Shield(parts[1]) : null;
             // A bow or polearm is two-handed: a shield carried beside one is not
             // on either hand.
-            if (style is "2h" or "bow") aOff = null;
+            if (style is "2h" or "bow") off = null;
             // An unfamiliar blade would come out imaginary.
             if (w is null && !f.Caster) style = "fist";
         }
 
         var (sc, tint) = People(f.Race!);
-        return new(rig, aMain, aOff, sc, tint, style, style == "2h" ? "2H_Melee_Idle" : "Idle");
+        return new(rig, main, off, sc, tint, style, style == "2h" ? "2H_Melee_Idle" : "Idle");
     }
 
     static readonly Color White = new(255, 255, 255, 255);
@@ -127,22 +127,22 @@ public static class Looks
     /// them the same scamper so the family is one family.</summary>
     static Look? Rat(string k, float big)
     {
-        var (rot, len, wide) = k switch
+        var (hue, sat, light) = k switch
         {
             "Plague Rat" => ((float?)78, 0.42f, 0.82f),
             "Dire Rat" => ((float?)-1f, 0.75f, 0.62f),
             _ => ((float?)null, 0.5f, 0.48f),
         };
         return new("creatures/Rat", null, null, (k == "Dire Rat" ? 0.68f : k == "Plague Rat" ? 0.5f : 0.48f) * big,
-            new(255, 255, 255, 255), "fist", "Idle")
-        { Shift = rot is { } r ? (r, len, wide) : null, Motion = "scurry" };
+            White, "fist", "Idle")
+        { Shift = hue is { } h ? (h, sat, light) : null, Motion = "scurry" };
     }
 
     /// <summary>The slime line: a body of material, the same shape for all of
     /// them and the colour doing the telling.</summary>
     static Look? Slime(string k, float big)
     {
-        var (hue, sat, bulk) = k switch
+        var (hue, sat, light) = k switch
         {
             "Acid Slime" => ((float?)68, 1.15f, 1.1f),
             "Blue Slime" => ((float?)212, 1.0f, 1.0f),
@@ -158,8 +158,8 @@ public static class Looks
         var stature = k == "Slime Monarch" ? 1.35f : k is "Magma Slime" or "Metal Slime" ? 0.75f
                     : k == "Grey Ooze" ? 0.8f : 0.68f;
         return new("creatures/Slime", null, null, stature * big,
-            new(255, 255, 255, 255), "fist", "Idle")
-        { Shift = hue is { } hh ? (hh, sat, bulk) : null };
+            White, "fist", "Idle")
+        { Shift = hue is { } h ? (h, sat, light) : null };
     }
 
     /// <summary>Other monsters are figures, then people, then coloured Skelefigs.</summary>
@@ -205,7 +205,7 @@ public static class Looks
                     "Goblin Shaman" => Has("GoblinShaman") ? Skelefig("GoblinShaman", "staff", null, 0.72f, White, "spell") : Has("Goblin") ? Skelefig("Goblin", "staff", null, 0.72f, C(215, 225, 255), "spell") : Skelefig("Mage", "staff", null, 0.72f, C(160, 210, 140), "spell"),
                     "Goblin Warchief" => Has("Goblin") ? Skelefig("Goblin", "axe_2handed", null, 0.85f, C(235, 215, 200), "2h") : Skelefig("Barbarian", "axe_2handed", null, 0.85f, C(150, 200, 130), "2h"),
                     "Kobold Skulker" => Skelefig("Rogue_Hooded", "dagger", null, 0.66f, C(210, 150, 120), "1h"),
-                    "Bandit" when Has("Bandit") => f.Reach <= 1 ? Skelefig("Bandit", "sword_1handed", "dagger", 1f, White, "dual") with { }
+                    "Bandit" when Has("Bandit") => f.Reach <= 1 ? Skelefig("Bandit", "sword_1handed", "dagger", 1f, White, "dual")
                         : Skelefig("Bandit", null, Figures.Prop("longbow") is not null ? "longbow" : null, 1f, White, "bow") with { Set = "Bow_" },
                     "Bandit" => f.Reach > 1 ? Skelefig("Rogue_Hooded", "crossbow_2handed", null, 1f, White, "bow")
                         : Skelefig("Rogue_Hooded", "sword_1handed", "dagger", 1f, White, "dual"),

@@ -119,8 +119,8 @@ public static class Scenery
             Raymath.MatrixMultiply(Raymath.MatrixScale(scale, scale, scale),
                                    Raymath.MatrixRotateY(yaw)),
             Raymath.MatrixTranslate(at.X, at.Y, at.Z));
-        float cy = MathF.Cos(yaw);
-        float sn = MathF.Sin(yaw);
+        float cos = MathF.Cos(yaw);
+        float sin = MathF.Sin(yaw);
         for (int i = 0; i < p.Model.MeshCount; i++)
         {
             Mesh me = p.Model.Meshes[i];
@@ -135,8 +135,8 @@ public static class Scenery
                           z = me.Normals[(v * 3) + 2];
                     // the normal turns with the piece, and any
                     // vertical part of it stays up
-                    float nx = x * cy + z * sn;
-                    float nz = -x * sn + z * cy;
+                    float nx = x * cos + z * sin;
+                    float nz = -x * sin + z * cos;
                     float faced = Shapes.Facing(nx, yn, nz);
                     // darken toward the feet: full shade from 0.35 of
                     // the piece's height upward

@@ -1,7 +1,6 @@
 using System.Numerics;
 using Solreren.Protocol;
 using Raylib_cs;
-using RL = Raylib_cs;
 using Color = Raylib_cs.Color;
 using Rectangle = Raylib_cs.Rectangle;
 using Vector2 = System.Numerics.Vector2;
@@ -33,13 +32,13 @@ public static class Shapes
                          (byte)System.Math.Clamp(B, 0, 255), c.A);
     }
 
-    static void Col(Color c) => RL.Rlgl.Color4ub(c.R, c.G, c.B, c.A);
-    static void V(float x, float y, float z) => RL.Rlgl.Vertex3f(x, y, z);
+    static void Col(Color c) => Rlgl.Color4ub(c.R, c.G, c.B, c.A);
+    static void V(float x, float y, float z) => Rlgl.Vertex3f(x, y, z);
 
     public static void Box(float x, float y0, float z, float w, float h, float d, Color c, bool top = true)
     {
         float x0 = x - w / 2, x1 = x + w / 2, z0 = z - d / 2, z1 = z + d / 2, y1 = y0 + h;
-        RL.Rlgl.Begin(DrawMode.Quads);
+        Rlgl.Begin(DrawMode.Quads);
         if (top)
         {
             Col(Shade(c, Top));
@@ -53,19 +52,19 @@ public static class Shapes
         V(x1, y0, z1); V(x1, y0, z0); V(x1, y1, z0); V(x1, y1, z1);
         Col(Shade(c, West));
         V(x0, y0, z0); V(x0, y0, z1); V(x0, y1, z1); V(x0, y1, z0);
-        RL.Rlgl.End();
+        Rlgl.End();
     }
 
     public static void Flat(float x0, float z0, float x1, float z1, float y, Color c)
     {
-        RL.Rlgl.Begin(DrawMode.Quads);
+        Rlgl.Begin(DrawMode.Quads);
         Col(Shade(c, Top));
         V(x0, y, z0); V(x0, y, z1); V(x1, y, z1); V(x1, y, z0);
-        RL.Rlgl.End();
+        Rlgl.End();
     }
 
     public static void Gable(float x, float y, float z, float w, float d, float h, Color roof, Color gable,
-                             bool ends = true, System.Nullable<Raylib_cs.Texture2D> roofTex = null, bool bright = false, float tile = 3f)
+                             bool ends = true, Texture2D? roofTex = null, bool bright = false, float tile = 3f)
     {
         float e = 0.35f;
         float x0 = x - w / 2 - e, x1 = x + w / 2 + e, z0 = z - d / 2 - e, z1 = z + d / 2 + e;
@@ -95,11 +94,11 @@ public static class Shapes
     }
 
     static void Gable(float x, float y, float z, float w, float d, float h, Color roof, Color gable,
-                      bool ends, System.Nullable<Raylib_cs.Texture2D> roofTex, bool slopes)
+                      bool ends, Texture2D? roofTex, bool slopes)
     {
         float e = 0.35f;
         float x0 = x - w / 2 - e, x1 = x + w / 2 + e, z0 = z - d / 2 - e, z1 = z + d / 2 + e;
-        RL.Rlgl.Begin(DrawMode.Triangles);
+        Rlgl.Begin(DrawMode.Triangles);
         if (w >= d)
         {
             float yR = y + h;
@@ -136,10 +135,10 @@ public static class Shapes
                 V(x1 - e, y, z0 + e); V(x0 + e, y, z0 + e); V(x, yR, z0 + e);
             }
         }
-        RL.Rlgl.End();
+        Rlgl.End();
     }
 
-    public static void FlatTextured(float x0, float z0, float x1, float z1, float y, Raylib_cs.Texture2D tex, Color tint,
+    public static void FlatTextured(float x0, float z0, float x1, float z1, float y, Texture2D tex, Color tint,
                                     float tile = 4f, bool across = false, float du = 0, float dv = 0)
     {
         if (du != 0 || dv != 0)
@@ -159,30 +158,30 @@ public static class Shapes
         }
     }
 
-    public static void TexQuad(Raylib_cs.Texture2D tex, float light, bool bright,
+    public static void TexQuad(Texture2D tex, float light, bool bright,
         (float x, float y, float z, float u, float v) a, (float x, float y, float z, float u, float v) b,
         (float x, float y, float z, float u, float v) c, (float x, float y, float z, float u, float v) d)
         => TexQuad(tex, new Color(255, 255, 255, 255), light, bright, a, b, c, d);
 
-    public static void TexQuad(Raylib_cs.Texture2D tex, Color colour, float light, bool bright,
+    public static void TexQuad(Texture2D tex, Color colour, float light, bool bright,
         (float x, float y, float z, float u, float v) a, (float x, float y, float z, float u, float v) b,
         (float x, float y, float z, float u, float v) c, (float x, float y, float z, float u, float v) d)
     {
         var s = light * (bright ? 1.2f : 1f);
         var c0 = Shade(colour, System.Math.Min(1.25f, s));
-        RL.Rlgl.SetTexture(tex.Id);
-        RL.Rlgl.Begin(DrawMode.Quads);
-        RL.Rlgl.Color4ub(c0.R, c0.G, c0.B, 255);
+        Rlgl.SetTexture(tex.Id);
+        Rlgl.Begin(DrawMode.Quads);
+        Rlgl.Color4ub(c0.R, c0.G, c0.B, 255);
         foreach (var p in new[] { a, b, c, d })
         {
-            RL.Rlgl.TexCoord2f(p.u, p.v);
-            RL.Rlgl.Vertex3f(p.x, p.y, p.z);
+            Rlgl.TexCoord2f(p.u, p.v);
+            Rlgl.Vertex3f(p.x, p.y, p.z);
         }
-        RL.Rlgl.End();
-        RL.Rlgl.SetTexture(RL.Rlgl.GetTextureIdDefault());
+        Rlgl.End();
+        Rlgl.SetTexture(Rlgl.GetTextureIdDefault());
     }
 
-    public static void GableTextured(float x, float y, float z, float w, float d, float h, Raylib_cs.Texture2D tex,
+    public static void GableTextured(float x, float y, float z, float w, float d, float h, Texture2D tex,
                                      Color ends, float uSpan, float vSpan, bool bright)
     {
         float x0 = x - w / 2, x1 = x + w / 2, z0 = z - d / 2, z1 = z + d / 2, yR = y + h;
@@ -190,23 +189,23 @@ public static class Shapes
         {
             TexQuad(tex, 0.93f, bright, (x0, y, z1, 0, vSpan), (x1, y, z1, uSpan, vSpan), (x1, yR, z, uSpan, 0), (x0, yR, z, 0, 0));
             TexQuad(tex, 0.62f, bright, (x1, y, z0, uSpan, vSpan), (x0, y, z0, 0, vSpan), (x0, yR, z, 0, 0), (x1, yR, z, uSpan, 0));
-            RL.Rlgl.Begin(DrawMode.Triangles);
+            Rlgl.Begin(DrawMode.Triangles);
             Col(Shade(ends, East)); V(x1, y, z1); V(x1, y, z0); V(x1, yR, z);
             Col(Shade(ends, West)); V(x0, y, z0); V(x0, y, z1); V(x0, yR, z);
-            RL.Rlgl.End();
+            Rlgl.End();
         }
         else
         {
             TexQuad(tex, 0.82f, bright, (x1, y, z1, uSpan, vSpan), (x1, y, z0, 0, vSpan), (x, yR, z0, 0, 0), (x, yR, z1, uSpan, 0));
-            TexQuad(tex, 0.66f, bright, (x0, y, z0, 0, vSpan), (x0, y, z1, uSpan, vSpan), (x, yR, z1, uSpan, 0), (x, yR, z0, 0, 0));
-            RL.Rlgl.Begin(DrawMode.Triangles);
+            TexQuad(tex, West, bright, (x0, y, z0, 0, vSpan), (x0, y, z1, uSpan, vSpan), (x, yR, z1, uSpan, 0), (x, yR, z0, 0, 0));
+            Rlgl.Begin(DrawMode.Triangles);
             Col(Shade(ends, South)); V(x0, y, z1); V(x1, y, z1); V(x, yR, z1);
             Col(Shade(ends, North)); V(x1, y, z0); V(x0, y, z0); V(x, yR, z0);
-            RL.Rlgl.End();
+            Rlgl.End();
         }
     }
 
-    public static void TopTextured(float x, float y, float z, float w, float d, Raylib_cs.Texture2D tex, bool bright, int front = 0)
+    public static void TopTextured(float x, float y, float z, float w, float d, Texture2D tex, bool bright, int front = 0)
     {
         float x0 = x - w / 2, x1 = x + w / 2, z0 = z - d / 2, z1 = z + d / 2, yT = y + 0.01f;
         bool horizontal = w >= d ? front == 2 : front == 1;
@@ -217,7 +216,7 @@ public static class Shapes
             TexQuad(tex, 1f, bright, (x0, yT, z1, r0, r0), (x1, yT, z1, r0, r1), (x1, yT, z0, r1, r1), (x0, yT, z0, r1, r0));
     }
 
-    public static void SidesTextured(float x, float y0, float z, float w, float h, float d, Raylib_cs.Texture2D tex, bool bright)
+    public static void SidesTextured(float x, float y0, float z, float w, float h, float d, Texture2D tex, bool bright)
     {
         float x0 = x - w / 2 - 0.01f, x1 = x + w / 2 + 0.01f, z0 = z - d / 2 - 0.01f, z1 = z + d / 2 + 0.01f, yT = y0 + h;
         float u = w >= d ? 1 : w / d;
@@ -230,22 +229,22 @@ public static class Shapes
 
     static float Span(float len, float tile) => len / System.Math.Max(1, System.MathF.Round(len / tile));
 
-    public static void WallsTextured(float x, float y0, float z, float w, float h, float d, Raylib_cs.Texture2D tex,
+    public static void WallsTextured(float x, float y0, float z, float w, float h, float d, Texture2D tex,
                                      Color tint, bool bright, Color topColour, float tile = 3f)
     {
         float x0 = x - w / 2, x1 = x + w / 2, z0 = z - d / 2, z1 = z + d / 2, yT = y0 + h;
         float v = h / Span(h, tile), u = w / Span(w, tile), b = d / Span(d, tile);
-        RL.Rlgl.Begin(DrawMode.Quads);
+        Rlgl.Begin(DrawMode.Quads);
         Col(Shade(topColour, Top));
         V(x0, yT, z0); V(x0, yT, z1); V(x1, yT, z1); V(x1, yT, z0);
-        RL.Rlgl.End();
+        Rlgl.End();
         TexQuad(tex, tint, South, bright, (x0, y0, z1, 0, v), (x1, y0, z1, u, v), (x1, yT, z1, u, 0), (x0, yT, z1, 0, 0));
         TexQuad(tex, tint, North, bright, (x1, y0, z0, 0, v), (x0, y0, z0, u, v), (x0, yT, z0, u, 0), (x1, yT, z0, 0, 0));
         TexQuad(tex, tint, East, bright, (x1, y0, z1, 0, v), (x1, y0, z0, b, v), (x1, yT, z0, b, 0), (x1, yT, z1, 0, 0));
         TexQuad(tex, tint, West, bright, (x0, y0, z0, 0, v), (x0, y0, z1, b, v), (x0, yT, z1, b, 0), (x0, yT, z0, 0, 0));
     }
 
-    public static void FaceTextured(float x, float y0, float z, float w, float h, float d, int side, Raylib_cs.Texture2D tex, Color tint,
+    public static void FaceTextured(float x, float y0, float z, float w, float h, float d, int side, Texture2D tex, Color tint,
                                     bool bright, float tile = 3f)
     {
         float spanW = side % 2 == 0 ? w : d, u = System.Math.Max(2, 2 * System.MathF.Round(spanW / (2 * tile)));
@@ -260,8 +259,8 @@ public static class Shapes
     }
 
     public static void GableOnWalls(float x, float y, float z, float w, float d, float h, Color roof,
-        Raylib_cs.Texture2D tex, Color tint, bool bright, float wallH, float tile = 3f,
-        System.Nullable<Raylib_cs.Texture2D> roofTex = null)
+        Texture2D tex, Color tint, bool bright, float wallH, float tile = 3f,
+        Texture2D? roofTex = null)
     {
         Gable(x, y, z, w, d, h, roof, roof, ends: false, roofTex: roofTex, bright: bright);
         float x0 = x - w / 2, x1 = x + w / 2, z0 = z - d / 2, z1 = z + d / 2, yR = y + h;
@@ -281,40 +280,40 @@ public static class Shapes
     }
 
     public static void Picture(float x, float z, float w, float d, int side, float pw, float ph,
-                               Raylib_cs.Texture2D tex, bool bright)
+                               Texture2D tex, bool bright)
     {
         float p = pw / 2;
-        var w1 = new Color(255, 255, 255, 255);
+        var white = new Color(255, 255, 255, 255);
         switch (side)
         {
             case 0:
             {
                 float fz = z + d / 2 + 0.03f;
-                TexQuad(tex, w1, South, bright, (x - p, 0, fz, 0, 1), (x + p, 0, fz, 1, 1), (x + p, ph, fz, 1, 0), (x - p, ph, fz, 0, 0));
+                TexQuad(tex, white, South, bright, (x - p, 0, fz, 0, 1), (x + p, 0, fz, 1, 1), (x + p, ph, fz, 1, 0), (x - p, ph, fz, 0, 0));
                 break;
             }
             case 1:
             {
                 float fx = x - w / 2 - 0.03f;
-                TexQuad(tex, w1, West, bright, (fx, 0, z - p, 0, 1), (fx, 0, z + p, 1, 1), (fx, ph, z + p, 1, 0), (fx, ph, z - p, 0, 0));
+                TexQuad(tex, white, West, bright, (fx, 0, z - p, 0, 1), (fx, 0, z + p, 1, 1), (fx, ph, z + p, 1, 0), (fx, ph, z - p, 0, 0));
                 break;
             }
             case 2:
             {
                 float fz = z - d / 2 - 0.03f;
-                TexQuad(tex, w1, North, bright, (x + p, 0, fz, 0, 1), (x - p, 0, fz, 1, 1), (x - p, ph, fz, 1, 0), (x + p, ph, fz, 0, 0));
+                TexQuad(tex, white, North, bright, (x + p, 0, fz, 0, 1), (x - p, 0, fz, 1, 1), (x - p, ph, fz, 1, 0), (x + p, ph, fz, 0, 0));
                 break;
             }
             default:
             {
                 float fx = x + w / 2 + 0.03f;
-                TexQuad(tex, w1, East, bright, (fx, 0, z + p, 0, 1), (fx, 0, z - p, 1, 1), (fx, ph, z - p, 1, 0), (fx, ph, z + p, 0, 0));
+                TexQuad(tex, white, East, bright, (fx, 0, z + p, 0, 1), (fx, 0, z - p, 1, 1), (fx, ph, z - p, 1, 0), (fx, ph, z + p, 0, 0));
                 break;
             }
         }
     }
 
-    public static void PyramidTextured(float x, float y, float z, float w, float d, float h, Raylib_cs.Texture2D tex, bool bright,
+    public static void PyramidTextured(float x, float y, float z, float w, float d, float h, Texture2D tex, bool bright,
                                        float tile = 2f)
     {
         float x0 = x - w / 2, x1 = x + w / 2, z0 = z - d / 2, z1 = z + d / 2, yT = y + h;
@@ -328,14 +327,14 @@ public static class Shapes
         TexQuad(tex, white, West, bright, (x0, y, z0, 0, lenB), (x0, y, z1, sv, lenB), (x, yT, z, sv / 2, 0), (x, yT, z, sv / 2, 0));
     }
 
-    public static void TileWall(float x, float z, float h, Raylib_cs.Texture2D tex, Color tint, Color top,
+    public static void TileWall(float x, float z, float h, Texture2D tex, Color tint, Color top,
                                 float tile = 1.3f)
     {
         float x0 = x, x1 = x + 1, z0 = z, z1 = z + 1;
-        RL.Rlgl.Begin(DrawMode.Quads);
+        Rlgl.Begin(DrawMode.Quads);
         Col(Shade(top, Top));
         V(x0, h, z0); V(x0, h, z1); V(x1, h, z1); V(x1, h, z0);
-        RL.Rlgl.End();
+        Rlgl.End();
         float a = x0 / tile, b = x1 / tile, c = z0 / tile, d = z1 / tile;
         TexQuad(tex, tint, South, false, (x0, 0, z1, a, 1), (x1, 0, z1, b, 1), (x1, h, z1, b, 0), (x0, h, z1, a, 0));
         TexQuad(tex, tint, North, false, (x1, 0, z0, -b, 1), (x0, 0, z0, -a, 1), (x0, h, z0, -a, 0), (x1, h, z0, -b, 0));
@@ -346,12 +345,12 @@ public static class Shapes
     public static void Pyramid(float x, float y, float z, float w, float d, float h, Color c)
     {
         float x0 = x - w / 2, x1 = x + w / 2, z0 = z - d / 2, z1 = z + d / 2, yT = y + h;
-        RL.Rlgl.Begin(DrawMode.Triangles);
+        Rlgl.Begin(DrawMode.Triangles);
         Col(Shade(c, South)); V(x0, y, z1); V(x1, y, z1); V(x, yT, z);
         Col(Shade(c, East)); V(x1, y, z1); V(x1, y, z0); V(x, yT, z);
         Col(Shade(c, North)); V(x1, y, z0); V(x0, y, z0); V(x, yT, z);
         Col(Shade(c, West)); V(x0, y, z0); V(x0, y, z1); V(x, yT, z);
-        RL.Rlgl.End();
+        Rlgl.End();
     }
 
     public static void Crenels(float x, float y, float z, float w, float d, Color c)

@@ -23,13 +23,13 @@ public sealed class TownView
             .Select(b => (b.X - b.W / 2f, b.Z - b.D / 2f, b.X + b.W / 2f, b.Z + b.D / 2f)).ToArray();
         _docks = s.Buildings.Where(b => b.Kind == "dock")
             .Select(b => (b.X - b.W / 2f, b.Z - b.D / 2f, b.X + b.W / 2f, b.Z + b.D / 2f)).ToArray();
-        float q = Half - 22;
+        float shore = Half - 22;
         _water = s.WaterSide switch
         {
-            "south" => (-Half * 3, q, Half * 3, Half * 3),
-            "north" => (-Half * 3, -Half * 3, Half * 3, -q),
-            "east" => (q, -Half * 3, Half * 3, Half * 3),
-            "west" => (-Half * 3, -Half * 3, -q, Half * 3),
+            "south" => (-Half * 3, shore, Half * 3, Half * 3),
+            "north" => (-Half * 3, -Half * 3, Half * 3, -shore),
+            "east" => (shore, -Half * 3, Half * 3, Half * 3),
+            "west" => (-Half * 3, -Half * 3, -shore, Half * 3),
             _ => null,
         };
         _trees = Trees();
@@ -68,15 +68,15 @@ public sealed class TownView
                 float oz = z + ((h >> 11) % 100 / 100f - 0.5f) * 15 * 0.8f;
                 if (MathF.Abs(ox) < Half + 10 && MathF.Abs(oz) < Half + 10) continue;
                 if (_water is { } w && ox > w.x0 - 4 && ox < w.x1 + 4 && oz > w.z0 - 4 && oz < w.z1 + 4) continue;
-                bool on_road = false;
+                bool onRoad = false;
                 foreach (var r in Scene.Roads)
                 {
                     float rw = r.Width / 2f;
                     float rx0 = MathF.Min(r.X1, r.X2) - rw - 5, rx1 = MathF.Max(r.X1, r.X2) + rw + 5;
                     float rz0 = MathF.Min(r.Z1, r.Z2) - rw - 5, rz1 = MathF.Max(r.Z1, r.Z2) + rw + 5;
-                    if (ox > rx0 && ox < rx1 && oz > rz0 && oz < rz1) { on_road = true; break; }
+                    if (ox > rx0 && ox < rx1 && oz > rz0 && oz < rz1) { onRoad = true; break; }
                 }
-                if (on_road) continue;
+                if (onRoad) continue;
                 list.Add((ox, oz, 0.8f + (h >> 18) % 100 / 100f * 0.5f, pines || (h >> 25) % 4 == 0));
             }
         }
@@ -108,10 +108,10 @@ public sealed class TownView
             if (kind == Scene.Ground && kind != "fields") continue;
             var (x0, z0, x1, z1) = Strip(k);
             var (art, color, tinted) = SideLook(kind);
-            var lift = tinted ? color : Gain(new Color((byte)(color.R * 0.85f), (byte)(color.G * 0.88f),
+            var tint = tinted ? color : Gain(new Color((byte)(color.R * 0.85f), (byte)(color.G * 0.88f),
                 (byte)(color.B * 0.82f), (byte)255), 1.3f);
             if (Art.Get("ground/" + art) is { } t)
-                Shapes.FlatTextured(x0, z0, x1, z1, -0.015f, t, lift, kind == "fields" ? 160 : 8);
+                Shapes.FlatTextured(x0, z0, x1, z1, -0.015f, t, tint, kind == "fields" ? 160 : 8);
             else
                 Shapes.Flat(x0, z0, x1, z1, -0.015f, kind == "swamp" ? C(92, 108, 70) : color);   // swamp's look is the mud picture's tint, not a fill
         }
@@ -398,9 +398,9 @@ public sealed class TownView
             {
                 var c = Lift(roof, hot);
                 bool thatch = (uint)(b.Id * 2654435761L) % 2 == 0;
-                bool real = thatch || Art.Get("roofs/shingles") is null;
+                bool useThatch = thatch || Art.Get("roofs/shingles") is null;
                 Walls(b, "timber", b.H, c, hot, MathF.Min(b.W, b.D) * 0.35f,
-                    Lift(real ? C(180, 150, 80) : C(112, 96, 80), hot), real ? "thatch" : "shingles");
+                    Lift(useThatch ? C(180, 150, 80) : C(112, 96, 80), hot), useThatch ? "thatch" : "shingles");
                 Door(b, C(70, 50, 34), "wood");
                 break;
             }
@@ -446,8 +446,8 @@ public sealed class TownView
                 Block("timber", b.X, 0, b.Z, b.W, b.H, b.D, c, hot);
                 if (WallArt("timber") is { } t)
                 {
-                    var (wt, tile) = t;
-                    var tint = Gain(c, tile);
+                    var (wt, gain) = t;
+                    var tint = Gain(c, gain);
                     if (b.D > b.W)
                         Shapes.FlatTextured(b.X - b.W / 2, b.Z - b.D / 2, b.X + b.W / 2, b.Z + b.D / 2, b.H + 0.01f, wt, tint, 3, true);
                     else
@@ -470,8 +470,8 @@ public sealed class TownView
                     Shapes.TopTextured(b.X, 1f, b.Z, b.W, b.D, top, hot, b.Rot);
                 foreach (var (sx, sz) in new[] { (-1, -1), (1, -1), (-1, 1), (1, 1) })
                     Shapes.Box(b.X + sx * (b.W / 2 - 0.1f), 1f, b.Z + sz * (b.D / 2 - 0.1f), 0.15f, 1.4f, 0.15f, C(110, 80, 52));
-                if (Art.Get("stalls/stall_canopy_" + colours[i]) is { } cano)
-                    Shapes.GableTextured(b.X, 2.4f, b.Z, b.W + 0.3f, b.D + 0.3f, 0.6f, cano, canvas, 0.55f, 0.3f, hot);
+                if (Art.Get("stalls/stall_canopy_" + colours[i]) is { } canopy)
+                    Shapes.GableTextured(b.X, 2.4f, b.Z, b.W + 0.3f, b.D + 0.3f, 0.6f, canopy, canvas, 0.55f, 0.3f, hot);
                 else
                     Shapes.Gable(b.X, 2.4f, b.Z, b.W + 0.3f, b.D + 0.3f, 0.6f, canvas, canvas);
                 break;
@@ -493,19 +493,19 @@ public sealed class TownView
     private static void Walls(Building b, string art, float h, Color wall, bool hot, float rise, Color roof, string roofArt = "")
     {
         // A roof picture is brightened by its own amount; without one the flat colour stays.
-        var roof_art = roofArt.Length > 0 ? Art.Get("roofs/" + roofArt) : null;
-        Color roof_color = roof_art is not null ? Gain(roof, roofArt switch { "thatch" => 1.1f, "shingles" => 1.6f, _ => 1.3f }) : roof;
+        var roofTex = roofArt.Length > 0 ? Art.Get("roofs/" + roofArt) : null;
+        Color roofColor = roofTex is not null ? Gain(roof, roofArt switch { "thatch" => 1.1f, "shingles" => 1.6f, _ => 1.3f }) : roof;
         if (WallArt(art) is { } wa)
         {
-            var (wt, tile) = wa;
-            var tinted = Gain(wall, tile);
+            var (wt, gain) = wa;
+            var tinted = Gain(wall, gain);
             Shapes.WallsTextured(b.X, 0, b.Z, b.W, h, b.D, wt, tinted, hot, wall);
-            Shapes.GableOnWalls(b.X, h, b.Z, b.W, b.D, rise, roof_color, wt, tinted, hot, h, 3f, roof_art);
+            Shapes.GableOnWalls(b.X, h, b.Z, b.W, b.D, rise, roofColor, wt, tinted, hot, h, 3f, roofTex);
         }
         else
         {
             Shapes.Box(b.X, 0, b.Z, b.W, h, b.D, wall);
-            Shapes.Gable(b.X, h, b.Z, b.W, b.D, rise, roof_color, wall, true, roof_art, hot);
+            Shapes.Gable(b.X, h, b.Z, b.W, b.D, rise, roofColor, wall, true, roofTex, hot);
         }
     }
 
@@ -514,8 +514,8 @@ public sealed class TownView
     {
         if (WallArt(art) is { } t)
         {
-            var (tex, tile) = t;
-            Shapes.WallsTextured(x, y0, z, w, h, d, tex, Gain(wall, tile), hot, wall);
+            var (tex, gain) = t;
+            Shapes.WallsTextured(x, y0, z, w, h, d, tex, Gain(wall, gain), hot, wall);
         }
         else
             Shapes.Box(x, y0, z, w, h, d, wall);
@@ -568,13 +568,13 @@ public sealed class TownView
             }
         // untextured: a dark slab set into the front
         float w = MathF.Min(1.6f, MathF.Min(b.W, b.D) * 0.3f);
-        float hh = MathF.Min(2.4f, b.H * 0.6f);
+        float h = MathF.Min(2.4f, b.H * 0.6f);
         switch (b.Rot)
         {
-            case 0: Shapes.Box(b.X, 0, b.Z + b.D / 2 + 0.05f, w, hh, 0.12f, c); break;
-            case 1: Shapes.Box(b.X - b.W / 2 - 0.05f, 0, b.Z, 0.12f, hh, w, c); break;
-            case 2: Shapes.Box(b.X, 0, b.Z - b.D / 2 - 0.05f, w, hh, 0.12f, c); break;
-            default: Shapes.Box(b.X + b.W / 2 + 0.05f, 0, b.Z, 0.12f, hh, w, c); break;
+            case 0: Shapes.Box(b.X, 0, b.Z + b.D / 2 + 0.05f, w, h, 0.12f, c); break;
+            case 1: Shapes.Box(b.X - b.W / 2 - 0.05f, 0, b.Z, 0.12f, h, w, c); break;
+            case 2: Shapes.Box(b.X, 0, b.Z - b.D / 2 - 0.05f, w, h, 0.12f, c); break;
+            default: Shapes.Box(b.X + b.W / 2 + 0.05f, 0, b.Z, 0.12f, h, w, c); break;
         }
     }
 
@@ -608,12 +608,12 @@ public sealed class TownView
     // A person: a cylinder for the body and a sphere for the head.
     public static void Person(float x, float z, float facing, Color body, Color head, float scale = 1, bool bob = false)
     {
-        float bob_y = bob ? MathF.Abs(MathF.Sin((float)Raylib.GetTime() * 10)) * 0.08f : 0;
-        Raylib.DrawCylinder(new Vector3(x, bob_y, z), 0.32f * scale, 0.38f * scale, 1.25f * scale, 10, Shapes.Shade(body, 0.9f));
-        Raylib.DrawSphere(new Vector3(x, (1.48f + bob_y) * scale, z), 0.25f * scale, Shapes.Shade(head, 0.95f));
+        float bobY = bob ? MathF.Abs(MathF.Sin((float)Raylib.GetTime() * 10)) * 0.08f : 0;
+        Raylib.DrawCylinder(new Vector3(x, bobY, z), 0.32f * scale, 0.38f * scale, 1.25f * scale, 10, Shapes.Shade(body, 0.9f));
+        Raylib.DrawSphere(new Vector3(x, (1.48f + bobY) * scale, z), 0.25f * scale, Shapes.Shade(head, 0.95f));
         // a nose, so it is obvious which way round the person is
         float nx = MathF.Sin(facing), nz = MathF.Cos(facing);
-        Shapes.Box(x + nx * 0.26f * scale, (1.42f + bob_y) * scale, z + nz * 0.26f * scale,
+        Shapes.Box(x + nx * 0.26f * scale, (1.42f + bobY) * scale, z + nz * 0.26f * scale,
             0.1f * scale, 0.1f * scale, 0.1f * scale, Shapes.Shade(head, 0.7f));
     }
 
