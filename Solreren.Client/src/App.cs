@@ -88,9 +88,9 @@ public sealed class App
                 Ui.MouseTaken = false;                          // each frame starts with the button free
                 if (In.Pressed(KeyboardKey.F1) && Screen is not TownScreen)    // player's guide, on every screen but town
                 {
-                    var (title, factKnown) = Guide.Open();
-                    if (Screen is DelveScreen d) { if (factKnown) d.Note(title); }
-                    else Say(title, factKnown);
+                    var (text, err) = Guide.Open();
+                    if (Screen is DelveScreen d) { if (err) d.Note(text); }
+                    else Say(text, err);
                 }
                 Screen.Frame();
                 DrawNotice();
@@ -163,8 +163,7 @@ public sealed class App
     {
         string file = Diag.Write("error", ex, null, where);
         if (file is null) return;
-        var c = Net;
-        if (c is { Open: true } && User is not null) Diag.SendFile(file, Send);
+        if (Net is { Open: true } && User is not null) Diag.SendFile(file, Send);
     }
 
     /// <summary>Resets Raylib's clip, shader, blend and matrix state after a faulting frame,
@@ -221,9 +220,9 @@ public sealed class App
             // During a delve an away notice is dropped; once the delve is finished, a new scene,
             // character list or away notice waits with the delve screen.
             if (Screen is DelveScreen { Finished: false } && m is Protocol.AwayMsg) continue;
-            var wasDelveDone = Screen is DelveScreen { Finished: true } && m is Protocol.Characters or Protocol.EnterScene or Protocol.AwayMsg;
-            if (wasDelveDone && m is Protocol.Characters c) { Characters = c.List; Heirs = c.Heirs ?? []; }
-            if (wasDelveDone) ((DelveScreen)Screen!).Hold(m);
+            var holdForDelve = Screen is DelveScreen { Finished: true } && m is Protocol.Characters or Protocol.EnterScene or Protocol.AwayMsg;
+            if (holdForDelve && m is Protocol.Characters c) { Characters = c.List; Heirs = c.Heirs ?? []; }
+            if (holdForDelve) ((DelveScreen)Screen!).Hold(m);
             else { var before = Screen; Route(m); if (before != Screen) Diag.Note("[screen] " + before?.GetType().Name + " -> " + Screen!.GetType().Name); }
         }
         if (Net.Closed is { } why)

@@ -42,7 +42,7 @@ public static class Ui
 
     public static void UnloadFont() { if (OwnFont) Raylib.UnloadFont(Font); }
 
-    public static float Spacing(float size) => OwnFont ? 0.5f : size / 10f;   // bitmap fonts werden eng
+    public static float Spacing(float size) => OwnFont ? 0.5f : size / 10f;   // bitmap fonts run tight
 
     public static Vector2 Measure(string s, float size) => MeasureTextEx(Font, s, size, Spacing(size));
 

@@ -85,13 +85,13 @@ public sealed class BestiaryShots : IScreen
         {
             string anim = look.Idle;
             double age = 0.4;
-            if (_app.Args.TryGetValue("pose", out var pose) && pose.Contains(':'))
+            if (_app.Args.TryGetValue("pose", out var poseArg) && poseArg.Contains(':'))
             {
-                anim = pose[..pose.IndexOf(':')];
-                age = double.Parse(pose[(pose.IndexOf(':') + 1)..], System.Globalization.CultureInfo.InvariantCulture);
+                anim = poseArg[..poseArg.IndexOf(':')];
+                age = double.Parse(poseArg[(poseArg.IndexOf(':') + 1)..], System.Globalization.CultureInfo.InvariantCulture);
             }
-            var pose2 = new Pose { Anim = anim, Start = GetTime() - age, Loop = anim == look.Idle, Hold = anim.StartsWith("Death") };
-            Figures.Draw(look, pose2, Vector3.Zero, scurry ? 2.05f : 0.25f, new Color(255, 255, 255, 255));
+            var pose = new Pose { Anim = anim, Start = GetTime() - age, Loop = anim == look.Idle, Hold = anim.StartsWith("Death") };
+            Figures.Draw(look, pose, Vector3.Zero, scurry ? 2.05f : 0.25f, new Color(255, 255, 255, 255));
         }
         else DelveScreen.Monster(f, System.Numerics.Vector2.Zero, 0.6f, false);
         EndMode3D();

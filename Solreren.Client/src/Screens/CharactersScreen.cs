@@ -23,10 +23,10 @@ public sealed class CharactersScreen : IScreen
     public void AutoStep()
     {
         if (_autoDone) return;
-        var carry = _app.Characters.FirstOrDefault(c => c.Alive);
-        if (carry != null)
+        var living = _app.Characters.FirstOrDefault(c => c.Alive);
+        if (living != null)
         {
-            _autoDone = true; _app.Send(new Play(carry.Id)); return;
+            _autoDone = true; _app.Send(new Play(living.Id)); return;
         }
         _autoDone = true;
         _app.Screen = new CreateScreen(_app);

@@ -192,9 +192,9 @@ public sealed class ChoiceCard
         var go = _sel >= 0 ? (isOffer ? c.Options[_sel].Name :
                  isClass ? "Become a " + c.Options[_sel].Name : "Learn " + c.Options[_sel].Name) :
                   isClass ? "Choose a class" : isOffer ? "Choose" : "Choose an ability";
-        var offerWarn = !isOffer || _sel < 0 || c.Options[_sel].Detail == null;
+        var offerOk = !isOffer || _sel < 0 || c.Options[_sel].Detail == null;
         var gw = MathF.Min(420, Ui.Measure(go, 16).X + 60);
-        if (Ui.Button(new Rectangle(x + w - gw, by, gw, 40), go, _sel >= 0 && !_sent && offerWarn, 16))
+        if (Ui.Button(new Rectangle(x + w - gw, by, gw, 40), go, _sel >= 0 && !_sent && offerOk, 16))
             Choose();
     }
 }

@@ -73,9 +73,9 @@ public sealed class ClassScreen : IScreen
         {
             var c = _offer.Choices[i];
             var r = new Rectangle(rx, y + i * (rowH + 8), rw, rowH);
-            bool h2 = CheckCollisionPointRec(In.Mouse, r);
+            bool hover = CheckCollisionPointRec(In.Mouse, r);
             bool sel = i == _sel;
-            DrawRectangleRec(r, sel ? SystemStyle.RowHot : (h2 ? new Color(18, 38, 70, 235) : SystemStyle.Row));
+            DrawRectangleRec(r, sel ? SystemStyle.RowHot : (hover ? new Color(18, 38, 70, 235) : SystemStyle.Row));
             DrawRectangleLinesEx(r, sel ? 2f : 1f, sel ? SystemStyle.Edge : SystemStyle.EdgeDim);
             DrawRectangle((int)r.X, (int)r.Y, 4, (int)r.Height, SystemStyle.RarityColour(c.Rarity));
 
@@ -92,7 +92,7 @@ public sealed class ClassScreen : IScreen
                 Ui.Wrapped("Draws on: " + string.Join(", ", c.Abilities), r.X + 16, ty, r.Width - 32, 13, SystemStyle.Faint);
             EndScissorMode();
 
-            if (h2 && In.Click) _sel = i;
+            if (hover && In.Click) _sel = i;
             if (In.Pressed(KeyboardKey.One + i) || In.Pressed(KeyboardKey.Kp1 + i)) _sel = i;
         }
 

@@ -47,7 +47,7 @@ public sealed class FigureGallery : IScreen
         _span = Cam("zoom", _span);
         _look = Cam("look", 0);
         _at = Cam("t", -1);
-        if (app.Args.TryGetValue("page", out var pg) && int.TryParse(pg, out var pi)) _page = pi - 1;
+        if (app.Args.TryGetValue("page", out var pg) && int.TryParse(pg, out var number)) _page = number - 1;
 
         // A page per sort of look: the party roles, the peoples and what a fighter carries,
         // the foe families, and a mixed line-up standing together at the same scale.
@@ -143,8 +143,8 @@ public sealed class FigureGallery : IScreen
             if (!_bare)
             {
                 Ui.TextCentered(page[i].Item1, s.X, s.Y, 14, Theme.Ink);
-                if (page[i].Item2 is { } chose)
-                    Ui.TextCentered($"{chose.Rig} · {chose.Main ?? "-"} · {chose.Off ?? "-"}", s.X, s.Y + 16, 11, Theme.Dim);
+                if (page[i].Item2 is { } look)
+                    Ui.TextCentered($"{look.Rig} · {look.Main ?? "-"} · {look.Off ?? "-"}", s.X, s.Y + 16, 11, Theme.Dim);
             }
         }
         if (!_bare)

@@ -114,7 +114,7 @@ public static class GroundPreview
             }
         }
         var rows = cs.Select(r => new string(r)).ToArray();
-        var name1 = kind switch { "road" => "ambush", "camp" => "outlaws", "wilds" => "wilds", _ => "" };
+        var scene = kind switch { "road" => "ambush", "camp" => "outlaws", "wilds" => "wilds", _ => "" };
 
         // Figures to place. You, and a companion, with the land behind you; a few foes
         // coming at you.
@@ -143,7 +143,7 @@ public static class GroundPreview
             w, hgt, rows, 1, mid, 0, -1, false, 4, true, true, 0, false, [],
             [you, mate, .. foes], [], [], [], null, null,
             1, kind == "field" ? "cull" : "site", 1, 1, false, -1, -1, 0, null,
-            false, false, 0, null, -1, 0, false, false, 0, name1, 0, null,
+            false, false, 0, null, -1, 0, false, false, 0, scene, 0, null,
             false, 0, kind == "road", false, false, false, null, 0, null, null,
             night, seen, night ? [new(3, mid, 6, "torch", 1)] : null, null, night ? "night" : "day", hour,
             null, null, land, season, snow, null);

@@ -87,8 +87,8 @@ public sealed class LifeScreen : IScreen
             Ui.Text($"{i + 1}", row.X + 14, row.Y + 10, 17, SystemStyle.Cyan);
             Ui.Text(q.Answers[i], row.X + 44, row.Y + 10, 17, chosen ? SystemStyle.Cyan : SystemStyle.Text);
             if (hover && In.Click) { Answer(i); return; }
-            if (In.Pressed((KeyboardKey)((int)KeyboardKey.One + i)) ||
-                In.Pressed((KeyboardKey)((int)KeyboardKey.Kp1 + i))) { Answer(i); return; }
+            if (In.Pressed(KeyboardKey.One + i) ||
+                In.Pressed(KeyboardKey.Kp1 + i)) { Answer(i); return; }
             y += 46;
         }
         var by = panel.Y + panel.Height - 62;

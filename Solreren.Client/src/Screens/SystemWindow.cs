@@ -248,12 +248,12 @@ public sealed class SystemWindow
         if (me.Wound != null) { Field("Wound", me.Wound, x, y2, c: Bad); y2 += 24; }
         Field("Condition", me.Status, x, y2); y2 += 24;
 
-        var carts = sys?.Retainers;
-        if (carts is { Length: > 0 })
+        var retainers = sys?.Retainers;
+        if (retainers is { Length: > 0 })
         {
             y2 += 6;
             Heading("RETAINERS", x, y2); y2 += 26;
-            foreach (var a in carts)
+            foreach (var a in retainers)
             {
                 Ui.Text(Fit($"{a.Name}, level {a.Level} {a.Class}", colW - 90, 15), x + 8, y2, 15, Text);
                 var btn = new Rectangle(x + colW - 78, y2 - 3, 76, 22);
@@ -291,7 +291,7 @@ public sealed class SystemWindow
             foreach (var line in hist)
                 y2 += Ui.Wrapped(line, x + 8, y2, colW - 8, 14, Dim) + 2;
         }
-        var notable = y2;
+        var leftBottom = y2;
 
         // Right column: numbers.
         y2 = y;
@@ -365,7 +365,7 @@ public sealed class SystemWindow
                 }
             }
         }
-        return MathF.Max(notable, y2);
+        return MathF.Max(leftBottom, y2);
     }
 
     private float DrawSkills(Rectangle b, StatusInfo? sys)
@@ -599,7 +599,7 @@ public sealed class SystemWindow
         var (src, id, name) = picked;
         var clicked = In.Click && !_pickJustOpened;
         _pickJustOpened = false;
-        var items = new List<(string t, long id, string name)> { ("self", -1, "Yourself") };
+        var items = new List<(string target, long id, string name)> { ("self", -1, "Yourself") };
         if (Targets != null) items.AddRange(Targets());
         var sw = GetScreenWidth();
         var sh = GetScreenHeight();
@@ -617,16 +617,16 @@ public sealed class SystemWindow
             var row = new Rectangle(rect.X + 12, y, rect.Width - 24, 30);
             var here = CheckCollisionPointRec(In.Mouse, row);
             DrawRectangleRec(row, here ? RowHot : Row);
-            Ui.Text(it.name, row.X + 10, row.Y + 6, 16f, it.t == "player" ? Good : Text);
-            if (it.t != "self") Ui.Text(it.t == "player" ? "player" : "of the town", row.X + row.Width - 10 - Ui.Measure(it.t == "player" ? "player" : "of the town", 13).X, row.Y + 8, 13f, Faint);
-            if (here && clicked) { _app.Send(new CastMagic(src, id, it.t, it.id, -1)); _picking = null; return; }
+            Ui.Text(it.name, row.X + 10, row.Y + 6, 16f, it.target == "player" ? Good : Text);
+            if (it.target != "self") Ui.Text(it.target == "player" ? "player" : "of the town", row.X + row.Width - 10 - Ui.Measure(it.target == "player" ? "player" : "of the town", 13).X, row.Y + 8, 13f, Faint);
+            if (here && clicked) { _app.Send(new CastMagic(src, id, it.target, it.id, -1)); _picking = null; return; }
             y += 34;
         }
         var cancel = new Rectangle(rect.X + rect.Width - 112, rect.Y + rect.Height - 40, 100, 28);
-        var ch = CheckCollisionPointRec(In.Mouse, cancel);
-        DrawRectangleRec(cancel, ch ? RowHot : Row);
+        var overCancel = CheckCollisionPointRec(In.Mouse, cancel);
+        DrawRectangleRec(cancel, overCancel ? RowHot : Row);
         Ui.TextCentered("Cancel", cancel.X + 50, cancel.Y + 6, 15f, Text);
-        if ((ch && clicked) || In.Pressed(KeyboardKey.Escape)) _picking = null;
+        if ((overCancel && clicked) || In.Pressed(KeyboardKey.Escape)) _picking = null;
     }
 
     private float DrawEquipment(Rectangle b, CharacterSheet me, StatusInfo? sys)
@@ -850,7 +850,7 @@ public sealed class SystemWindow
         {
             var active = q.State.StartsWith("Under way") || q.State.Contains("coming home");
             var colour = q.State.StartsWith("Done") ? Good : q.State.StartsWith("Failed") ? Bad : q.State.StartsWith("Under way") ? Cyan : Dim;
-            var left = y;
+            var top = y;
             Ui.Text(q.Title, x + 10, y, 17f, Text);
             Ui.Text($"[{q.Rank}]", x + 18 + Ui.Measure(q.Title, 17).X, y + 2, 14f, Dim);
             Ui.Text(q.State, x + colW - 12 - Ui.Measure(q.State, 15).X, y + 2, 15f, colour);
@@ -869,7 +869,7 @@ public sealed class SystemWindow
                 Ui.Text(Fit(q.Outcome, colW - 36, 14), x + 18, y, 14f, Dim);
                 y += 20;
             }
-            DrawRectangleRec(new Rectangle(x, left - 6, 3, y - left + 6), colour);
+            DrawRectangleRec(new Rectangle(x, top - 6, 3, y - top + 6), colour);
             y += 14;
         }
         return y;

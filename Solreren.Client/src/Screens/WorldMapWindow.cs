@@ -383,20 +383,20 @@ public sealed class WorldMapWindow
         }
         _labels.Clear();
         // the lost places, marked with an X
-        foreach (var ll in m.Lost)
+        foreach (var lost in m.Lost)
         {
-            foreach (var p in Copies(ll.X, ll.Y))
+            foreach (var p in Copies(lost.X, lost.Y))
             {
-                var mark = ll.Plundered ? InkDim : Red;
+                var mark = lost.Plundered ? InkDim : Red;
                 Raylib.DrawLineEx(p - new Vector2(6, 6), p + new Vector2(6, 6), 2.6f, mark);
                 Raylib.DrawLineEx(p - new Vector2(6, -6), p + new Vector2(6, -6), 2.6f, mark);
                 if (_zoom / m.Scale >= .8f)
                 {
-                    var nm = Ui.Measure(ll.Name, 13);
-                    Ui.Text(ll.Name, p.X - nm.X / 2, p.Y + 8, 13, mark);
+                    var nm = Ui.Measure(lost.Name, 13);
+                    Ui.Text(lost.Name, p.X - nm.X / 2, p.Y + 8, 13, mark);
                 }
                 if (over && Vector2.Distance(In.Mouse, p) <= 9)
-                    tip = ll.Name + "\n" + ll.Text + (ll.Plundered ? "\n(stripped already)" : "\n(nobody has stripped it yet)");
+                    tip = lost.Name + "\n" + lost.Text + (lost.Plundered ? "\n(stripped already)" : "\n(nobody has stripped it yet)");
             }
         }
         // and you, if you have found yourself
@@ -451,17 +451,17 @@ public sealed class WorldMapWindow
         var listBox = new Rectangle(x, y, w, info.Y + info.Height - y - 40);
         if (Raylib.CheckCollisionPointRec(In.Mouse, listBox) && wheel != 0) _chartScroll = Math.Max(0, _chartScroll - wheel * 30);
         Raylib.BeginScissorMode((int)listBox.X, (int)listBox.Y, (int)listBox.Width, (int)listBox.Height);
-        var cy = listBox.Y - _chartScroll;
+        var chartY = listBox.Y - _chartScroll;
         foreach (var ch in m.Charts)
         {
             var how = ch.How switch { "survey" => "your survey", "stolen" => "stolen", _ => "bought" };
-            var used = Ui.Wrapped(ch.Name, x, cy, w, 14, Theme.Ink, true);
-            cy += used + 2;
-            Ui.Text($"{ch.Tiles} reaches · {how} · {ch.Day}", x, cy, 12, Theme.Faint);
-            cy += 20;
+            var used = Ui.Wrapped(ch.Name, x, chartY, w, 14, Theme.Ink, true);
+            chartY += used + 2;
+            Ui.Text($"{ch.Tiles} reaches · {how} · {ch.Day}", x, chartY, 12, Theme.Faint);
+            chartY += 20;
         }
         Raylib.EndScissorMode();
-        if (cy - listBox.Y < listBox.Height) _chartScroll = Math.Max(0, Math.Min(_chartScroll, cy + _chartScroll - listBox.Y - listBox.Height));
+        if (chartY - listBox.Y < listBox.Height) _chartScroll = Math.Max(0, Math.Min(_chartScroll, chartY + _chartScroll - listBox.Y - listBox.Height));
         Ui.Text("Wheel: zoom · drag: look about · Home: you · D: surface/deep · O or Esc: close", frame.X, frame.Y + frame.Height + 8, 14, Theme.Faint);
 
         // ---- tip

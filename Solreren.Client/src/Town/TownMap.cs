@@ -66,8 +66,8 @@ public static class TownMap
             {
                 float x0 = MathF.Min(rd.X1, rd.X2), x1 = MathF.Max(rd.X1, rd.X2);
                 float z0 = MathF.Min(rd.Z1, rd.Z2), z1 = MathF.Max(rd.Z1, rd.Z2);
-                bool ew = MathF.Abs(rd.X1 - rd.X2) < 0.01f;
-                DrawRectangleRec(ew ? Rect(x0 - w, z0, x0 + w, z1) : Rect(x0, z0 - w, x1, z0 + w), Road);
+                bool northSouth = MathF.Abs(rd.X1 - rd.X2) < 0.01f;
+                DrawRectangleRec(northSouth ? Rect(x0 - w, z0, x0 + w, z1) : Rect(x0, z0 - w, x1, z0 + w), Road);
             }
         }
 
@@ -131,10 +131,10 @@ public static class TownMap
         }
 
         // A north compass.
-        var nd = new Vector2(r.X + r.Width - 22, r.Y + 26);
-        DrawTriangle(nd + new Vector2(0, -14), nd + new Vector2(-5, 0), nd + new Vector2(5, 0), Ink);
-        DrawTriangleLines(nd + new Vector2(0, 14), nd + new Vector2(5, 0), nd + new Vector2(-5, 0), Ink);
-        Ui.Text("N", nd.X - 4, nd.Y - 30, 13, Ink);
+        var compass = new Vector2(r.X + r.Width - 22, r.Y + 26);
+        DrawTriangle(compass + new Vector2(0, -14), compass + new Vector2(-5, 0), compass + new Vector2(5, 0), Ink);
+        DrawTriangleLines(compass + new Vector2(0, 14), compass + new Vector2(5, 0), compass + new Vector2(-5, 0), Ink);
+        Ui.Text("N", compass.X - 4, compass.Y - 30, 13, Ink);
 
         EndScissorMode();
         DrawRectangleLinesEx(r, 2, Ink);

@@ -63,25 +63,25 @@ public sealed class TownModel
         }
 
         var gates = s.Buildings.Where(b => b.Kind == "gate").ToList();
-        foreach (var g in gates.GroupBy(Dis))
+        foreach (var g in gates.GroupBy(DistrictOf))
         {
             var d = District(g.Key);
             Group("gates:" + g.Key, "The gates", "gates", g.Key, g, d?.X ?? 0, d?.Z ?? 0);
         }
         var docks = s.Buildings.Where(b => b.Kind == "dock").ToList();
-        foreach (var g in docks.GroupBy(Dis))
+        foreach (var g in docks.GroupBy(DistrictOf))
             Group("piers:" + g.Key, "The piers", "piers", g.Key, g, 0, 0);
 
         foreach (var g in s.Buildings
             .Where(b => b.Kind is not ("house" or "wall" or "gate" or "dock" or "well")).ToList()
-            .GroupBy(b => (Dis: Dis(b), b.Name)))
+            .GroupBy(b => (District: DistrictOf(b), b.Name)))
         {
-            var d = District(g.Key.Dis);
+            var d = District(g.Key.District);
             var cx = d?.X ?? 0; var cz = d?.Z ?? 0;
             var anchor = g.OrderBy(x => (x.X - cx) * (x.X - cx) + (x.Z - cz) * (x.Z - cz)).First();
             var p = new PlaceDef
             {
-                Key = "b:" + anchor.Id, Name = anchor.Name, Kind = anchor.Kind, District = g.Key.Dis,
+                Key = "b:" + anchor.Id, Name = anchor.Name, Kind = anchor.Kind, District = g.Key.District,
                 Anchor = anchor.Id, Trades = anchor.Trades,
                 X = anchor.X, Z = anchor.Z, Count = g.Count(),
                 Building = anchor,
@@ -120,7 +120,7 @@ public sealed class TownModel
     public DistrictInfo? District(string kind) => Array.Find(Districts, d => d.Kind == kind);
 
     /// <summary>Which district a building stands in. Old servers send none.</summary>
-    internal static string Dis(Building b) => b.District ?? Guess(b.Kind);
+    internal static string DistrictOf(Building b) => b.District ?? Guess(b.Kind);
 
     private PlaceDef Group(string key, string name, string kind, string district, IEnumerable<Building> bs,
         float nearX, float nearZ)

@@ -5,9 +5,8 @@ using Solreren.Client.Render;
 using Solreren.Protocol;
 
 using Rl = Raylib_cs.Raylib;
-using RlC = Raylib_cs.Color;
-using R = Raylib_cs.Rectangle;
-using V = System.Numerics.Vector2;
+using Color = Raylib_cs.Color;
+using Rectangle = Raylib_cs.Rectangle;
 
 namespace Solreren.Client.Town;
 
@@ -37,7 +36,7 @@ public sealed class TownPicture : IDisposable
         return Art.Get("places/" + key) ?? (key != p.Kind ? Art.Get("places/" + p.Kind) : null) ?? Art.Get("districts/" + p.District);
     }
 
-    public void Draw(R r, TownView view, PlaceDef place,
+    public void Draw(Rectangle r, TownView view, PlaceDef place,
         IReadOnlyList<Npc> people, IEnumerable<(Vector2 Pos, float Facing)> players,
         Vector2 you, float youFacing, float hour)
     {
@@ -45,14 +44,14 @@ public sealed class TownPicture : IDisposable
         {
             // The place's own picture, cropped to the card's shape and
             // darkened and cooled toward night.
-            var sa = (float)tex.Width / tex.Height;
-            var src = sa > r.Width / r.Height
-                ? new R((tex.Width - tex.Height * (r.Width / r.Height)) / 2f, 0, tex.Height * (r.Width / r.Height), tex.Height)
-                : new R(0, (tex.Height - tex.Width * (r.Height / r.Width)) / 2f, tex.Width, tex.Width * (r.Height / r.Width));
+            var texAspect = (float)tex.Width / tex.Height;
+            var src = texAspect > r.Width / r.Height
+                ? new Rectangle((tex.Width - tex.Height * (r.Width / r.Height)) / 2f, 0, tex.Height * (r.Width / r.Height), tex.Height)
+                : new Rectangle(0, (tex.Height - tex.Width * (r.Height / r.Width)) / 2f, tex.Width, tex.Width * (r.Height / r.Width));
             var light = Daylight(hour);
             var shade = (byte)(255f * (0.55f + 0.45f * light));
             Raylib_cs.Raylib.DrawTexturePro(tex, src, r, Vector2.Zero, 0f,
-                new RlC(shade, shade, (byte)Math.Min(255f, shade + (1f - light) * 40f), (byte)255));
+                new Color(shade, shade, (byte)Math.Min(255f, shade + (1f - light) * 40f), (byte)255));
             return;
         }
 
@@ -91,7 +90,7 @@ public sealed class TownPicture : IDisposable
         Shapes.Daylight = Daylight(hour);
 
         Rl.BeginScissorMode((int)r.X, (int)r.Y, (int)r.Width, (int)r.Height);
-        Rl.DrawRectangleRec(r, Shapes.Shade(new RlC(118, 150, 178, 255), 1f)); // the sky behind the roofs
+        Rl.DrawRectangleRec(r, Shapes.Shade(new Color(118, 150, 178, 255), 1f)); // the sky behind the roofs
         Rl.BeginMode3D(cam);
         // Drawing is confined to the card's rectangle with Rlgl's viewport -
         // the ortho maths below are worked out in the card's width by height,
@@ -117,18 +116,18 @@ public sealed class TownPicture : IDisposable
         var excl = place.Kind is "square" or "lanes" or "gates" or "piers" ? -1 : place.Anchor;
         view.DrawBuildings(excl);
         foreach (var c in people)
-            TownView.Person(c.X, c.Z, c.Facing, TownView.OccupationColor(c.Occupation), new RlC(222, 186, 150, 255), 1f, false);
+            TownView.Person(c.X, c.Z, c.Facing, TownView.OccupationColor(c.Occupation), new Color(222, 186, 150, 255), 1f, false);
         foreach (var (pos, facing) in players)
-            TownView.Person(pos.X, pos.Y, facing, new RlC(60, 140, 200, 255), new RlC(230, 196, 160, 255), 1.05f, false);
-        TownView.Person(you.X, you.Y, youFacing, new RlC(220, 170, 60, 255), new RlC(232, 198, 164, 255), 1.05f, false);
-        Rl.DrawCircle3D(new Vector3(you.X, 0.06f, you.Y), 0.7f, Vector3.UnitX, 90f, new RlC(255, 220, 120, 200));
+            TownView.Person(pos.X, pos.Y, facing, new Color(60, 140, 200, 255), new Color(230, 196, 160, 255), 1.05f, false);
+        TownView.Person(you.X, you.Y, youFacing, new Color(220, 170, 60, 255), new Color(232, 198, 164, 255), 1.05f, false);
+        Rl.DrawCircle3D(new Vector3(you.X, 0.06f, you.Y), 0.7f, Vector3.UnitX, 90f, new Color(255, 220, 120, 200));
         Raylib_cs.Rlgl.DrawRenderBatchActive();
         // The players once more, faintly and through the walls, so that nobody
         // is lost behind a roof.
         Raylib_cs.Rlgl.DisableDepthTest();
         foreach (var (pos, facing) in players)
-            TownView.Person(pos.X, pos.Y, facing, new RlC(60, 140, 200, 80), new RlC(230, 196, 160, 80), 1.05f, false);
-        TownView.Person(you.X, you.Y, youFacing, new RlC(220, 170, 60, 90), new RlC(232, 198, 164, 90), 1.05f, false);
+            TownView.Person(pos.X, pos.Y, facing, new Color(60, 140, 200, 80), new Color(230, 196, 160, 80), 1.05f, false);
+        TownView.Person(you.X, you.Y, youFacing, new Color(220, 170, 60, 90), new Color(232, 198, 164, 90), 1.05f, false);
         Raylib_cs.Rlgl.DrawRenderBatchActive();
         Raylib_cs.Rlgl.EnableDepthTest();
         Raylib_cs.Rlgl.EnableBackfaceCulling();
